@@ -1,0 +1,123 @@
+using Torritix.Asimov.FrameworkCore;
+using Torritix.Asimov.Logger;
+using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container;
+using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Interop;
+using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelper;
+using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
+using Torritix.Enterprise.Client.Framework.Settings;
+using System;
+using System.Threading.Tasks;
+using Torritix.Enterprise.Client.Framework.Request;
+using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.HPD;
+using DCF.Interfaces;
+using Torritix.Enterprise.Client.Framework.Contract.Settings;
+using System.ServiceProcess;
+
+namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
+{
+    /// <summary>
+    /// Torritix Proximity Sensor Plugin main class
+    /// </summary>
+    public sealed partial class ProximitySensor : Plugin<global::Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.ProximitySensor>, Contract.ProximitySensor.IProximitySensor
+    {
+        /// <summary>
+        /// Occurred when the value of property or setting changed.
+        /// </summary>
+        /// <param name="sender">The object that caused this event to occur.</param>
+        /// <param name="e">Contains property change information.</param>
+        private void PluginSettings_MetadataChanged(object sender, MetadataChangedEventArgs e)
+        {
+            try
+            {
+                bool Locked;
+                // If the lock flag's text does not parse as a boolean, Locked stays false and the
+                // change is handled as an unlock.
+                bool.TryParse(e.Metadata.IsLocked.ToString(), out Locked);
+                _Logger.Info($"Is the setting {e.Name} locked by the user: {Locked}");
+                // Names not listed here are ignored.
+                switch (e.Name.ToString())
+                {
+                    case "CameraBasedDetection":
+                        // This holds the camera privacy state. A lock acts only when privacy is
+                        // off, and an unlock acts only when privacy is on.
+                        var cameraBasedDetection = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
+                        _Logger.Info($"Camera based detection value {cameraBasedDetection}.");
+                        if (Locked)
+                        {
+                            if (!cameraBasedDetection)
+                            {
+                                // Only the last argument is given, true here and false when
+                                // unlocking. The other metadata fields stay as default Optional
+                                // values.
+                                if (!(bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser)
+                                    Instance.PluginSettings.SetMetadata((SettingsName)"LookAwayDetect", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
+
+                                // OnlookerDetection is tied to the camera setting only on the ANVL
+                                // platform.
+                                if ((Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ANVL && !(bool)PersistentSettings.IsOnlookerEnabledByUser)
+                                    Instance.PluginSettings.SetMetadata((SettingsName)"OnlookerDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
+                            }
+                        }
+                        else if (cameraBasedDetection)
+                        {
+                            if ((bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser)
+                                Instance.PluginSettings.SetMetadata((SettingsName)"LookAwayDetect", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
+                            if ((Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ANVL && (bool)PersistentSettings.IsOnlookerEnabledByUser)
+                                Instance.PluginSettings.SetMetadata((SettingsName)"OnlookerDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
+                        }
+                        break;
+                    case "LookAwayDetect":
+                        if (Locked)
+                        {
+                            // A lock on LookAwayDetect spreads to CameraBasedDetection only when
+                            // the user enabled adaptive dimming. The unlock below releases it only
+                            // when the user did not and privacy is off.
+                            if ((bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser)
+                                Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
+                        }
+                        else
+                        {
+                            var privacyEnabled = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
+                            if (!(bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser && !privacyEnabled)
+                                Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
+                        }
+                        break;
+                    case "OnlookerDetection":
+                        if (Locked)
+                        {
+                            // This follows the same rule as LookAwayDetect, keyed on the user's
+                            // onlooker choice.
+                            if ((bool)PersistentSettings.IsOnlookerEnabledByUser)
+                                Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
+                        }
+                        else
+                        {
+                            var privacyEnabled = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
+                            if (!(bool)PersistentSettings.IsOnlookerEnabledByUser && !privacyEnabled)
+                                Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
+                        }
+                        break;
+                    case "EnableWithExternalMonitor":
+                        // Only unlocks count, and changes flagged as internal requests are
+                        // skipped.
+                        if (!Locked && !IsInternalRequest())
+                        {
+                            // This runs off the event thread, so its exceptions do not reach the
+                            // catch below and are not logged here.
+                            Task.Run(() =>
+                            {
+                                ExternalSensors.HandleEnableWithExternalMonitor();
+                            });
+                        }
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                // Failures are logged and never rethrown. Metadata set before a failure stays
+                // applied.
+                _Logger.Error("Exception occurred on PluginSettings_MetadataChanged event.", ex);
+            }
+        }
+    }
+}
