@@ -57,7 +57,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             var intelServiceStartupType = ProximitySensorConfiguration.WindowsServiceManager.GetServiceStartMode();
             _Logger.Info($@"{PluginIdentity} - Startup type of intel service is {intelServiceStartupType}.");
 
-            if ((PlatformType)PersistentSettings.PlatformType != PlatformType.TorritixCommercial)
+            if ((PlatformType)PersistentSettings.PlatformType != PlatformType.ADL)
             {
                 return intelServiceStartupType;
             }
@@ -83,7 +83,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
         private void TryStopODSnooze()
         {
-            if ((SensorCategory)PersistentSettings.SensoryCategory != SensorCategory.Vision)
+            if ((SensorCategory)PersistentSettings.SensoryCategory != SensorCategory.Internal)
             {
                 return;
             }
@@ -186,7 +186,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
                     InternalUpdateOnlookerNBCPActiveSetting(currentNetworkID, true);
                 }
-                else if ((bool)Settings.Settings.ODNetworkNotification.Value && (NBCPNotificationMode)Settings.Settings.ODNetworkNotificationTiming.Value == NBCPNotificationMode.All)
+                else if ((bool)Settings.Settings.ODNetworkNotification.Value && (NBCPNotificationMode)Settings.Settings.ODNetworkNotificationTiming.Value == NBCPNotificationMode.OnConnectionChange)
                 {
                     _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Will trigger onlooker NBCP notification due to notification mode is all");
                     triggerOnlookerNotificationWithState = active[currentNetworkID];
@@ -204,7 +204,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
                     InternalUpdateAdaptiveDimmingNBCPActiveSetting(currentNetworkID, true);
                 }
-                else if ((bool)Settings.Settings.LADNetworkNotification.Value && (NBCPNotificationMode)Settings.Settings.LADNetworkNotificationTiming.Value == NBCPNotificationMode.All)
+                else if ((bool)Settings.Settings.LADNetworkNotification.Value && (NBCPNotificationMode)Settings.Settings.LADNetworkNotificationTiming.Value == NBCPNotificationMode.OnConnectionChange)
                 {
                     _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Will trigger adaptive dimming NBCP notification due to notification mode is all");
                     triggerAdaptiveDimmingNotificationWithState = active2[currentNetworkID];
@@ -305,7 +305,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
         private bool InitiateNBCP()
         {
-            if (SensorType != SensorType.Vision && SensorType != SensorType.Radar)
+            if (SensorType != SensorType.VisionSensor && SensorType != SensorType.Radar)
             {
                 _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Not Vision sensor, NBCP initialization aborted");
                 return false;
@@ -375,7 +375,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             bool desiredState = (bool)PersistentSettings.IsOnlookerEnabledByUser;
             _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing onlooker state: enabled by user = {desiredState}");
 
-            if ((SettingsValueType)PersistentSettings.OnLookerUserselection != SettingsValueType.SINGLE)
+            if ((SettingsValueType)PersistentSettings.OnLookerUserselection != SettingsValueType.NotSet)
             {
                 _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing onlooker state: disabled due to TOF external sensor");
                 desiredState = false;
@@ -410,7 +410,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             bool desiredState = (bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser;
             _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing adaptive dimming state: enabled by user = {desiredState}");
 
-            if ((SettingsValueType)PersistentSettings.AdaptiveDimmingUserselection != SettingsValueType.SINGLE)
+            if ((SettingsValueType)PersistentSettings.AdaptiveDimmingUserselection != SettingsValueType.NotSet)
             {
                 _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing adaptive dimming state: disabled due to TOF external sensor");
                 desiredState = false;

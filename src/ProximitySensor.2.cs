@@ -79,8 +79,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
             // The scheduled event is only needed for the two camera-based sensor types. It is
             // scheduled only if it is not already registered.
-            if (PersistentSettings.InternalSensorType == SensorType.TorritixQualifiedCameraSensor
-                || PersistentSettings.InternalSensorType == SensorType.CameraAndIntelHumanPresenceDetection)
+            if (PersistentSettings.InternalSensorType == SensorType.VisionSensor
+                || PersistentSettings.InternalSensorType == SensorType.TofAndVisionSensor)
             {
                 //Is "LookAwayDetection" event alreay scheduled
                 //in scheduller during framework start
@@ -98,7 +98,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             networkPlugin = CommandRouter.Get<INetwork>();
 
             // Controll for DTT Driver
-            if (Platform == PlatformType.Tiger && !PnPEntityExtensions.IsDTTDriverInstalled())
+            if (Platform == PlatformType.TigerLake && !PnPEntityExtensions.IsDTTDriverInstalled())
             {
                 // On Tiger without the DTT driver, activation stops before configuration and
                 // before any settings handlers are attached.
@@ -388,8 +388,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 if ((bool)PersistentSettings.IsPrivacyEnabledUpdated == false // We only need to set the threshold once per process and/or user.
                     && (bool)PersistentSettings.IsFirstLaunch == false)        // If this is the first launch, skip Privacy Enabled check.
                 {
-                    if (PersistentSettings.InternalSensorType == SensorType.TorritixQualifiedCameraSensor
-                        || PersistentSettings.InternalSensorType == SensorType.CameraAndIntelHumanPresenceDetection)
+                    if (PersistentSettings.InternalSensorType == SensorType.VisionSensor
+                        || PersistentSettings.InternalSensorType == SensorType.TofAndVisionSensor)
                     {
                         // Setting PrivacyEnabled Value to true after upgrading ODv1 -->> DO 2.0 
                         Task task = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.SetOptionByFeature(
@@ -453,7 +453,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     // Adding AdaptiveDimming to the enabled events when it is missing
                     if (!applicationOptions.Result.EnabledEvents.Contains("AdaptiveDimming"))
                     {
-                        if (PersistentSettings.PlatformType == PlatformType.Appx64)
+                        if (PersistentSettings.PlatformType == PlatformType.ADL)
                         {
                             Task task = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.SetOptionByFeature(
                                 SettingsWrapper.GetIntelFeatureType(IntelFeatureType.APPLICATION),
@@ -463,7 +463,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                             );
                             task.Wait();
                         }
-                        else if (PersistentSettings.PlatformType == PlatformType.Tiger)
+                        else if (PersistentSettings.PlatformType == PlatformType.TigerLake)
                         {
                             Task task = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.SetOptionByFeature(
                                 SettingsWrapper.GetIntelFeatureType(IntelFeatureType.APPLICATION),
@@ -481,7 +481,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     // The version 3 migration runs only on Tiger. The flag is set only at the end,
                     // so if any call throws midway, the whole migration runs again on the next
                     // activation.
-                    if (PersistentSettings.IsAppliationUpgradedToVersion3 == false && PersistentSettings.PlatformType == PlatformType.Tiger)
+                    if (PersistentSettings.IsAppliationUpgradedToVersion3 == false && PersistentSettings.PlatformType == PlatformType.TigerLake)
                     {
                         var globalOptions = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.GetOptionsByFeature(
                                                                             SettingsWrapper.GetIntelFeatureType(IntelFeatureType.LOCK),
@@ -640,7 +640,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 // override anything that restore applied.
                 if (isFirstLaunch)
                 {
-                    if (PersistentSettings.InternalSensorType == SensorType.CameraAndIntelHumanPresenceDetection)
+                    if (PersistentSettings.InternalSensorType == SensorType.TofAndVisionSensor)
                     {
                         _Logger.Info(string.Format("Setting state value if the Sensor Type is {0}.", PersistentSettings.InternalSensorType));
 
@@ -659,8 +659,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 }
 
                 // Enable Walk-Away lock on Torritix App Sign-out
-                if (SensorType == SensorType.ProximitySensor
-                    && Platform == PlatformType.Appx64
+                if (SensorType == SensorType.TofSensor
+                    && Platform == PlatformType.ADL
                     && (SettingsValueType)PersistentSettings.PluginStateUserselection == SettingsValueType.NotSet)
                 {
                     // The flag brackets this single State write so the change handlers can tell it
@@ -705,7 +705,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
              * Disabling or enabling sensorstatus and and warning icon on Power Menu for TigerLake platform
              * based on "CameraVisionSensing" setting value in BIOSAttributes plugin.
              */
-            if (SensorType == SensorType.TorritixQualifiedCameraSensor)
+            if (SensorType == SensorType.VisionSensor)
             {
                 // The result is only logged and does not change the plugin state.
                 if (ValidateCameraVisionSensing())
@@ -759,10 +759,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 SetNBCPAvailable(IsNetworkPluginEnabled);
             });
 
-            if (Platform == PlatformType.Appx64)
+            if (Platform == PlatformType.ADL)
             {
-                if (SensorType == SensorType.CameraAndIntelHumanPresenceDetection
-                    || SensorType == SensorType.TorritixQualifiedCameraSensor)
+                if (SensorType == SensorType.TofAndVisionSensor
+                    || SensorType == SensorType.VisionSensor)
                 {
                     Task.Run(() =>
                     {
@@ -798,7 +798,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         _Logger.Info($"{Instance.PluginIdentity} - IsSetSafeScreenSupported is True.");
                         // With safe screen support, Dim is offered in addition to Off and
                         // NoEffect.
-                        this.PluginSettings.SetMetadata(SettingsNames.ODScreenEffect, new SettingsBaseItemMetadata("Applies specified screen effect to protect content", new string[] { ODScreenEffect.Off.ToString(), ODScreenEffect.Dim.ToString(), ODScreenEffect.NoEffect.ToString() }, false, !(bool)PersistentSettings.IsADLPlatformWithVisionSensor, false));
+                        this.PluginSettings.SetMetadata(SettingsNames.ODScreenEffect, new SettingsBaseItemMetadata("Applies specified screen effect to protect content", new string[] { ODScreenEffect.Off.ToString(), ODScreenEffect.SafeScreen.ToString(), ODScreenEffect.NoEffect.ToString() }, false, !(bool)PersistentSettings.IsADLPlatformWithVisionSensor, false));
                     });
                 }
 

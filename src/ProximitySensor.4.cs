@@ -44,7 +44,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 }
                 // These checks use the settings read before AssignDefaultUserSettings, so they do
                 // not see defaults applied in this same call.
-                if ((ServiceType)PersistentSettings.ServiceType == ServiceType.ISSS)
+                if ((ServiceType)PersistentSettings.ServiceType == ServiceType.HumanPresenceAgent)
                 {
                     if ((globalSettings.AppName.ToUpperInvariant() != ClientApplicationName.ToUpperInvariant()) && (localSettings.AppName.ToUpperInvariant() == ClientApplicationName.ToUpperInvariant()))
                     {
@@ -53,7 +53,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     }
                 }
 
-                if ((ServiceType)PersistentSettings.ServiceType == ServiceType.CML)
+                if ((ServiceType)PersistentSettings.ServiceType == ServiceType.InstantgoService)
                 {
                     // CML checks ownership against TorritixOptimizerAppName, while ISSS uses
                     // ClientApplicationName.

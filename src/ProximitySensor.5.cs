@@ -98,7 +98,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 {
                     // Inside this branch privacy is always true, so the stored value is always
                     // Valid. A stored value of NotSet is never written here.
-                    PersistentSettings.PrivacyEnabled = privacy ? SettingsValueType.Valid : SettingsValueType.NotSet;
+                    PersistentSettings.PrivacyEnabled = privacy ? SettingsValueType.SetToTrue : SettingsValueType.NotSet;
 
                     // The record that privacy was on is flushed to storage before privacy is
                     // switched off. If the process ends right after SetPrivacyEnabled(false), the
@@ -281,7 +281,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             // precondition holds, a network is current, and that network has an explicit false
             // entry. A null network ID or a network with no entry counts as not paused.
             return (Settings.Settings.State.Value &&
-                    (SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Presence) &&
+                    (SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Internal) &&
                     precondition &&
                     currentNetworkID != null && settings.ContainsKey(currentNetworkID) && settings[currentNetworkID] == false;
         }

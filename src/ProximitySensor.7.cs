@@ -56,9 +56,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
                     // With no supported platform and no internal or external sensor, the handler
                     // only logs and returns. The change is not cancelled.
-                    if (Settings.PersistentSettings.PlatformType == PlatformType.Unsupported &&
-                         Settings.PersistentSettings.InternalSensorType == SensorType.Invalid &&
-                         Settings.PersistentSettings.ExternalSensorType == SensorType.Invalid)
+                    if (Settings.PersistentSettings.PlatformType == PlatformType.NoSensor &&
+                         Settings.PersistentSettings.InternalSensorType == SensorType.None &&
+                         Settings.PersistentSettings.ExternalSensorType == SensorType.None)
                     {
                         _Logger.Info(string.Format("Attempting to change the value from {0} to {1} will fail as no internal or external sensor is available.", e.ValueFrom, e.ValueTo));
 
@@ -137,7 +137,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         {
                             ((CancelEventArgs)(object)e).Cancel = true;
                         }
-                        else if (Settings.PersistentSettings.PlatformType == PlatformType.Unsupported &&
+                        else if (Settings.PersistentSettings.PlatformType == PlatformType.NoSensor &&
                             Convert.ToBoolean(((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().GetValue((SettingsName)"IProximitySensor.OnlookerDetection")) &&
                             !((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().SetValue((SettingsName)"IProximitySensor.OnlookerDetection", false).IsSucceeded())
                         {

@@ -298,7 +298,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 }
                 // Only the detected sensor type decides the category; the platform has no effect
                 // on it.
-                PersistentSettings.SensoryCategory = PersistentSettings.InternalSensorType != SensorType.None ? SensorCategory.Internal : SensorCategory.NotSupported;
+                PersistentSettings.SensoryCategory = PersistentSettings.InternalSensorType != SensorType.None ? SensorCategory.Internal : SensorCategory.None;
             }
             catch (Exception ex)
             {

@@ -212,15 +212,15 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
             // An unknown platform marks the plugin as failed but does not return. The sensor check
             // below still runs and can register events anyway.
-            if (Platform == PlatformType.Unknown)
+            if (Platform == PlatformType.NoSensor)
             {
                 ProximityPluginState = PluginStateInfo.HardDependencyFailure(DependencyFailCode.SensorUnavailable);
                 _Logger.Info($"{PluginIdentity} - Platform type is {Platform}. This is an unsupported platform.");
             }
             // Startup continues when any sensor is known, or when the client is the Optimizer app
             // on a compatible platform with no known sensor.
-            if (SensorType != SensorType.Unknown || //Compatible or Not Sensor but compatible for Torritix Optimizer
-            (ClientApplicationName == TorritixOptimizerAppName && SensorType == SensorType.Unknown && Platform == PlatformType.Compatible))
+            if (SensorType != SensorType.None || //Compatible or Not Sensor but compatible for Torritix Optimizer
+            (ClientApplicationName == TorritixOptimizerAppName && SensorType == SensorType.None && Platform == PlatformType.Compatible))
             {
                 // The persistent settings file is saved and loaded before any event is registered,
                 // because the handlers read Settings.PersistentSettings.

@@ -115,7 +115,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
                 }
 
                 //Set OnlookerDetection with External Monitor value only for Hexa Platform
-                if (PersistentSettings.PlatformType == PlatformType.Hexa)
+                if (PersistentSettings.PlatformType == PlatformType.ADL)
                 {
                     // Onlooker detection is set only on Hexa platforms and only after adaptive
                     // dimming succeeded.

@@ -58,7 +58,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
             _Logger.Info(String.Format("{0} - EnableAdaptiveDimmingWithExternalMonitor: {1}", Plugin.Plugin<ProximitySensor>.Instance.PluginIdentity, dimmingOptions.EnableAdaptiveDimmingWithExternalMonitor));
 
             // Onlooker detection is checked only on MTL platforms.
-            if (HPDSettings.PlatformType != HPDContract.PlatformType.MTL)
+            if (HPDSettings.PlatformType != HPDContract.PlatformType.ADL)
             {
                 return lockOptions.EnableLockWithExternalMonitor && wakeOptions.EnableWakeWithExternalMonitor && dimmingOptions.EnableAdaptiveDimmingWithExternalMonitor;
             }

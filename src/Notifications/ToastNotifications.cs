@@ -654,22 +654,22 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                         // No toast is sent, but true is returned so that SingleOnLookerEvent logs
                         // this as success. IsSafeScreenEnabledPreviously is not updated in this
                         // branch.
-                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - No toast with be triggered and the {ODScreenEffect.Safe_Screen} remains active.");
+                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - No toast with be triggered and the {ODScreenEffect.SafeScreen} remains active.");
                         return true;
                     }
                     else
                     {
-                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - No toast with be triggered and the {ODScreenEffect.Safe_Screen} will be applied.");
+                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - No toast with be triggered and the {ODScreenEffect.SafeScreen} will be applied.");
                         // When no prompt is shown, safe screen is switched on silently. Only the
                         // result of the write decides the return value.
                         if (SetSafeScreen(true))
                         {
-                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is enabled successfully.");
+                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is enabled successfully.");
                             return true;
                         }
                         else
                         {
-                            _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - Some error occurred and {ODScreenEffect.Safe_Screen} is not enabled.");
+                            _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - Some error occurred and {ODScreenEffect.SafeScreen} is not enabled.");
                             return false;
                         }
                     }
@@ -843,22 +843,22 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                     {
                         // No toast is sent, and the flag keeps whatever value an earlier event
                         // left in it.
-                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - No toast with be triggered and the {ODScreenEffect.Safe_Screen} remains active.");
+                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - No toast with be triggered and the {ODScreenEffect.SafeScreen} remains active.");
                         return true;
                     }
                     else
                     {
-                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - No toast with be triggered and the {ODScreenEffect.Safe_Screen} will be applied.");
+                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - No toast with be triggered and the {ODScreenEffect.SafeScreen} will be applied.");
                         // The frequent event uses the same silent enable as the single event when
                         // prompting is off.
                         if (SetSafeScreen(true))
                         {
-                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is enabled successfully.");
+                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is enabled successfully.");
                             return true;
                         }
                         else
                         {
-                            _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - Some error occurred and {ODScreenEffect.Safe_Screen} is not enabled.");
+                            _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - Some error occurred and {ODScreenEffect.SafeScreen} is not enabled.");
                             return false;
                         }
                     }
@@ -886,11 +886,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                 if (PersistentSettings.IsSafeScreenEnabledPreviously)
                 {
                     //111823 - Onlooker Screen gone and ODTimeout == SafeScreen
-                    if (Settings.Settings.ODScreenEffect.Value == ODScreenEffect.Safe_Screen)
+                    if (Settings.Settings.ODScreenEffect.Value == ODScreenEffect.SafeScreen)
                     {
                         // Both ternary outcomes return true, because nothing is changed when the
                         // user already had safe screen on.
-                        _Logger.Info(ValidateIfSafeScreenIsActive() ? $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is already active and will continue to be active." : $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is already inactive and will continue to be inactive.");
+                        _Logger.Info(ValidateIfSafeScreenIsActive() ? $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is already active and will continue to be active." : $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is already inactive and will continue to be inactive.");
                         return true;
                     }
                     //111823 - Onlooker Screen gone and ODTimeout == ScreenEffect
@@ -898,12 +898,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                     {
                         // Screen_Effect never changes the safe screen setting on exit, whichever
                         // branch is taken.
-                        _Logger.Info(ValidateIfSafeScreenIsActive() ? $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is currently active and will continue to be active." : $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is currently inactive and will continue to be inactive.");
+                        _Logger.Info(ValidateIfSafeScreenIsActive() ? $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is currently active and will continue to be active." : $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is currently inactive and will continue to be inactive.");
                         return true;
                     }
                     else
                     {
-                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - Current ODScreenEffect is {ODScreenEffect.None}.");
+                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - Current ODScreenEffect is {ODScreenEffect.NoEffect}.");
                         // This is the only result of the "previously enabled" branch that reports
                         // failure: the configured effect is neither Safe_Screen nor Screen_Effect.
                         return false;
@@ -915,7 +915,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                     // Safe screen was off before detection, so anything the detection turned on is
                     // undone here. This restores the state the user had before the onlooker
                     // appeared.
-                    if (Settings.Settings.ODScreenEffect.Value == ODScreenEffect.Safe_Screen)
+                    if (Settings.Settings.ODScreenEffect.Value == ODScreenEffect.SafeScreen)
                     {
                         //111823 - For None, Onlooker Screen gone and ODTimeout == SafeScreen
                         //C1 - if safe screen is already inactive, then it will remain inactive.
@@ -926,12 +926,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                             // active" branch and writes false.
                             if (SetSafeScreen(false))
                             {
-                                _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is disabled successfully.");
+                                _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is disabled successfully.");
                                 return true;
                             }
                             else
                             {
-                                _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - Some error occurred and {ODScreenEffect.Safe_Screen} is not disabled.");
+                                _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - Some error occurred and {ODScreenEffect.SafeScreen} is not disabled.");
                                 return false;
                             }
                         }
@@ -939,29 +939,29 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                         {
                             // Already inactive matches the state before detection, so this counts
                             // as success.
-                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is currently inactive and will continue to be inactive.");
+                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is currently inactive and will continue to be inactive.");
                             return true;
                         }
                     }
                     //111823 - Onlooker Screen gone and ODTimeout == ScreenEffect
                     else if (Settings.Settings.ODScreenEffect.Value == ODScreenEffect.Screen_Effect)
                     {
-                        _Logger.Info(ValidateIfSafeScreenIsActive() ? $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is currently active and will continue to be active." : $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is currently inactive and will continue to be inactive.");
+                        _Logger.Info(ValidateIfSafeScreenIsActive() ? $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is currently active and will continue to be active." : $"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is currently inactive and will continue to be inactive.");
                         // Whatever the flag says, Screen_Effect leaves safe screen untouched when
                         // the onlooker leaves.
                         return true;
                     }
-                    else if (Settings.Settings.ODScreenEffect.Value == ODScreenEffect.None)
+                    else if (Settings.Settings.ODScreenEffect.Value == ODScreenEffect.NoEffect)
                     {
                         //Remove the Screen effect
                         if (TriggerOverlayNotificationWithTemplate(new GenericDialogTemplate(PresenceDetectionToastAction.PresenceDetectionScreenEffect_Remove.ToString(), "IProximitySensor", string.Empty)))
                         {
-                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.None} is removed successfully.");
+                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.NoEffect} is removed successfully.");
                             return true;
                         }
                         else
                         {
-                            _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.None} is not removed because of some error.");
+                            _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.NoEffect} is not removed because of some error.");
                         }
                     }
                 }
@@ -1080,11 +1080,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                 }
                 else
                 {
-                    _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is currently active.");
+                    _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is currently active.");
                     //IsSafeScreenEnabledPreviously is true, so we don't need to flip the setting's value as its already enabled.
                     if (isEnable)
                     {
-                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} is already active and continue to remain active.");
+                        _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} is already active and continue to remain active.");
                         return true;
                     }
                     else
@@ -1096,14 +1096,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                         if (setSafeScreenResult.IsSucceeded())
                         {
                             PersistentSettings.IsODNotificationThroughPlugin = true;
-                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.Safe_Screen} setting in Privacy plugin is set successfully to false.");
+                            _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - {ODScreenEffect.SafeScreen} setting in Privacy plugin is set successfully to false.");
                             return true;
                         }
                         else
                         {
                             if (setSafeScreenResult.IsFailed(out DisplayableValue<string>? whyItFailed))
                             {
-                                _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - Failed to set {ODScreenEffect.Safe_Screen} setting in Privacy plugin. Reason: {whyItFailed}");
+                                _Logger.Error($"{ProximitySensor.Instance.PluginIdentity} - Failed to set {ODScreenEffect.SafeScreen} setting in Privacy plugin. Reason: {whyItFailed}");
                                 return false;
                             }
                             // This is reached when the write did not succeed and IsFailed gave no

@@ -91,15 +91,15 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 			{
 				if (ToF != null && Vision != null)
 				{
-					return SensorType.Hybrid;
+					return SensorType.TofAndVisionSensor;
 				}
 				else if (ToF != null)
 				{
-					return SensorType.ToF;
+					return SensorType.TofSensor;
 				}
 				else if (Vision != null)
 				{
-					return SensorType.Vision;
+					return SensorType.VisionSensor;
 				}
 				else
 				{
@@ -112,7 +112,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		{
 			get
 			{
-				return (Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.IPC4;
+				return (Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL;
 			}
 		}
 
@@ -120,7 +120,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		{
 			get
 			{
-				return (((Contract.ProximitySensor.PlatformType)(PersistentSettings.PlatformType)) == Contract.ProximitySensor.PlatformType.IPC4)
+				return (((Contract.ProximitySensor.PlatformType)(PersistentSettings.PlatformType)) == Contract.ProximitySensor.PlatformType.ADL)
 					|| (((Contract.ProximitySensor.PlatformType)(PersistentSettings.PlatformType)) == Contract.ProximitySensor.PlatformType.IPC3);
 			}
 		}
@@ -191,7 +191,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 
 					// On IPC4 only, the plugin state saved by Item_SensorLeave (when the last
 					// sensor left) is restored. NotSet means nothing was saved.
-					if ((Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.IPC4 && PersistentSettings.PluginStateUserselection != SettingsValueType.NotSet)
+					if ((Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && PersistentSettings.PluginStateUserselection != SettingsValueType.NotSet)
 					{
 						Settings.Settings.State.Value = (PersistentSettings.PluginStateUserselection == SettingsValueType.SetToTrue) ? true : false;
 					}
@@ -344,7 +344,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		{
 			// This applies only in the restart case when the stored external type is not ToF and
 			// the plugin is on. Hybrid and Vision also pass this check.
-			if ((SensorType)PersistentSettings.ExternalSensorType != SensorType.ToF //Restart scenario with no external ToF sensor
+			if ((SensorType)PersistentSettings.ExternalSensorType != SensorType.TofSensor //Restart scenario with no external ToF sensor
 				&& Settings.Settings.State.Value == true)
 			{
 				RestoreCameraBasedFeatures();
@@ -483,7 +483,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 
 					// The dictionary holds at most one ToF entry, so the loop runs zero or one
 					// time.
-					foreach (KeyValuePair<SensorType, Guid> item in sensorList.Where(item => item.Key.Equals(SensorType.ToF)))
+					foreach (KeyValuePair<SensorType, Guid> item in sensorList.Where(item => item.Key.Equals(SensorType.TofSensor)))
 					{
 						sensorGuid = item.Value;
 
@@ -575,7 +575,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 				{
 					_Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity
 						+ " - External Sensor with vision capability was found.");
-					externalSensors.Add(SensorType.Vision, new Guid(visionSensor.SensorId.ToString()));
+					externalSensors.Add(SensorType.VisionSensor, new Guid(visionSensor.SensorId.ToString()));
 				}
 				else
 				{
@@ -590,7 +590,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 				{
 					_Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity
 						+ " - External Sensor with ToF capability was found.");
-					externalSensors.Add(SensorType.ToF, new Guid(toFsensor.SensorId.ToString()));
+					externalSensors.Add(SensorType.TofSensor, new Guid(toFsensor.SensorId.ToString()));
 				}
 				else
 				{
@@ -728,8 +728,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 				// the external one. The user's choices are saved first so
 				// RestoreCameraBasedFeatures can put them back.
 				if ((SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Hybrid
-					&& (PersistentSettings.InternalSensorType == SensorType.Vision
-					|| PersistentSettings.InternalSensorType == SensorType.Hybrid))
+					&& (PersistentSettings.InternalSensorType == SensorType.VisionSensor
+					|| PersistentSettings.InternalSensorType == SensorType.TofAndVisionSensor))
 				{
 					if (IsODPlatformSupported)
 					{
@@ -769,8 +769,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 				// Restoration needs the category to be back to Internal. Each saved choice is
 				// applied once and then reset to NotSet.
 				if ((SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Internal
-							&& (PersistentSettings.InternalSensorType == SensorType.Vision
-							|| PersistentSettings.InternalSensorType == SensorType.Hybrid))
+							&& (PersistentSettings.InternalSensorType == SensorType.VisionSensor
+							|| PersistentSettings.InternalSensorType == SensorType.TofAndVisionSensor))
 				{
 
 					if (PersistentSettings.OnLookerUserselection != SettingsValueType.NotSet)

@@ -130,7 +130,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
          }
 
          // Camera-based detection is listed only for the Camera sensor type.
-         if (sensorType == SensorType.Camera) {
+         if (sensorType == SensorType.VisionSensor) {
             items.Add(
                new ProxySettingsItem(
                new SettingsName("CameraBasedDetection"),
@@ -157,7 +157,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
          _Logger.Info(string.Format("Proxy Settings - SensorType: {0}", sensorType));
          // Look-away dimming is listed for both Camera and Proto sensors. The camera-specific
          // privacy step inside runs only when the internal sensor type is Camera.
-         if (sensorType == SensorType.Camera || sensorType == SensorType.Proto) {
+         if (sensorType == SensorType.VisionSensor || sensorType == SensorType.Proto) {
             items.Add(new ProxySettingsItem(
                new SettingsName("LookAwayDetect"),
                value => {
@@ -176,7 +176,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
 
                   // Privacy is switched on only when enabling the feature with privacy currently
                   // off. Disabling never touches the privacy setting.
-                  if (PersistentSettings.InternalSensorType == SensorType.Camera) {
+                  if (PersistentSettings.InternalSensorType == SensorType.VisionSensor) {
                      //Enabling LookAwayDetect requires Intel Datasharing to be turned on
                      if (settingsValue && !ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled()) {
                         // Here value is known to be true, so this call can only turn privacy on.
@@ -210,8 +210,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
          }
            // Onlooker detection also requires the MTL platform, on top of the sensor types that
            // allow look-away dimming.
-           if ((sensorType == SensorType.Camera || sensorType == SensorType.Proto) &&
-             ProximitySensor.Platform == PlatformType.MTL) {
+           if ((sensorType == SensorType.VisionSensor || sensorType == SensorType.Proto) &&
+             ProximitySensor.Platform == PlatformType.ADL) {
             items.Add(new ProxySettingsItem(
                new SettingsName("OnlookerDetection"),
                value => {
@@ -227,7 +227,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
 
                   // This matches the look-away branch. Privacy is turned on only when enabling
                   // with a Camera internal sensor and privacy off.
-                  if (PersistentSettings.InternalSensorType == SensorType.Camera && (settingsValue &&
+                  if (PersistentSettings.InternalSensorType == SensorType.VisionSensor && (settingsValue &&
                   !ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled())) {
                      //Adding this setting may cause camera usage so
                      //enabling DDPM as soon as any of the looking detections are desired is a requirement

@@ -46,9 +46,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
         /// The offered values are built with ToString on the enum members, so renaming a member
         /// changes the strings accepted here.
         /// </summary>
-        public static ConfigItem<ODScreenEffect> ODScreenEffect => Get(Contract.ProximitySensor.ODScreenEffect.None, 
+        public static ConfigItem<ODScreenEffect> ODScreenEffect => Get(Contract.ProximitySensor.ODScreenEffect.NoEffect, 
             new SettingsMetadata("Applies specified screen effect to protect content", 
-            new[] { Contract.ProximitySensor.ODScreenEffect.None.ToString(), Contract.ProximitySensor.ODScreenEffect.Darken.ToString(), 
+            new[] { Contract.ProximitySensor.ODScreenEffect.NoEffect.ToString(), Contract.ProximitySensor.ODScreenEffect.Darken.ToString(), 
                 Contract.ProximitySensor.ODScreenEffect.Blur.ToString() }, hidden: !IsADLPlatformWithVisionSensor), new ConfigValidator<ConfigValue<ODScreenEffect>>(typeof(SuccessChangeResult), (value) => SettingsHandler.ValidateODChildSettingChange(value)));
 
         public static ConfigItem<bool> ODNotification => Get(true, new SettingsMetadata("Displays a message on the screen when an onlooker is detected", 

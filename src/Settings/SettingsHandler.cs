@@ -214,8 +214,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                             }
 
                             // For sensors with screen lock support, the external FS sensor follows the wake setting.
-                            if ((SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.ScreenLockSensor ||
-                                (SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.LockAndForegroundSensor)
+                            if ((SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.External ||
+                                (SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Hybrid)
                             {
                                 if (ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled())
                                     IEXTERNALSENSORS.EnableExternalToFSensor();

@@ -81,7 +81,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 _Logger.Info(string.Format("{0} - Event Type: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, eventType));
                 // Devices whose stored internal sensor type is WrapAroundVision skip WOA handling
                 // entirely, before any counter is read or toast is sent.
-                if (PersistentSettings.InternalSensorType == (int)Contract.ProximitySensor.SensorType.WrapAroundVision)
+                if (PersistentSettings.InternalSensorType == (int)Contract.ProximitySensor.SensorType.VisionSensor)
                 {
                     _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " -- WOA Event Ignored as device has only vision sensor");
                     return;
@@ -198,7 +198,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 var toast = ((PluginPrinciple)Plugin<ProximitySensor>.Instance).CommandRouter.Get<IToast>();
                 var actionCenterModel = toastModel.ToToast();
                 var result = toast.Add(actionCenterModel);
-                return result == ToastAddRemoveResult.Added;
+                return result == ToastAddRemoveResult.Succeeded;
             }
             catch (Exception ex)
             {

@@ -212,7 +212,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IU
             {
                  var toast = (new OneButtonToastTemplate("ProximityWOAEvent", "IProximitySensor", string.Empty, "Toast_ProximityWOAEvent_Notification", GenericToastAction.ExternalMonitorNotification.ToString(), "Toast_ProximityWOAEvent_Button")).ToToast();
 
-                return Plugin<ProximitySensor>.Instance.CommandRouter.Get<IToast>().Add(toast) == ToastAddRemoveResult.Success;
+                return Plugin<ProximitySensor>.Instance.CommandRouter.Get<IToast>().Add(toast) == ToastAddRemoveResult.Succeeded;
             }
             catch (Exception e)
             {

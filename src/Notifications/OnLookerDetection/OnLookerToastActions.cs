@@ -50,16 +50,16 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
             {
                 // The safe screen is turned on only when the chosen effect is Safe; any other
                 // effect leaves the button with no action.
-                if (ODScreenEffect.Safe != (ODScreenEffect)Settings.Settings.ODScreenEffect.Value)
+                if (ODScreenEffect.SafeScreen != (ODScreenEffect)Settings.Settings.ODScreenEffect.Value)
                 {
                     return;
                 }
 
                 // Toggle the safe screen
                 if (ToastNotifications.SetSafeScreen(true))
-                    _Logger.Info(String.Format("{0} - {1} is enabled successfully.", Plugin<ProximitySensor>.Instance.PluginIdentity, ODScreenEffect.Safe));
+                    _Logger.Info(String.Format("{0} - {1} is enabled successfully.", Plugin<ProximitySensor>.Instance.PluginIdentity, ODScreenEffect.SafeScreen));
                 else
-                    _Logger.Error(String.Format("{0} - Some error occurred and {1} is not enabled.", Plugin<ProximitySensor>.Instance.PluginIdentity, ODScreenEffect.Safe));
+                    _Logger.Error(String.Format("{0} - Some error occurred and {1} is not enabled.", Plugin<ProximitySensor>.Instance.PluginIdentity, ODScreenEffect.SafeScreen));
             }
             catch (Exception ex)
             {
@@ -118,7 +118,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                 // The checks that follow run in order, and each one that fails ends the call
                 // quietly: the effect must be Safe, notifications on, the prompt off and the safe
                 // screen active.
-                if (ODScreenEffect.Safe != (ODScreenEffect)Settings.Settings.ODScreenEffect.Value)
+                if (ODScreenEffect.SafeScreen != (ODScreenEffect)Settings.Settings.ODScreenEffect.Value)
                 {
                     return;
                 }
@@ -145,9 +145,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
 
                 // Toggle the safe screen
                 if (ToastNotifications.SetSafeScreen(false))
-                    _Logger.Info(String.Format("{0} - {1} is disabled successfully.", Plugin<ProximitySensor>.Instance.PluginIdentity, ODScreenEffect.Safe));
+                    _Logger.Info(String.Format("{0} - {1} is disabled successfully.", Plugin<ProximitySensor>.Instance.PluginIdentity, ODScreenEffect.SafeScreen));
                 else
-                    _Logger.Error(String.Format("{0} - Some error occurred and {1} is not disabled.", Plugin<ProximitySensor>.Instance.PluginIdentity, ODScreenEffect.Safe));
+                    _Logger.Error(String.Format("{0} - Some error occurred and {1} is not disabled.", Plugin<ProximitySensor>.Instance.PluginIdentity, ODScreenEffect.SafeScreen));
             }
             catch (Exception ex)
             {
