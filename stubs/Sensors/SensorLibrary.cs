@@ -113,6 +113,9 @@ namespace ProximitySensorHelper.Sensors
             {
                 handler = _SensorLeave;
             }
+            // A sensor object that has left is gone for good: if the device comes back it is a
+            // new sensor object, so this one raises nothing more.
+            DisableEvents();
             if (handler != null)
             {
                 // Sensor events are delivered on a thread of their own, not on the caller's.
