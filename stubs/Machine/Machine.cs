@@ -76,6 +76,8 @@ namespace Stubs
                 {
                     DataFolder = (string)root.Attribute("data");
                 }
+                // Mono keeps the registry in files; each data folder gets a registry of its own.
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", System.IO.Path.Combine(DataFolder, "registry"));
                 DeviceIds.AddRange(root.Elements("device").Select(e => (string)e.Attribute("id")));
                 Monitors.AddRange(root.Elements("monitor").Select(e => (string)e.Attribute("name") ?? "Monitor"));
                 Sensors.AddRange(root.Elements("sensor").Select(e => new MachineSensor
