@@ -1,0 +1,224 @@
+// Stand-ins for the other plugins the command router hands out: toast, telemetry, network, privacy,
+// the settings service (cross-plugin settings), the client annunciator and the UWP annunciator. They
+// work over Stubs.Machine and print what reaches them (prefixes of shared/HOST.md).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Torritix.Enterprise.Client.Framework.Contract;
+using Torritix.Enterprise.Client.Framework.Contract.ClientAnnunciator;
+using Torritix.Enterprise.Client.Framework.Contract.Common;
+using Torritix.Enterprise.Client.Framework.Contract.Network;
+using Torritix.Enterprise.Client.Framework.Contract.Notification;
+using Torritix.Enterprise.Client.Framework.Contract.Privacy;
+using Torritix.Enterprise.Client.Framework.Contract.Settings;
+using Torritix.Enterprise.Client.Framework.Contract.Telemetry;
+using Torritix.Enterprise.Client.Framework.Contract.Toast;
+using Torritix.Enterprise.Client.Framework.Contract.UwpClientAnnunciator;
+using Torritix.Enterprise.Client.Framework.Plugin;
+using Torritix.Enterprise.Client.Framework.Request.Contract;
+
+namespace Stubs
+{
+    /// <summary>The other plugins by contract.</summary>
+    public static class OtherPlugins
+    {
+        public static ToastPlugin Toast { get; } = new ToastPlugin();
+        public static TelemetryPlugin Telemetry { get; } = new TelemetryPlugin();
+        public static NetworkPlugin Network { get; } = new NetworkPlugin();
+        public static PrivacyPlugin Privacy { get; } = new PrivacyPlugin();
+        public static SettingsService Settings { get; } = new SettingsService();
+        public static ClientAnnunciatorPlugin ClientAnnunciator { get; } = new ClientAnnunciatorPlugin();
+        public static UwpAnnunciatorPlugin UwpAnnunciator { get; } = new UwpAnnunciatorPlugin();
+
+        private static IEnumerable<object> All => new object[] { Toast, Telemetry, Network, Privacy, Settings, ClientAnnunciator, UwpAnnunciator };
+
+        internal static object Get(Type contract)
+        {
+            return All.FirstOrDefault(contract.IsInstanceOfType);
+        }
+
+        internal static void Notify(Type contract, Guid eventId, string eventType, List<NotificationArgument> args)
+        {
+            if (contract == typeof(IUwpClientAnnunciator))
+            {
+                UwpAnnunciator.OnNotification(eventId, eventType, args);
+                return;
+            }
+            if (Get(contract) == null)
+            {
+                throw new InvalidOperationException($"No plugin implements {contract.Name}.");
+            }
+            Output.Print("notify", $"{contract.Name} {eventType}{Arguments(args)}");
+        }
+
+        internal static void NotifyAll(Guid eventId, string eventType, List<NotificationArgument> args)
+        {
+            Output.Print("notify", $"all {eventType}{Arguments(args)}");
+        }
+
+        internal static string Arguments(IEnumerable<NotificationArgument> args)
+        {
+            return args == null || !args.Any() ? string.Empty : " " + string.Join(" ", args);
+        }
+
+        /// <summary>The prefix under which a cross-plugin setting is printed.</summary>
+        internal static string PrefixOf(string settingName)
+        {
+            if (settingName.StartsWith("IPrivacy.", StringComparison.OrdinalIgnoreCase)) return "privacy";
+            if (settingName.StartsWith("IBiosAttributes.", StringComparison.OrdinalIgnoreCase)) return "bios";
+            if (settingName.StartsWith("INetwork.", StringComparison.OrdinalIgnoreCase)) return "network";
+            return "setting";
+        }
+    }
+
+    /// <summary>Shows toasts and overlays; keeps those shown by friendly name.</summary>
+    public sealed class ToastPlugin : IToast
+    {
+        private readonly Dictionary<string, Toast> _Shown = new Dictionary<string, Toast>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The toasts shown now.</summary>
+        public IReadOnlyList<Toast> Shown
+        {
+            get { lock (_Shown) { return _Shown.Values.ToList(); } }
+        }
+
+        public ToastAddRemoveResult Add(Toast toast)
+        {
+            lock (_Shown)
+            {
+                _Shown[toast.FriendlyName] = toast;
+            }
+            Output.Print("toast", "add " + toast);
+            return ToastAddRemoveResult.Succeeded;
+        }
+
+        public ToastAddRemoveResult RemoveToastFromActionCenterByFriendlyName(string friendlyName)
+        {
+            bool removed;
+            lock (_Shown)
+            {
+                removed = _Shown.Remove(friendlyName);
+            }
+            Output.Print("toast", removed ? $"remove {friendlyName}" : $"remove {friendlyName} (not shown)");
+            return ToastAddRemoveResult.Succeeded;
+        }
+
+        /// <summary>The user pressed <paramref name="action"/>: a button closes its toast, a toggle does not.</summary>
+        internal void Pressed(string friendlyName, string action)
+        {
+            lock (_Shown)
+            {
+                if (!_Shown.TryGetValue(friendlyName, out Toast toast) || !toast.Buttons.Any(b => b.Action == action))
+                {
+                    return;
+                }
+                _Shown.Remove(friendlyName);
+            }
+            Output.Print("toast", $"closed {friendlyName} by {action}");
+        }
+    }
+
+    public sealed class TelemetryPlugin : ITelemetry
+    {
+        public bool Send(ComplexEvent complexEvent)
+        {
+            Output.Print("telemetry", complexEvent.ToString());
+            return true;
+        }
+    }
+
+    /// <summary>The network plugin: active when the machine setting INetwork.State is True; networks of the machine.</summary>
+    public sealed class NetworkPlugin : INetwork
+    {
+        public PluginStateInfo GetPluginState()
+        {
+            bool enabled = string.Equals(Machine.GetSetting("INetwork.State"), bool.TrueString, StringComparison.OrdinalIgnoreCase);
+            var state = new PluginStateInfo(enabled ? PluginState.Active : PluginState.Disabled);
+            Output.Print("network", $"plugin state {state}");
+            return state;
+        }
+
+        public List<NetworkContext> GetConnectedNetworks()
+        {
+            List<NetworkContext> networks;
+            lock (Machine.Sync)
+            {
+                networks = Machine.Networks.Select(n => new NetworkContext(n)).ToList();
+            }
+            Output.Print("network", "connected networks: " + (networks.Count == 0 ? "none" : string.Join(", ", networks)));
+            return networks;
+        }
+    }
+
+    /// <summary>The privacy plugin: safe screen is supported when the machine setting IPrivacy.SetSafeScreenSupported is True.</summary>
+    public sealed class PrivacyPlugin : IPrivacy
+    {
+        public bool IsSetSafeScreenSupported()
+        {
+            bool supported = string.Equals(Machine.GetSetting("IPrivacy.SetSafeScreenSupported"), bool.TrueString, StringComparison.OrdinalIgnoreCase);
+            Output.Print("privacy", $"IsSetSafeScreenSupported: {supported}");
+            return supported;
+        }
+    }
+
+    /// <summary>
+    /// The settings service: "IProximitySensor.X" goes to the loaded plugin of that contract (as an
+    /// internal request); any other name is another plugin's setting kept in Machine.Settings, which
+    /// must exist there to be set.
+    /// </summary>
+    public sealed class SettingsService : ISettings
+    {
+        private static bool TryPlugin(SettingsName name, out PluginBase plugin)
+        {
+            string contract = name.FirstPart;
+            plugin = contract == null ? null : Agent.Loaded.FirstOrDefault(p => ContractManager.GetImplementedContract(p)?.Name == contract);
+            return plugin != null;
+        }
+
+        public object GetValue(SettingsName name)
+        {
+            if (TryPlugin(name, out PluginBase plugin))
+            {
+                return plugin.PluginSettings.GetValue(name.LastPart);
+            }
+            string value = Machine.GetSetting(name.ToString());
+            Output.Print(OtherPlugins.PrefixOf(name.ToString()), $"get {name}: {value ?? "(none)"}");
+            return value;
+        }
+
+        public Result SetValue(SettingsName name, object value)
+        {
+            if (TryPlugin(name, out PluginBase plugin))
+            {
+                return plugin.PluginSettings.SetValue(name.LastPart, value);
+            }
+            string text = Convert.ToString(value, CultureInfo.InvariantCulture);
+            if (Machine.GetSetting(name.ToString()) == null)
+            {
+                Output.Print(OtherPlugins.PrefixOf(name.ToString()), $"set {name} = {text}: no such setting");
+                return SettingsChangeResult.Fail(FailCode.SettingNotAvailable, new DisplayableValue<string>($"There is no setting {name}."));
+            }
+            Machine.SetSetting(name.ToString(), text);
+            Output.Print(OtherPlugins.PrefixOf(name.ToString()), $"set {name} = {text}");
+            return SettingsChangeResult.Success();
+        }
+    }
+
+    public sealed class ClientAnnunciatorPlugin : IClientAnnunciator
+    {
+        public SendMessageResult SendMessage(SettingsChangedMessage message)
+        {
+            Output.Print("annunciator", message.ToString());
+            return SendMessageResult.OK;
+        }
+    }
+
+    public sealed class UwpAnnunciatorPlugin : IUwpClientAnnunciator
+    {
+        internal void OnNotification(Guid eventId, string eventType, List<NotificationArgument> args)
+        {
+            Output.Print("uwp", eventType + OtherPlugins.Arguments(args));
+        }
+    }
+}
