@@ -462,7 +462,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                         _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Task status faulted or cancelled when attempting to stop {Plugin<ProximitySensor>.Instance.ServiceFullName}");
                         return false;
                     }
-                    catch (TimeoutException ex)
+                    catch (System.ServiceProcess.TimeoutException ex)
                     {
                         _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Timeout exception occurred while attempting to perform this operation. Please restart DO service.", ex);
                         return false;

@@ -130,7 +130,7 @@ namespace Torritix.Enterprise.Client.Framework.Contract.ClientAnnunciator
 
     public sealed class ChangedSettings
     {
-        public ChangedSettings(SettingsName name, string oldValue, string newValue)
+        public ChangedSettings(SettingsName name, object oldValue, object newValue)
         {
             Name = name;
             OldValue = oldValue;
@@ -138,8 +138,8 @@ namespace Torritix.Enterprise.Client.Framework.Contract.ClientAnnunciator
         }
 
         public SettingsName Name { get; }
-        public string OldValue { get; }
-        public string NewValue { get; }
+        public object OldValue { get; }
+        public object NewValue { get; }
 
         public override string ToString() => $"{Name}: {OldValue} -> {NewValue}";
     }

@@ -151,14 +151,15 @@ namespace Torritix.Enterprise.Client.Framework.Contract.ProximitySensor
     /// <summary>One sensor as reported to the GUI.</summary>
     public class SensorInfo
     {
-        public string Id { get; set; }
-        public int Usage { get; set; }
+        public Guid Id { get; set; }
+        public SensorType Type { get; set; }
+        public SensorCategory Category { get; set; }
+        public int HidUsage { get; set; }
         public string DevicePath { get; set; }
-        public bool IsExternal { get; set; }
 
         public override string ToString()
         {
-            return $"{Id} usage={Usage} path={DevicePath} {(IsExternal ? "external" : "internal")}";
+            return $"{Id} {Type} {Category} usage={HidUsage} path={DevicePath}";
         }
     }
 }
