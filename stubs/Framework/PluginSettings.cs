@@ -364,16 +364,12 @@ namespace Torritix.Enterprise.Client.Framework.Configuration
     /// <summary>Handles a plugin's own configuration class.</summary>
     public interface IConfigurationHandler
     {
-        Type ConfigurationType { get; }
-
         /// <summary>Keeps the configuration class in the data folder across runs.</summary>
         void Configure();
     }
 
     public class ConfigurationHandler<T> : IConfigurationHandler
     {
-        public Type ConfigurationType => typeof(T);
-
         public void Configure()
         {
             string file = ApplicationData.GetLocalPathName(typeof(T).FullName + ".cfg");
