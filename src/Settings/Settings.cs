@@ -6,7 +6,7 @@ using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
 using Torritix.Enterprise.Client.Framework.Contract.Settings;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMute;
 using Torritix.Enterprise.Client.Framework.Settings;
-using static Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.PersistentSettings;
+using static Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings.PersistentSettings;
 
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
 {

@@ -42,6 +42,8 @@ namespace Stubs
         public static List<string> Networks { get; } = new List<string>();
         /// <summary>Voice-call applications with a call in progress.</summary>
         public static List<string> Calls { get; } = new List<string>();
+        /// <summary>Voice-call applications installed (those walk-away mute can work with).</summary>
+        public static List<string> VoipApplications { get; } = new List<string>();
         public static string LoggedOnUser { get; set; }
         /// <summary>Folder where persisted files of this run go.</summary>
         public static string DataFolder { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ProximitySensorData");
@@ -70,7 +72,7 @@ namespace Stubs
             lock (_Lock)
             {
                 DeviceIds.Clear(); Monitors.Clear(); Sensors.Clear(); Services.Clear();
-                Settings.Clear(); Networks.Clear(); Calls.Clear();
+                Settings.Clear(); Networks.Clear(); Calls.Clear(); VoipApplications.Clear();
                 LoggedOnUser = (string)root.Element("user")?.Attribute("name");
                 if ((string)root.Attribute("data") != null)
                 {
@@ -97,6 +99,7 @@ namespace Stubs
                 }
                 Networks.AddRange(root.Elements("network").Select(e => (string)e.Attribute("id")));
                 Calls.AddRange(root.Elements("call").Select(e => (string)e.Attribute("app")));
+                VoipApplications.AddRange(root.Elements("voip").Select(e => (string)e.Attribute("app")));
                 foreach (var e in root.Elements("registry"))
                 {
                     Microsoft.Win32.Registry.SetValue((string)e.Attribute("key"), (string)e.Attribute("name") ?? "", (string)e.Attribute("value") ?? "");
