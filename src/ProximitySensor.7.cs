@@ -11,6 +11,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
     using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
     using Torritix.Enterprise.Client.Framework.Contract.Settings;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications;
+    using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Principle;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMute;
     using Torritix.Enterprise.Client.Framework.Request;

@@ -6,7 +6,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
     using Torritix.Enterprise.Client.Framework.Contract.Common;
     using Torritix.Enterprise.Client.Framework.Contract.Toast;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container;
+    using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Helpers;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.TelemetryNotifications;
+    using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Principle;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
     using Torritix.Asimov.Logger;
     using global::ContextSensingClient;
@@ -81,7 +83,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 _Logger.Info(string.Format("{0} - Event Type: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, eventType));
                 // Devices whose stored internal sensor type is WrapAroundVision skip WOA handling
                 // entirely, before any counter is read or toast is sent.
-                if (PersistentSettings.InternalSensorType == (int)Contract.ProximitySensor.SensorType.VisionSensor)
+                if (PersistentSettings.InternalSensorType == Contract.ProximitySensor.SensorType.VisionSensor)
                 {
                     _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " -- WOA Event Ignored as device has only vision sensor");
                     return;

@@ -1,4 +1,5 @@
 using Torritix.Enterprise.Client.Framework.Contract.Telemetry;
+using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Constants;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 

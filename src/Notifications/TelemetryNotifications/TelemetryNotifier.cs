@@ -1,6 +1,7 @@
 using System;
 using Torritix.Enterprise.Client.Framework.Contract.Telemetry;
 using Torritix.Asimov.Logger;
+using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Constants;
 
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.TelemetryNotifications
 {
