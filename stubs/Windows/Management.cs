@@ -211,6 +211,11 @@ namespace System.Management
             },
             new WmiClass
             {
+                Scope = @"root\cimv2", Name = "Win32_ComputerSystem", Properties = new[] { "UserName" },
+                Instances = () => new[] { Row("UserName", Machine.LoggedOnUser) },
+            },
+            new WmiClass
+            {
                 Scope = @"root\wmi", Name = "WmiMonitorID", Properties = new[] { "InstanceName", "Active" },
                 Instances = () => Snapshot(() => Machine.Monitors).Select(name => Row("InstanceName", name, "Active", true)),
             },
