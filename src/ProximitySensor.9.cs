@@ -1,3 +1,4 @@
+using ProximitySensorHelper.Sensors;
 using System;
 using System.IO;
 using System.Management;

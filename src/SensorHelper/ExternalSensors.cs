@@ -8,6 +8,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 	using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications;
 	using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.UwpNotifications;
 	using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
+	using Settings = Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
 	using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMute;
 	using ProximitySensorHelper.Sensors;
 	using System;

@@ -113,6 +113,19 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
         public static ConfigItem<bool> ExternalSensorConnected => Get(false, new SettingsMetadata("The connection status of external sensor",
                         new[] { bool.TrueString, bool.FalseString }, hidden: true));
 
+        /// <summary>
+        /// Names of the proxy settings (ProxySettings), which the change handlers switch on with
+        /// nameof alongside the static settings above.
+        /// </summary>
+        public const string WalkAwayLock = ProxySettings.WalkAwayLock;
+        public const string WalkAwayLockTimer = ProxySettings.WalkAwayLockTimer;
+        public const string EnableWithExternalMonitor = ProxySettings.EnableWithExternalMonitor;
+        public const string WakeOnApproach = "WakeOnApproach";
+        public const string KeepAlive = "KeepAlive";
+        public const string CameraBasedDetection = "CameraBasedDetection";
+        public const string LookAwayDetect = "LookAwayDetect";
+        public const string OnlookerDetection = "OnlookerDetection";
+
         public Settings() { }
     }
 }
