@@ -154,7 +154,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             {
                 // Log and rethrow so the caller sees the unsupported type; this handler runs
                 // before the general catch below, which would otherwise swallow it.
-                _Logger.Error($"{Plugin<Container.ProximitySensor>.Instance.PluginIdentity} - Exception occurred while accessing {featureType} in GetOptions() method.", ex);
+                _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Exception occurred while accessing {featureType} in GetOptions() method.", ex);
                 throw;
             }
             catch (Exception)
