@@ -35,8 +35,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container
         public static WindowsServiceManager WindowsServiceManager { get; private set; }
 
         /// <summary>
-        /// The feature settings over the bound client library; null until configured and after the
-        /// container is disposed.
+        /// The feature settings over the bound client library; null until configured. They stay
+        /// after the container is disposed, where they answer as for a stopped service (reads
+        /// disabled, changes refused while State is off).
         /// </summary>
         public static HumanPresenceClient HumanPresenceClient { get; private set; }
 
@@ -94,7 +95,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container
         }
 
         /// <summary>
-        /// Closes the link to the sensing service and drops the feature settings over it.
+        /// Closes the link to the sensing service, so that its listener gets no more callbacks.
         /// </summary>
         public static void DisposeContainer()
         {
@@ -120,8 +121,6 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container
             {
                 _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Exception occurred while closing the sensing service link.", ex);
             }
-
-            HumanPresenceClient = null;
         }
     }
 }

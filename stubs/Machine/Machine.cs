@@ -51,6 +51,14 @@ namespace Stubs
         /// <summary>Raised when the number of monitors changes.</summary>
         public static event Action<int> MonitorsChanged;
 
+        /// <summary>A service's status changed (raised by the Service Control Manager stand-in).</summary>
+        public static event Action<MachineService> ServiceChanged;
+
+        internal static void RaiseServiceChanged(MachineService service)
+        {
+            ServiceChanged?.Invoke(service);
+        }
+
         public static object Sync => _Lock;
 
         /// <summary>Reads a machine file and replaces the current machine with it.</summary>

@@ -13,15 +13,17 @@ namespace Stubs.Sensing
         where TAccess : struct
         where TSetting : SensingOptions
     {
-        private readonly string _ServiceName;
+        private bool _Closed;
 
         protected SensingLink(string face, string serviceName)
         {
             Face = face;
-            _ServiceName = serviceName;
+            ServiceName = serviceName;
         }
 
         public string Face { get; }
+
+        public string ServiceName { get; }
 
         /// <summary>The canonical feature name of a feature of the face, or null for one the service keeps nothing for.</summary>
         protected abstract string FeatureOf(TFeature feature);
@@ -48,8 +50,10 @@ namespace Stubs.Sensing
             SensingService.Open(this);
         }
 
+        /// <summary>Closes the link: no more callbacks, and requests fail as for an unavailable service.</summary>
         public void Dispose()
         {
+            _Closed = true;
             SensingService.Close(this);
         }
 
@@ -60,9 +64,13 @@ namespace Stubs.Sensing
 
         private string Check(TFeature feature)
         {
-            if (!SensingService.IsReachable(_ServiceName))
+            if (_Closed)
             {
-                throw new SensingFault("ServiceUnavailable", $"{_ServiceName} is not running.");
+                throw new SensingFault("ServiceUnavailable", $"The link to {ServiceName} is closed.");
+            }
+            if (!SensingService.IsReachable(ServiceName))
+            {
+                throw new SensingFault("ServiceUnavailable", $"{ServiceName} is not running.");
             }
             return FeatureOf(feature) ?? throw new SensingFault("InvalidArgument", $"{Face} keeps no options for {feature}.");
         }

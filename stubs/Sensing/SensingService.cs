@@ -19,14 +19,19 @@
 //   error KIND [TEXT...]     an error: KIND is ServiceUnavailable, DTTDriverError, InvalidArgument
 //                            or a face's own error type name; TEXT is its description
 //   option SCOPE FEATURE PROPERTY VALUE
-//                            stores a value as another application would (SCOPE Global|Local;
+//                            stores a value as another application would, at once for the faces
+//                            with a link open and for any other face when it opens its first
+//                            link, so it can be given before the plugin starts (SCOPE Global|Local;
 //                            FEATURE Lock, Wake, NoLockOnPresence, Application, AdaptiveDimming,
 //                            Onlooker; PROPERTY an option name such as AppName, PreDimInterval;
 //                            a list value is given comma-separated)
+// When the Windows service of a face stops, each link open on it gets the face's "service
+// unavailable" error (a lost connection).
 // An event reaches a link only when the global application options of its face list the event's
 // class in EnabledEvents, and only when the face knows the event; errors always reach the links.
-// Raise returns the number of links the event or error reached; each delivery is printed as a
-// "[sensing]" line, as are options set and features enabled or disabled.
+// Raise returns the number of links the event or error reached (for option: the faces it went to);
+// each delivery is printed as a "[sensing]" line, as are options set and features enabled or
+// disabled.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -148,6 +153,9 @@ namespace Stubs.Sensing
         /// <summary>The face's short name: IUAS, ICSS or ICST.</summary>
         string Face { get; }
 
+        /// <summary>The Windows service the face talks to.</summary>
+        string ServiceName { get; }
+
         /// <summary>Makes the first option object of a canonical feature, or null when the face has none.</summary>
         SensingOptions Create(string feature);
 
@@ -170,6 +178,45 @@ namespace Stubs.Sensing
         private static readonly object _Lock = new object();
         private static readonly Dictionary<string, SensingOptions> _Options = new Dictionary<string, SensingOptions>();
         private static readonly List<ISensingLink> _Links = new List<ISensingLink>();
+        private static readonly List<Seed> _Seeds = new List<Seed>();
+
+        /// <summary>A value stored with Raise("option", ...), and the faces it has reached.</summary>
+        private sealed class Seed
+        {
+            public SensingScope Scope;
+            public string Feature;
+            public string Property;
+            public string Value;
+            public readonly HashSet<string> Faces = new HashSet<string>();
+        }
+
+        static SensingService()
+        {
+            Machine.ServiceChanged += OnServiceChanged;
+        }
+
+        /// <summary>
+        /// A Windows service that stops drops the links open on it: each gets the service
+        /// unavailable error, as a client library reports a lost connection.
+        /// </summary>
+        private static void OnServiceChanged(MachineService service)
+        {
+            if (service.Status == "Running")
+            {
+                return;
+            }
+
+            List<ISensingLink> links;
+            lock (_Lock)
+            {
+                links = _Links.Where(l => string.Equals(l.ServiceName, service.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+            }
+            foreach (ISensingLink link in links)
+            {
+                Output.Print("sensing", $"{link.Face} error ServiceUnavailable: {service.Name} is {service.Status}");
+                link.DeliverError("ServiceUnavailable", $"{service.Name} is {service.Status}.");
+            }
+        }
 
         /// <summary>Canonical feature names, as Raise("option", ...) takes them.</summary>
         public static readonly string[] Features = { "Lock", "Wake", "NoLockOnPresence", "Application", "AdaptiveDimming", "Onlooker" };
@@ -185,6 +232,10 @@ namespace Stubs.Sensing
             lock (_Lock)
             {
                 _Links.Add(link);
+                foreach (Seed seed in _Seeds.Where(s => s.Faces.Add(link.Face)))
+                {
+                    Store(link, seed);
+                }
             }
         }
 
@@ -193,6 +244,18 @@ namespace Stubs.Sensing
             lock (_Lock)
             {
                 _Links.Remove(link);
+            }
+        }
+
+        private static void Store(ISensingLink link, Seed seed)
+        {
+            try
+            {
+                Write(link.Face, seed.Scope, seed.Feature, seed.Property, seed.Value, () => link.Create(seed.Feature));
+            }
+            catch (SensingFault fault)
+            {
+                Output.Print("sensing", $"{link.Face} option {seed.Feature}.{seed.Property} not stored: {fault.Message}");
             }
         }
 
@@ -276,12 +339,18 @@ namespace Stubs.Sensing
                 {
                     throw new ArgumentException("option SCOPE FEATURE PROPERTY VALUE");
                 }
-                // Stored for every face that has a link open, as the value of the same setting.
-                foreach (ISensingLink link in links.GroupBy(l => l.Face).Select(g => g.First()))
+                // Stored for every face that has a link open now, and for each other face when
+                // its first link opens.
+                var seed = new Seed { Scope = scope, Feature = args[1], Property = args[2], Value = string.Join(" ", args.Skip(3)) };
+                lock (_Lock)
                 {
-                    Write(link.Face, scope, args[1], args[2], string.Join(" ", args.Skip(3)), () => link.Create(args[1]));
+                    _Seeds.Add(seed);
+                    foreach (ISensingLink link in links.Where(l => seed.Faces.Add(l.Face)))
+                    {
+                        Store(link, seed);
+                    }
                 }
-                return links.Count;
+                return seed.Faces.Count;
             }
 
             if (name == "error")

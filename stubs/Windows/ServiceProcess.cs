@@ -108,6 +108,7 @@ namespace System.ServiceProcess
             {
                 service.Status = status.ToString();
                 Output.Print("service", $"{service.Name} {status}");
+                Machine.RaiseServiceChanged(service);
             }
         }
 
