@@ -6,7 +6,6 @@ using System.IO;
 using System.Xml;
 using System.Xml.Linq;
 using Torritix.Enterprise.Client.Framework.Request;
-using Torritix.Asimov.Framework;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container;
 
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor

@@ -1,11 +1,4 @@
 using System.Security.Principal;
-using TorritixOptimizerProvider;
-using Torritix.Enterprise.Logger;
-using Torritix.Enterprise.Scheduler;
-using Intel.Stl.HumanPresenceProxy;
-using Torritix.Enterprise.Configuration;
-using Torritix.Enterprise.Intel.Stl;
-using Intel.Stl.Shared;
 
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 {

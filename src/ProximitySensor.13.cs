@@ -4,7 +4,6 @@ using Microsoft.Win32;
 using System.Runtime.CompilerServices;
 
 using Torritix.Enterprise.Client.Framework.Contract;
-using Intel.Cst.Ipc;
 using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
 
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor

@@ -6,18 +6,15 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
     using System.Threading.Tasks;
 
     using Torritix.Asimov.FrameworkCore.Storage;
-    using Torritix.Enterprise.Client.Framework.Agent;
     using Torritix.Enterprise.Client.Framework.Contract;
     using Torritix.Enterprise.Client.Framework.Contract.Common;
     using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
-    using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor.PresenceMode;
     using Torritix.Enterprise.Client.Framework.Contract.Toast;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.LogonUser;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.OnLookerDetection;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.TelemetryNotifications;
-    using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Plugin;
     using Torritix.Asimov.Logger;
     using Torritix.Enterprise.Client.Framework.Request.Contract;
 

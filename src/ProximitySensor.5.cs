@@ -16,7 +16,6 @@ using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelper;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMute;
-using Torritix.Enterprise.Client.Framework.Settings.Meta;
 using ProximitySensorHelper.Sensors;
 using System;
 using System.Threading.Tasks;

@@ -1,15 +1,12 @@
 using Torritix.Asimov.FrameworkCore;
 using Torritix.Asimov.Logger;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container;
-using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Interop;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelper;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
 using Torritix.Enterprise.Client.Framework.Settings;
 using System;
 using System.Threading.Tasks;
 using Torritix.Enterprise.Client.Framework.Request;
-using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.HPD;
-using DCF.Interfaces;
 using Torritix.Enterprise.Client.Framework.Contract.Settings;
 using System.ServiceProcess;
 

@@ -3,9 +3,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
     using Container;
     using Torritix.Asimov.Configuration;
     using Torritix.Asimov.HumanPresence;
-    using Torritix.Asimov.Lockdown;
     using Torritix.Asimov.Logger;
-    using Torritix.Asimov.Scheduler;
     using Torritix.Enterprise.Client.Framework.Contract;
     using Torritix.Enterprise.Client.Framework.Contract.Notification;
     using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
@@ -17,9 +15,6 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
     using Torritix.Enterprise.Client.Framework.Request;
     using Torritix.Enterprise.Client.Framework.Scheduler;
     using Torritix.Enterprise.Client.Framework.Settings;
-    using LockdownSettings;
-    using Definition;
-    using dcfHelper;
     using ProximitySensorHelper;
     using System;
     using System.Collections.Generic;

@@ -16,7 +16,6 @@ using Torritix.Enterprise.Client.Framework.Contract.Settings;
 using Torritix.Enterprise.Client.Framework.Core;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Constants;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container;
-using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Events;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Extensions;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.LookAwayDetection;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Stubs;
+using Stubs.Sensing;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor;
 
 namespace ProximitySensor.Tests

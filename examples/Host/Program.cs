@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Stubs;
+using Stubs.Sensing;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor;
 
 namespace Host

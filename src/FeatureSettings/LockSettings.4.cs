@@ -2,9 +2,7 @@ using System.Threading.Tasks;
 using Torritix.Enterprise.Client.Framework.Contract;
 using Torritix.Enterprise.Client.Framework.Contract.Settings;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
-using Torritix.Enterprise.Client.Framework.Logging;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library;
-using Torritix.Enterprise.Client.Framework.Contract.RangedEnumSetting;
 using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
 
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSettings

@@ -1,9 +1,7 @@
 using Torritix.Asimov.Configuration;
 using Torritix.Asimov.Logger;
-using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Services;
 using File = System.IO.File;
 using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
-using static Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Utilities.Const;
 using Torritix.Enterprise.Client.Framework.Contract;
 
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSettings

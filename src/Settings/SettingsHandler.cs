@@ -9,7 +9,6 @@ using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Constants;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Extensions;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Mapper;
-using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.Popup;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.UwpNotifications;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelper;
 using Torritix.Enterprise.Client.Framework.Request;
