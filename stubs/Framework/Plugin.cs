@@ -179,6 +179,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin
 
         internal void Activate()
         {
+            // The agent does not activate a plugin whose hard dependency is missing.
+            if (PluginStateInfo.State == PluginState.HardDependencyFailure)
+            {
+                _Logger.Info($"{PluginName} is in {PluginStateInfo}; not activated.");
+                return;
+            }
             PluginStateInfo = new PluginStateInfo(PluginState.Activating);
             try
             {
