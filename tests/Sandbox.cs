@@ -15,7 +15,6 @@ namespace ProximitySensor.Tests
     /// </summary>
     public sealed class Sandbox : MarshalByRefObject, IDisposable
     {
-        private AppDomain _Domain;
         private Agent _Agent;
 
         public string DataFolder { get; private set; }
@@ -27,7 +26,6 @@ namespace ProximitySensor.Tests
                 new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
             var sandbox = (Sandbox)domain.CreateInstanceAndUnwrap(typeof(Sandbox).Assembly.FullName, typeof(Sandbox).FullName);
             sandbox.Load(machineXml, serviceName, dataFolder);
-            sandbox._Domain = domain;
             return sandbox;
         }
 
@@ -67,13 +65,15 @@ namespace ProximitySensor.Tests
         /// <summary>The lines printed with the prefix, e.g. "sensing".</summary>
         public string[] Lines(string prefix) => Records.Where(l => l.StartsWith("[" + prefix + "]")).ToArray();
 
+        /// <summary>Unloads the sandbox's AppDomain once this call has returned to the test.</summary>
         public void Dispose()
         {
-            if (_Domain != null)
+            var domain = AppDomain.CurrentDomain;
+            new System.Threading.Thread(() =>
             {
-                AppDomain.Unload(_Domain);
-                _Domain = null;
-            }
+                System.Threading.Thread.Sleep(200);
+                AppDomain.Unload(domain);
+            }).Start();
         }
     }
 }
