@@ -1,7 +1,7 @@
 namespace ProximitySensor.Tests
 {
     /// <summary>Machine files for the tests (the format is in README.md).</summary>
-    internal static class Machines
+    internal static partial class Machines
     {
         internal const string User = "<user name='alice' />";
 

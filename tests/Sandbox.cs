@@ -13,7 +13,7 @@ namespace ProximitySensor.Tests
     /// detection and the settings are static), driven through the agent stand-in as the agent
     /// drives it. Each sandbox gets a fresh data folder unless one is passed in.
     /// </summary>
-    public sealed class Sandbox : MarshalByRefObject, IDisposable
+    public sealed partial class Sandbox : MarshalByRefObject, IDisposable
     {
         private Agent _Agent;
 
