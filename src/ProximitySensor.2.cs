@@ -94,7 +94,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             // Controll for DTT Driver
             if (Platform == PlatformType.TigerLake && !PnPEntityExtensions.IsDTTDriverInstalled())
             {
-                // On Tiger without the DTT driver, activation stops before configuration and
+                // On TigerLake without the DTT driver, activation stops before configuration and
                 // before any settings handlers are attached.
                 ProximityPluginState = PluginStateInfo.SoftDependencyFailure(DependencyFailCode.DTTDriverMissing);
 
@@ -472,7 +472,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.GetOptions(
                                                                         SettingsWrapper.GetIntelFeatureType(IntelFeatureType.LOCK));
 
-                    // The version 3 migration runs only on Tiger. The flag is set only at the end,
+                    // The version 3 migration runs only on TigerLake. The flag is set only at the end,
                     // so if any call throws midway, the whole migration runs again on the next
                     // activation.
                     if (PersistentSettings.IsAppliationUpgradedToVersion3 == false && PersistentSettings.PlatformType == PlatformType.TigerLake)
@@ -638,7 +638,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     {
                         _Logger.Info(string.Format("Setting state value if the Sensor Type is {0}.", PersistentSettings.InternalSensorType));
 
-                        // On a first launch with CameraAndIntelHumanPresenceDetection, privacy is
+                        // On a first launch with TofAndVisionSensor, privacy is
                         // set to false and the sensor State starts off.
                         ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.SetPrivacyEnabled(false);
                         Settings.Settings.State.Value = false;
@@ -780,8 +780,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                             this.PluginSettings.SetMetadata(SettingsNames.ODScreenEffect, new SettingsBaseItemMetadata("Applies specified screen effect to protect content", new string[] { ODScreenEffect.Off.ToString(), ODScreenEffect.NoEffect.ToString() }, false, !(bool)PersistentSettings.IsADLPlatformWithVisionSensor, false));
 
                             ConfigValue<ODScreenEffect> effect = Settings.Settings.ODScreenEffect.Value;
-                            // Off is kept as it is. Any other value, including Dim which is no
-                            // longer offered, is replaced with NoEffect.
+                            // Off is kept as it is. Any other value, including SafeScreen which is not
+                            // offered here, is replaced with NoEffect.
                             if (effect.ToString().Equals(ODScreenEffect.Off.ToString()))
                                 return;
 
@@ -790,13 +790,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                             return;
                         }
                         _Logger.Info($"{Instance.PluginIdentity} - IsSetSafeScreenSupported is True.");
-                        // With safe screen support, Dim is offered in addition to Off and
+                        // With safe screen support, SafeScreen is offered in addition to Off and
                         // NoEffect.
                         this.PluginSettings.SetMetadata(SettingsNames.ODScreenEffect, new SettingsBaseItemMetadata("Applies specified screen effect to protect content", new string[] { ODScreenEffect.Off.ToString(), ODScreenEffect.SafeScreen.ToString(), ODScreenEffect.NoEffect.ToString() }, false, !(bool)PersistentSettings.IsADLPlatformWithVisionSensor, false));
                     });
                 }
 
-                // This runs on Appx64 for every sensor type, on the calling thread, possibly while
+                // This runs on ADL for every sensor type, on the calling thread, possibly while
                 // the screen-effect task above is still running.
                 _WalkAwayMuteHandler.InitializeVoip();
                 _WalkAwayMuteHandler.AdjustPresenceChangedEvent();

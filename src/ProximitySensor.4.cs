@@ -55,7 +55,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
                 if ((ServiceType)PersistentSettings.ServiceType == ServiceType.InstantgoService)
                 {
-                    // CML checks ownership against TorritixOptimizerAppName, while ISSS uses
+                    // InstantgoService checks ownership against TorritixOptimizerAppName, while HumanPresenceAgent uses
                     // ClientApplicationName.
                     if ((globalSettings.AppName.ToUpperInvariant() != TorritixOptimizerAppName.ToUpperInvariant()) && (localSettings.AppName.ToUpperInvariant() == TorritixOptimizerAppName.ToUpperInvariant()))
                     {

@@ -49,7 +49,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                                 if (!(bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser)
                                     Instance.PluginSettings.SetMetadata((SettingsName)"LookAwayDetect", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
 
-                                // OnlookerDetection is tied to the camera setting only on the ANVL
+                                // OnlookerDetection is tied to the camera setting only on the ADL
                                 // platform.
                                 if ((Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && !(bool)PersistentSettings.IsOnlookerEnabledByUser)
                                     Instance.PluginSettings.SetMetadata((SettingsName)"OnlookerDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));

@@ -112,10 +112,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
                     return SettingsChangeResult.Fail(FailCode.RequestError, new DisplayableValue<string>("Failed to set the value for Enable AdaptiveDimming with External Monitor."));
                 }
 
-                //Set OnlookerDetection with External Monitor value only for Hexa Platform
+                //Set OnlookerDetection with External Monitor value only for ADL Platform
                 if (PersistentSettings.PlatformType == PlatformType.ADL)
                 {
-                    // Onlooker detection is set only on Hexa platforms and only after adaptive
+                    // Onlooker detection is set only on ADL platforms and only after adaptive
                     // dimming succeeded.
                     var outcome = _ClientCallBackLinkManager.SetOptionByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.ONLOOKERDETECTION),
                     SettingsWrapper.GetIntelFeatureProperty(SettingsWrapper.IntelFeatureProperty.EnableOnlookerDetectionWithExternalMonitor), value, SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.GLOBAL));

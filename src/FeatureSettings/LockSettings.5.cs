@@ -19,7 +19,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
         /// <summary>
         /// Returns true only when every feature that applies to this hardware allows use with an
         /// external monitor. Lock and wake always apply, dimming only on DPP or TABLET_WMI sensors,
-        /// and onlooker detection only when those sensors also run on an MTL platform.
+        /// and onlooker detection only when those sensors also run on an ADL platform.
         /// </summary>
         public bool GetIsExternalMonitorEnabled()
         {
@@ -57,7 +57,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
             }
             _Logger.Info(String.Format("{0} - EnableAdaptiveDimmingWithExternalMonitor: {1}", Plugin.Plugin<ProximitySensor>.Instance.PluginIdentity, dimmingOptions.EnableAdaptiveDimmingWithExternalMonitor));
 
-            // Onlooker detection is checked only on MTL platforms.
+            // Onlooker detection is checked only on ADL platforms.
             if (HPDSettings.PlatformType != HPDContract.PlatformType.ADL)
             {
                 return lockOptions.EnableLockWithExternalMonitor && wakeOptions.EnableWakeWithExternalMonitor && dimmingOptions.EnableAdaptiveDimmingWithExternalMonitor;

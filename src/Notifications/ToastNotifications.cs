@@ -905,7 +905,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                     {
                         _Logger.Info($"{ProximitySensor.Instance.PluginIdentity} - Current ODScreenEffect is {ODScreenEffect.NoEffect}.");
                         // This is the only result of the "previously enabled" branch that reports
-                        // failure: the configured effect is neither Safe_Screen nor Screen_Effect.
+                        // failure: the configured effect is neither SafeScreen nor Screen_Effect.
                         return false;
                     }
                 }

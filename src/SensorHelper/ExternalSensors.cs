@@ -190,7 +190,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 					externalSensor.SensorId,
 					PersistentSettings.SensoryCategory));
 
-					// On IPC4 only, the plugin state saved by Item_SensorLeave (when the last
+					// On ADL only, the plugin state saved by Item_SensorLeave (when the last
 					// sensor left) is restored. NotSet means nothing was saved.
 					if ((Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && PersistentSettings.PluginStateUserselection != SettingsValueType.NotSet)
 					{
@@ -633,7 +633,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 
 				// When no internal sensor remains, the plugin is switched off and its previous
 				// state is saved in PluginStateUserselection. RegisterForExternalSensor restores
-				// it on IPC4 at the next connect.
+				// it on ADL at the next connect.
 				if (PersistentSettings.InternalSensorType == SensorType.None)
 				{
 					bool oldState = Settings.Settings.State.Value;

@@ -208,7 +208,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
                new SettingsMetadata("Dims screen upon detecting user look away", new string[] { "True", "False" }, false, false, false))
             );
          }
-           // Onlooker detection also requires the MTL platform, on top of the sensor types that
+           // Onlooker detection also requires the ADL platform, on top of the sensor types that
            // allow look-away dimming.
            if ((sensorType == SensorType.VisionSensor || sensorType == SensorType.Proto) &&
              ProximitySensor.Platform == PlatformType.ADL) {

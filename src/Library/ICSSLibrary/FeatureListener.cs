@@ -81,7 +81,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             {
                 // Send WOA toast for the first few events while both WAL and WOA are enabled
                 _Logger.Info(string.Format("{0} - Event Type: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, eventType));
-                // Devices whose stored internal sensor type is WrapAroundVision skip WOA handling
+                // Devices whose stored internal sensor type is VisionSensor skip WOA handling
                 // entirely, before any counter is read or toast is sent.
                 if (PersistentSettings.InternalSensorType == Contract.ProximitySensor.SensorType.VisionSensor)
                 {
