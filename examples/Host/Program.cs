@@ -19,6 +19,9 @@ namespace Host
                 Console.Error.WriteLine("usage: Host.exe MACHINE.xml [agent-service-name] < script");
                 return 2;
             }
+            // Each machine file keeps its own data folder (persisted settings, registry) unless it names one.
+            Machine.DataFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ProximitySensorData",
+                System.IO.Path.GetFileNameWithoutExtension(args[0]));
             Machine.Load(args[0]);
             var agent = new Agent(args.Length > 1 ? args[1] : "TorritixOptimizer");
             new ProximitySensor(agent);
