@@ -63,9 +63,14 @@ namespace Stubs
 
         public static object Sync => _Lock;
 
-        /// <summary>Reads a machine file and replaces the current machine with it.</summary>
+        /// <summary>
+        /// Reads a machine file and replaces the current machine with it. Without a data folder in
+        /// the file, each machine file gets one of its own (named after the file), so that registry
+        /// values and persisted settings of one machine never show on another.
+        /// </summary>
         public static void Load(string path)
         {
+            DataFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ProximitySensorData", System.IO.Path.GetFileNameWithoutExtension(path));
             Parse(XDocument.Load(path).Root);
         }
 
