@@ -93,6 +93,9 @@ namespace Stubs
                 }
                 // Mono keeps the registry in files; each data folder gets a registry of its own.
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", System.IO.Path.Combine(DataFolder, "registry"));
+                // Mono binds the registry of an AppDomain to the folder at its first use; use it now,
+                // before another sandbox of the process points the (process-wide) variable elsewhere.
+                Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE")?.Close();
                 DeviceIds.AddRange(root.Elements("device").Select(e => (string)e.Attribute("id")));
                 Monitors.AddRange(root.Elements("monitor").Select(e => (string)e.Attribute("name") ?? "Monitor"));
                 Sensors.AddRange(root.Elements("sensor").Select(e => new MachineSensor
