@@ -165,7 +165,7 @@ namespace Stubs
     /// <summary>
     /// The settings service: "IProximitySensor.X" goes to the loaded plugin of that contract (as an
     /// internal request); any other name is another plugin's setting kept in Machine.Settings, which
-    /// must exist there to be set.
+    /// must exist there, and not be read-only, to be set.
     /// </summary>
     public sealed class SettingsService : ISettings
     {
@@ -198,6 +198,11 @@ namespace Stubs
             {
                 Output.Print(OtherPlugins.PrefixOf(name.ToString()), $"set {name} = {text}: no such setting");
                 return SettingsChangeResult.Fail(FailCode.SettingNotAvailable, new DisplayableValue<string>($"There is no setting {name}."));
+            }
+            if (Machine.IsReadOnlySetting(name.ToString()))
+            {
+                Output.Print(OtherPlugins.PrefixOf(name.ToString()), $"set {name} = {text}: refused, read-only");
+                return SettingsChangeResult.Fail(FailCode.Failed, new DisplayableValue<string>($"The setting {name} is read-only."));
             }
             Machine.SetSetting(name.ToString(), text);
             Output.Print(OtherPlugins.PrefixOf(name.ToString()), $"set {name} = {text}");

@@ -39,6 +39,8 @@ namespace Stubs
         public static List<MachineService> Services { get; } = new List<MachineService>();
         /// <summary>Other plugins' settings by name, e.g. "INetwork.State" or "IPrivacy.SafeScreen".</summary>
         public static Dictionary<string, string> Settings { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Settings whose plugin refuses writes (readonly="true"), e.g. a BIOS attribute behind a password.</summary>
+        public static HashSet<string> ReadOnlySettings { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public static List<string> Networks { get; } = new List<string>();
         /// <summary>Voice-call applications with a call in progress.</summary>
         public static List<string> Calls { get; } = new List<string>();
@@ -80,7 +82,7 @@ namespace Stubs
             lock (_Lock)
             {
                 DeviceIds.Clear(); Monitors.Clear(); Sensors.Clear(); Services.Clear();
-                Settings.Clear(); Networks.Clear(); Calls.Clear(); VoipApplications.Clear();
+                Settings.Clear(); ReadOnlySettings.Clear(); Networks.Clear(); Calls.Clear(); VoipApplications.Clear();
                 LoggedOnUser = (string)root.Element("user")?.Attribute("name");
                 if ((string)root.Attribute("data") != null)
                 {
@@ -106,6 +108,10 @@ namespace Stubs
                 foreach (var e in root.Elements("setting"))
                 {
                     Settings[(string)e.Attribute("name")] = (string)e.Attribute("value");
+                    if ((bool?)e.Attribute("readonly") == true)
+                    {
+                        ReadOnlySettings.Add((string)e.Attribute("name"));
+                    }
                 }
                 Networks.AddRange(root.Elements("network").Select(e => (string)e.Attribute("id")));
                 Calls.AddRange(root.Elements("call").Select(e => (string)e.Attribute("app")));
@@ -130,6 +136,14 @@ namespace Stubs
             lock (_Lock)
             {
                 return Settings.TryGetValue(name, out var value) ? value : null;
+            }
+        }
+
+        public static bool IsReadOnlySetting(string name)
+        {
+            lock (_Lock)
+            {
+                return ReadOnlySettings.Contains(name);
             }
         }
 
