@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Stubs;
+using Torritix.Enterprise.Client.Framework.Contract.Network;
 
 namespace ProximitySensor.Tests
 {
@@ -23,6 +24,23 @@ namespace ProximitySensor.Tests
             for (int waited = 0; waited < timeoutMs; waited += 50)
             {
                 if (Output.Records.Skip(mark).Any(l => l.StartsWith(start)))
+                {
+                    return true;
+                }
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Waits until the plugin listens to the network plugin's NetworkChanged notification,
+        /// the last step of making network-based privacy available; false on timeout.
+        /// </summary>
+        public bool WaitForNetworkPrivacy(int timeoutMs = 10000)
+        {
+            for (int waited = 0; waited < timeoutMs; waited += 50)
+            {
+                if (_Agent.Plugin.NotifyingList.Contains(NetworkContextEvent.NetworkChanged))
                 {
                     return true;
                 }
