@@ -115,7 +115,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMu
 
             lock (_Lock)
             {
-                if (!_IsListening)
+                // AutoTurnOffWAMCheck turns the setting off without a change event, so the
+                // setting is read again here.
+                if (!_IsListening || !(bool)Settings.Settings.WalkAwayMute.Value)
                 {
                     return;
                 }

@@ -11,6 +11,7 @@ using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.LookAwayDetection;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.TelemetryNotifications;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
+using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMute;
 using Intel.Cst.Client;
 
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.ICSTLibrary
@@ -80,6 +81,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                     _Logger.Info(string.Format("{0} - WAL Event Count: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WALEventCount));
                     GainsHelper.SendWALGainsData();
                     TelemetryNotifier.SendWALTelemetryData(Convert.ToUInt32((int)PersistentSettings.WALEventCount));
+                    // The user walked away: walk-away mute mutes the calls in progress.
+                    WalkAwayMuteHandler.Instance.OnPresenceChanged(false);
                     break;
                 case EventType.WakeOnApproach:
                     WakeOnApproachCallback();
