@@ -12,6 +12,9 @@ namespace Host
 {
     public static class Program
     {
+        /// <summary>Sensors attached so far; the next one gets the id sensor-N.</summary>
+        private static int _Attached;
+
         public static int Main(string[] args)
         {
             if (args.Length < 1)
@@ -80,7 +83,7 @@ namespace Host
                 case "sensor":
                     if (rest[0] == "attach")
                     {
-                        string id = Guid.NewGuid().ToString();
+                        string id = "sensor-" + (++_Attached);
                         Console.WriteLine("sensor id: " + id);
                         Machine.AttachSensor(new MachineSensor
                         {

@@ -222,21 +222,22 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
         }
 
         /// <summary>
-        /// Per-network onlooker detection choices, as XML.
+        /// Per-network onlooker detection choices, as the XML ProximitySensor writes
+        /// (&lt;settings&gt;&lt;net id="..."&gt;true&lt;/net&gt;&lt;/settings&gt;); none at first.
         /// </summary>
         public static ConfigValue<string> OnlookerNBCPActiveSettings
         {
-            get => Get(string.Empty).Value;
-            set => Get(string.Empty).Value = value;
+            get => Get("<settings />").Value;
+            set => Get("<settings />").Value = value;
         }
 
         /// <summary>
-        /// Per-network look-away-dim choices, as XML.
+        /// Per-network look-away-dim choices, in the same XML; none at first.
         /// </summary>
         public static ConfigValue<string> AdaptiveDimmingNBCPActiveSettings
         {
-            get => Get(string.Empty).Value;
-            set => Get(string.Empty).Value = value;
+            get => Get("<settings />").Value;
+            set => Get("<settings />").Value = value;
         }
 
         /// <summary>
