@@ -72,7 +72,10 @@ namespace Stubs
         }
     }
 
-    /// <summary>Shows toasts and overlays; keeps those shown by friendly name.</summary>
+    /// <summary>
+    /// Shows toasts and overlays; keeps those shown by friendly name. While the machine setting
+    /// IToast.State is False the toast plugin is off and adding fails.
+    /// </summary>
     public sealed class ToastPlugin : IToast
     {
         private readonly Dictionary<string, Toast> _Shown = new Dictionary<string, Toast>(StringComparer.OrdinalIgnoreCase);
@@ -85,6 +88,11 @@ namespace Stubs
 
         public ToastAddRemoveResult Add(Toast toast)
         {
+            if (string.Equals(Machine.GetSetting("IToast.State"), bool.FalseString, StringComparison.OrdinalIgnoreCase))
+            {
+                Output.Print("toast", $"add {toast.FriendlyName} failed: the toast plugin is off");
+                return ToastAddRemoveResult.Failed;
+            }
             lock (_Shown)
             {
                 _Shown[toast.FriendlyName] = toast;

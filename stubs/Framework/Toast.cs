@@ -16,6 +16,7 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
     public enum ToastAddRemoveResult
     {
         Succeeded,
+        Failed,
     }
 
     public enum PressKey
