@@ -15,7 +15,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
     /// Represents functionality to get/set the application options of the sensing service:
     /// privacy, i.e. camera based detection.
     /// </summary>
-    public class ApplicationSettings
+    public class ApplicationSettings : FeatureEnabledSettings
     {
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(ApplicationSettings));
 
@@ -25,20 +25,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
         private const string CameraVisionSensingSetting = "IBiosAttributes.Settings.CameraVisionSensing";
 
         /// <summary>
-        /// Members on these fields are bound at runtime, as in LockSettings.
-        /// </summary>
-        private readonly dynamic _FeatureListener;
-        private readonly dynamic _ClientCallBackLinkManager;
-
-        /// <summary>
         /// Initializes ApplicationSettings class object
         /// </summary>
         /// <param name="featureCallback">FeatureListener callback object to subscribe for and get callbacks informations</param>
         /// <param name="clientBackendLinkManager">ClientBackendLinkManager object reference to get and set values</param>
         public ApplicationSettings(Object featureCallback, Object clientBackendLinkManager)
+            : base(featureCallback, clientBackendLinkManager, SettingsWrapper.IntelFeatureType.APPLICATION,
+                  SettingsWrapper.IntelFeatureProperty.PrivacyEnabled, "Camera Based Detection")
         {
-            _FeatureListener = featureCallback;
-            _ClientCallBackLinkManager = clientBackendLinkManager;
         }
 
         /// <summary>
@@ -66,69 +60,24 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
         /// </summary>
         /// <param name="value">Boolean value to enable or disable privacy</param>
         /// <param name="action">The word for the change in the log, e.g. "Enabling"</param>
-        public Result SetCameraBasedDetectionWithoutBiosAttr(bool value, string action)
-        {
-            try
-            {
-                if (!(bool)Settings.Settings.State.Value)
-                {
-                    return SettingsChangeResult.Fail(FailCode.ServiceUnavailable);
-                }
-
-                // Nothing is sent when the option already has the requested value.
-                if (GetPrivacyEnabled() != value)
-                {
-                    Task task = _ClientCallBackLinkManager.SetOptionByFeature(
-                        SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.APPLICATION),
-                        SettingsWrapper.GetIntelFeatureProperty(SettingsWrapper.IntelFeatureProperty.PrivacyEnabled),
-                        value, SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.GLOBAL));
-
-                    if (task.Status == TaskStatus.Faulted || task.Status == TaskStatus.Canceled)
-                    {
-                        return SettingsChangeResult.Fail(FailCode.Exception, new DisplayableValue<string>("Failed to set the value for Camera Based Detection."));
-                    }
-
-                    task.Wait();
-
-                    if (task.Status == TaskStatus.RanToCompletion)
-                    {
-                        _Logger.Info($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - {action} Camera Based Detection succeeded.");
-                    }
-                    else
-                    {
-                        _Logger.Info($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - {action} Camera Based Detection failed.");
-                        return SettingsChangeResult.Fail(FailCode.Exception, new DisplayableValue<string>("Failed to set the value for Camera Based Detection."));
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - {action} Camera Based Detection failed due to {Plugin<ProximitySensor>.Instance.ServiceFullName} exception", e);
-                return SettingsChangeResult.Fail(FailCode.ServiceNotResponding, new DisplayableValue<string>("Failed to set the value for Camera Based Detection."));
-            }
-
-            return SettingsChangeResult.Success();
-        }
+        public Result SetCameraBasedDetectionWithoutBiosAttr(bool value, string action) => SetEnabled(value, action);
 
         /// <summary>
         /// Gets current status of privacy (camera based detection)
         /// </summary>
         /// <returns>Boolean value of the PrivacyEnabled option</returns>
-        public bool GetPrivacyEnabled()
-        {
-            var options = GetOptions();
+        public bool GetPrivacyEnabled() => GetEnabled();
 
-            // Anything other than the application options of one of the three libraries, null
-            // included, is treated as disabled.
-            if (!(options is HumanPresenceServiceClient.ApplicationFeatures) && !(options is ContextSensingClient.ApplicationFeatures)
-                && !(options is Intel.Cst.Client.ApplicationFeatures))
+        protected override bool? ReadEnabled(object options)
+        {
+            if (options is HumanPresenceServiceClient.ApplicationFeatures
+                || options is ContextSensingClient.ApplicationFeatures
+                || options is Intel.Cst.Client.ApplicationFeatures)
             {
-                return false;
+                return ((dynamic)options).PrivacyEnabled;
             }
 
-            dynamic status = options;
-            _Logger.Info(string.Format("{0} - Privacy Enabled: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, (object)status.PrivacyEnabled));
-            return status.PrivacyEnabled;
+            return null;
         }
 
         /// <summary>
@@ -163,38 +112,6 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
             catch (Exception e)
             {
                 _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Exception occurred while setting CameraVisionSensing in BIOSAttributes plugin.", e);
-            }
-        }
-
-        /// <summary>
-        /// Reads the global application options straight from the link. Returns null when the
-        /// service is stopped or the read fails.
-        /// </summary>
-        private object GetOptions()
-        {
-            _FeatureListener.Reset();
-            try
-            {
-                if (!ProximitySensorConfiguration.WindowsServiceManager.IsServiceRunning())
-                {
-                    return null;
-                }
-
-                var task = _ClientCallBackLinkManager.GetOptionsByFeature(
-                    SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.APPLICATION),
-                    SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.GLOBAL));
-                if (task.Status == TaskStatus.Faulted || task.Status == TaskStatus.Canceled)
-                {
-                    return null;
-                }
-
-                task.Wait();
-                return task.Result;
-            }
-            catch (Exception e)
-            {
-                _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Reading application options failed.", e);
-                return null;
             }
         }
     }
