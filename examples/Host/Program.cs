@@ -99,6 +99,16 @@ namespace Host
                     }
                     break;
                 case "monitors": Machine.SetMonitorCount(int.Parse(rest[0])); break;
+                case "registry":
+                    if (rest[0] == "delete")
+                    {
+                        Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(rest[1].Substring(rest[1].IndexOf('\\') + 1), false);
+                    }
+                    else
+                    {
+                        Microsoft.Win32.Registry.SetValue(rest[0], rest[1], string.Join(" ", rest.Skip(2)));
+                    }
+                    break;
                 case "wait": System.Threading.Thread.Sleep(int.Parse(rest[0])); break;
                 default: Console.WriteLine("unknown command: " + words[0]); break;
             }
