@@ -171,9 +171,10 @@ namespace Stubs
     }
 
     /// <summary>
-    /// The settings service: "IProximitySensor.X" goes to the loaded plugin of that contract (as an
-    /// internal request); any other name is another plugin's setting kept in Machine.Settings, which
-    /// must exist there, and not be read-only, to be set.
+    /// The settings service: "IProximitySensor.X" goes to the loaded plugin of that contract, in the
+    /// caller's request context (made while an agent request runs, it counts as external); any
+    /// other name is another plugin's setting kept in Machine.Settings, which must exist there, and
+    /// not be read-only, to be set.
     /// </summary>
     public sealed class SettingsService : ISettings
     {
