@@ -255,5 +255,42 @@ namespace ProximitySensor.Tests
                 Assert.Equal("False", sandbox.Call("IsAdaptiveDimmingPaused"));
             }
         }
+
+        [Fact]
+        public void PauseNeedsTheInternalCategoryWithoutExternalSelectionAndANewNetworkIsNotPaused()
+        {
+            using (var sandbox = NetworkPrivacyTests.ActiveOnHome(lookAway: false))
+            {
+                sandbox.Network("Cafe");
+                sandbox.Action("NewNetworkOSD", "OnlookerNBCPActiveState", "Cafe=False");
+                Assert.Equal("True", sandbox.Call("IsOnlookerPaused"));
+
+                // A network without an entry is not paused (it is stored as active).
+                sandbox.Network("Library");
+                Assert.Equal("False", sandbox.Call("IsOnlookerPaused"));
+                sandbox.Network("Cafe");
+
+                // An external sensor attached while State is off: the category alone (Hybrid, no
+                // user selection kept aside) stops the pause once State is on again.
+                sandbox.Set("State", "False");
+                int mark = sandbox.MarkRecords();
+                sandbox.AttachSensor("ext");
+                Assert.True(sandbox.WaitForRecord("[annunciator] IProximitySensor: IProximitySensor.SensorCategory: Internal -> Hybrid", mark));
+                Assert.Equal("succeeded", sandbox.Set("State", "True"));
+                Assert.Equal("Hybrid", sandbox.Call("GetSensorCategory"));
+                Assert.Equal("False", sandbox.Call("IsOnlookerPaused"));
+
+                mark = sandbox.MarkRecords();
+                sandbox.DetachSensor("ext");
+                Assert.True(sandbox.WaitForRecord("[annunciator] IProximitySensor: IProximitySensor.SensorCategory: Hybrid -> Internal", mark));
+                Assert.Equal("True", sandbox.Call("IsOnlookerPaused"));
+
+                // Attached while State is on, the user's onlooker choice is kept aside as well.
+                mark = sandbox.MarkRecords();
+                sandbox.AttachSensor("ext");
+                Assert.True(sandbox.WaitForRecord("[annunciator] IProximitySensor: IProximitySensor.SensorCategory: Internal -> Hybrid", mark));
+                Assert.Equal("False", sandbox.Call("IsOnlookerPaused"));
+            }
+        }
     }
 }
