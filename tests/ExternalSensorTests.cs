@@ -25,24 +25,24 @@ namespace ProximitySensor.Tests
         {
             using (var sandbox = Active(Machines.CometLake, "FusionService"))
             {
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 sandbox.AttachSensor("ext");
-                Assert.True(sandbox.WaitForLine(mark, "SensorCategory: Internal -> Hybrid"));
-                Assert.True(sandbox.WaitForLine(mark, "[setting] ExternalSensorConnected: False -> True"));
+                Assert.True(sandbox.WaitFor(mark, "SensorCategory: Internal -> Hybrid"));
+                Assert.True(sandbox.WaitFor(mark, "[setting] ExternalSensorConnected: False -> True"));
                 Assert.Equal("Hybrid", sandbox.Call("GetSensorCategory"));
                 Assert.Equal("TofSensor", sandbox.ExternalSensorType);
                 Assert.Equal("True", sandbox.Get("ExternalSensorConnected"));
-                Assert.Contains(sandbox.LinesAfter(mark, "toast"), l => l.Contains("add action-center ProximityExternalCameraConnectedSetting"));
-                Assert.Contains("[uwp] ExternalSensorConnected", sandbox.LinesAfter(mark, "uwp"));
-                Assert.Contains(sandbox.LinesAfter(mark, "hid"), l => l.StartsWith("[hid] enable ext usage 17"));
+                Assert.Contains(sandbox.Since(mark, "toast"), l => l.Contains("add action-center ProximityExternalCameraConnectedSetting"));
+                Assert.Contains("[uwp] ExternalSensorConnected", sandbox.Since(mark, "uwp"));
+                Assert.Contains(sandbox.Since(mark, "hid"), l => l.StartsWith("[hid] enable ext usage 17"));
 
-                mark = sandbox.LineCount;
+                mark = sandbox.Mark;
                 sandbox.DetachSensor("ext");
-                Assert.True(sandbox.WaitForLine(mark, "[uwp] ExternalSensorDisconnected"));
+                Assert.True(sandbox.WaitFor(mark, "[uwp] ExternalSensorDisconnected"));
                 Assert.Equal("Internal", sandbox.Call("GetSensorCategory"));
                 Assert.Equal("None", sandbox.ExternalSensorType);
                 Assert.Equal("False", sandbox.Get("ExternalSensorConnected"));
-                Assert.Contains(sandbox.LinesAfter(mark, "annunciator"), l => l.EndsWith("SensorCategory: Hybrid -> Internal"));
+                Assert.Contains(sandbox.Since(mark, "annunciator"), l => l.EndsWith("SensorCategory: Hybrid -> Internal"));
             }
         }
 
@@ -52,27 +52,27 @@ namespace ProximitySensor.Tests
             using (var sandbox = Active(Machines.AdlVision))
             {
                 // Two monitors on Internal: activation makes EnableWithExternalMonitor writable.
-                Assert.True(sandbox.WaitForLine(0, "EnableWithExternalMonitor metadata: unlocked writable"));
+                Assert.True(sandbox.WaitFor(0, "EnableWithExternalMonitor metadata: unlocked writable"));
                 Assert.Equal("succeeded", sandbox.Set("LookAwayDetect", "True"));
                 Assert.Equal("succeeded", sandbox.Set("OnlookerDetection", "True"));
 
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 sandbox.AttachSensor("ext");
-                Assert.True(sandbox.WaitForLine(mark, "[setting] ExternalSensorConnected: False -> True"));
+                Assert.True(sandbox.WaitFor(mark, "[setting] ExternalSensorConnected: False -> True"));
                 Assert.Equal("False", sandbox.Get("LookAwayDetect"));
                 Assert.Equal("False", sandbox.Get("OnlookerDetection"));
                 Assert.Equal("False", sandbox.Get("CameraBasedDetection"));
                 // Hybrid makes the setting read-only whatever the monitor count.
-                Assert.Contains("[setting] EnableWithExternalMonitor metadata: unlocked readonly values=[True,False]", sandbox.LinesAfter(mark, "setting"));
+                Assert.Contains("[setting] EnableWithExternalMonitor metadata: unlocked readonly values=[True,False]", sandbox.Since(mark, "setting"));
                 Assert.Equal("True", sandbox.Get("EnableWithExternalMonitor"));
 
-                mark = sandbox.LineCount;
+                mark = sandbox.Mark;
                 sandbox.DetachSensor("ext");
-                Assert.True(sandbox.WaitForLine(mark, "SensorCategory: Hybrid -> Internal"));
+                Assert.True(sandbox.WaitFor(mark, "SensorCategory: Hybrid -> Internal"));
                 Assert.Equal("True", sandbox.Get("LookAwayDetect"));
                 Assert.Equal("True", sandbox.Get("OnlookerDetection"));
                 Assert.Equal("True", sandbox.Get("CameraBasedDetection"));
-                Assert.Contains("[setting] EnableWithExternalMonitor metadata: unlocked writable values=[True,False]", sandbox.LinesAfter(mark, "setting"));
+                Assert.Contains("[setting] EnableWithExternalMonitor metadata: unlocked writable values=[True,False]", sandbox.Since(mark, "setting"));
                 // The UWP annunciator is told only for the client the code names (not this one).
                 Assert.Empty(sandbox.Lines("uwp"));
             }
@@ -99,25 +99,25 @@ namespace ProximitySensor.Tests
                 Assert.Equal("Active", sandbox.State);
                 Assert.Single(sandbox.Lines("hid"), l => l.StartsWith("[hid] enable tof-external"));
 
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 sandbox.Power("suspend");
-                Assert.Empty(sandbox.LinesAfter(mark, "hid"));
+                Assert.Empty(sandbox.Since(mark, "hid"));
 
                 sandbox.Set("WakeOnApproach", "False");
                 sandbox.Power("suspend");
                 sandbox.Power("resume");
-                Assert.Equal(new[] { "disable" }, sandbox.LinesAfter(mark, "hid").Select(l => l.Split(' ')[1]));
+                Assert.Equal(new[] { "disable" }, sandbox.Since(mark, "hid").Select(l => l.Split(' ')[1]));
 
-                mark = sandbox.LineCount;
+                mark = sandbox.Mark;
                 sandbox.Set("WakeOnApproach", "True");
                 sandbox.Power("resume");
-                Assert.Equal(new[] { "enable" }, sandbox.LinesAfter(mark, "hid").Select(l => l.Split(' ')[1]));
+                Assert.Equal(new[] { "enable" }, sandbox.Since(mark, "hid").Select(l => l.Split(' ')[1]));
 
-                mark = sandbox.LineCount;
+                mark = sandbox.Mark;
                 Assert.Equal("succeeded", sandbox.Set("State", "False"));
                 sandbox.Power("resume");
                 sandbox.Power("suspend");
-                Assert.Equal(new[] { "disable" }, sandbox.LinesAfter(mark, "hid").Select(l => l.Split(' ')[1]));
+                Assert.Equal(new[] { "disable" }, sandbox.Since(mark, "hid").Select(l => l.Split(' ')[1]));
             }
         }
 
@@ -142,22 +142,22 @@ namespace ProximitySensor.Tests
             {
                 Assert.Contains("[toast] remove ProximityExternalMonitorSetting (not shown)", sandbox.Lines("toast"));
 
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 sandbox.SetMonitors(2);
-                Assert.True(sandbox.WaitForLine(mark, "[setting] EnableWithExternalMonitor: False -> True"));
-                Assert.Contains("[setting] EnableWithExternalMonitor metadata: unlocked writable values=[True,False]", sandbox.LinesAfter(mark, "setting"));
+                Assert.True(sandbox.WaitFor(mark, "[setting] EnableWithExternalMonitor: False -> True"));
+                Assert.Contains("[setting] EnableWithExternalMonitor metadata: unlocked writable values=[True,False]", sandbox.Since(mark, "setting"));
                 Assert.Equal("succeeded", sandbox.Set("EnableWithExternalMonitor", "False"));
 
-                mark = sandbox.LineCount;
+                mark = sandbox.Mark;
                 sandbox.SetMonitors(1);
-                Assert.True(sandbox.WaitForLine(mark, "EnableWithExternalMonitor metadata: unlocked readonly"));
+                Assert.True(sandbox.WaitFor(mark, "EnableWithExternalMonitor metadata: unlocked readonly"));
                 Assert.Equal("True", sandbox.Get("EnableWithExternalMonitor"));
 
-                mark = sandbox.LineCount;
+                mark = sandbox.Mark;
                 sandbox.SetMonitors(2);
-                Assert.True(sandbox.WaitForLine(mark, "[setting] EnableWithExternalMonitor: True -> False"));
+                Assert.True(sandbox.WaitFor(mark, "[setting] EnableWithExternalMonitor: True -> False"));
                 Assert.Equal("False", sandbox.Get("EnableWithExternalMonitor"));
-                Assert.True(sandbox.WaitForLine(mark, "[annunciator] IProximitySensor: IProximitySensor.EnableWithExternalMonitor"));
+                Assert.True(sandbox.WaitFor(mark, "[annunciator] IProximitySensor: IProximitySensor.EnableWithExternalMonitor"));
             }
         }
 
@@ -167,10 +167,10 @@ namespace ProximitySensor.Tests
             using (var sandbox = Active(Machines.CometLake))
             {
                 Assert.Equal("succeeded", sandbox.Meta("EnableWithExternalMonitor", "locked"));
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 sandbox.SetMonitors(2);
                 Thread.Sleep(500);
-                Assert.DoesNotContain(sandbox.LinesAfter(mark, "setting"), l => l.Contains("EnableWithExternalMonitor"));
+                Assert.DoesNotContain(sandbox.Since(mark, "setting"), l => l.Contains("EnableWithExternalMonitor"));
                 Assert.Equal("False", sandbox.Get("EnableWithExternalMonitor"));
             }
         }
@@ -194,7 +194,7 @@ namespace ProximitySensor.Tests
             using (var sandbox = Active(Machines.Make(Machines.User, Machines.Device(@"PCI\VEN_8086&DEV_02FC"), Machines.TofSensor,
                 Machines.Service("InstantgoService"), Machines.Monitors(2))))
             {
-                Assert.True(sandbox.WaitForLine(0, "[setting] EnableWithExternalMonitor: False -> True"));
+                Assert.True(sandbox.WaitFor(0, "[setting] EnableWithExternalMonitor: False -> True"));
                 sandbox.Set("EnableWithExternalMonitor", "False");
                 sandbox.Service("display");
                 sandbox.Set("EnableWithExternalMonitor", "True");
@@ -222,10 +222,10 @@ namespace ProximitySensor.Tests
                 sandbox.Session("logoff");
                 sandbox.AdvanceClock(5);
                 sandbox.Service("undimmed");
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 sandbox.Expire(3);
-                Assert.True(sandbox.WaitForLine(mark, "[telemetry] DO-LADTelemetry"));
-                Assert.EndsWith("=9", sandbox.LinesAfter(mark, "telemetry").Single());
+                Assert.True(sandbox.WaitFor(mark, "[telemetry] DO-LADTelemetry"));
+                Assert.EndsWith("=9", sandbox.Since(mark, "telemetry").Single());
             }
         }
     }

@@ -51,19 +51,19 @@ namespace ProximitySensor.Tests
         {
             using (var sandbox = ActiveOnHome(onlooker: false, lookAway: false))
             {
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 sandbox.Network("Cafe");
-                Assert.Empty(sandbox.RecordsSince(mark, "toast"));
+                Assert.Empty(sandbox.Since(mark, "toast"));
 
                 Assert.Equal("succeeded", sandbox.Set("OnlookerDetection", "True"));
-                mark = sandbox.MarkRecords();
+                mark = sandbox.Mark;
                 sandbox.Network("Library");
-                Assert.Equal(new[] { Overlay("NewNetworkOSD", "Library", OdToggle + "=True") }, sandbox.RecordsSince(mark, "toast"));
+                Assert.Equal(new[] { Overlay("NewNetworkOSD", "Library", OdToggle + "=True") }, sandbox.Since(mark, "toast"));
 
                 Assert.Equal("succeeded", sandbox.Set("LookAwayDetect", "True"));
-                mark = sandbox.MarkRecords();
+                mark = sandbox.Mark;
                 sandbox.Network("Airport");
-                Assert.Equal(new[] { Overlay("NewNetworkOSD", "Airport", OdToggle + "=True", LadToggle + "=True") }, sandbox.RecordsSince(mark, "toast"));
+                Assert.Equal(new[] { Overlay("NewNetworkOSD", "Airport", OdToggle + "=True", LadToggle + "=True") }, sandbox.Since(mark, "toast"));
 
                 Assert.Equal("Home=True,Cafe=True,Library=True,Airport=True", sandbox.NetworkChoices("GetOnlookerNBCPActiveSettings"));
                 Assert.Equal("Home=True,Cafe=True,Library=True,Airport=True", sandbox.NetworkChoices("GetAdaptiveDimmingNBCPActiveSettings"));
@@ -76,7 +76,7 @@ namespace ProximitySensor.Tests
             using (var sandbox = ActiveOnHome())
             {
                 sandbox.Network("Cafe");
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 sandbox.Action("NewNetworkOSD", "OnlookerNBCPActiveState", "Cafe=False");
                 Assert.Equal(new[]
                 {
@@ -84,11 +84,11 @@ namespace ProximitySensor.Tests
                     "[sensing] ICST set Global Onlooker.FeatureEnabled = False",
                     "[annunciator] IProximitySensor: IProximitySensor.IsOnlookerPaused: False -> True",
                     "[telemetry] UPD-NBCP-OD DefaultState=Paused ClientName=NewNetworkOSD",
-                }, sandbox.RecordsSince(mark, "telemetry", "sensing", "annunciator").Where(l => !l.Contains("NBCPActiveSettings")));
+                }, sandbox.Since(mark, "telemetry", "sensing", "annunciator").Where(l => !l.Contains("NBCPActiveSettings")));
                 Assert.Equal("True", sandbox.Call("IsOnlookerPaused"));
                 Assert.Equal("True", sandbox.Get("OnlookerDetection"));
 
-                mark = sandbox.MarkRecords();
+                mark = sandbox.Mark;
                 sandbox.Action("NewNetworkOSD", "AdaptiveDimmingNBCPActiveState", "Cafe=False");
                 Assert.Equal(new[]
                 {
@@ -96,7 +96,7 @@ namespace ProximitySensor.Tests
                     "[sensing] ICST set Global AdaptiveDimming.FeatureEnabled = False",
                     "[annunciator] IProximitySensor: IProximitySensor.IsAdaptiveDimmingPaused: False -> True",
                     "[telemetry] UPD-NBCP-LAD DefaultState=Paused ClientName=NewNetworkOSD",
-                }, sandbox.RecordsSince(mark, "telemetry", "sensing", "annunciator").Where(l => !l.Contains("NBCPActiveSettings")));
+                }, sandbox.Since(mark, "telemetry", "sensing", "annunciator").Where(l => !l.Contains("NBCPActiveSettings")));
                 Assert.Equal("True", sandbox.Call("IsAdaptiveDimmingPaused"));
                 Assert.Equal("Home=True,Cafe=False", sandbox.NetworkChoices("GetOnlookerNBCPActiveSettings"));
             }
@@ -110,23 +110,23 @@ namespace ProximitySensor.Tests
                 sandbox.Network("Cafe");
                 sandbox.Action("NewNetworkOSD", "OnlookerNBCPActiveState", "Cafe=False");
 
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 sandbox.Network("Home");
                 Assert.Equal(new[]
                 {
                     "[sensing] ICST set Global Onlooker.FeatureEnabled = True",
                     "[annunciator] IProximitySensor: IProximitySensor.IsOnlookerPaused: True -> False",
-                }, sandbox.RecordsSince(mark, "sensing", "annunciator", "toast"));
+                }, sandbox.Since(mark, "sensing", "annunciator", "toast"));
 
                 Assert.Equal("succeeded", sandbox.Set("ODNetworkNotificationTiming", "OnConnectionChange"));
-                mark = sandbox.MarkRecords();
+                mark = sandbox.Mark;
                 sandbox.Network("Cafe");
                 Assert.Equal(new[]
                 {
                     "[sensing] ICST set Global Onlooker.FeatureEnabled = False",
                     "[annunciator] IProximitySensor: IProximitySensor.IsOnlookerPaused: False -> True",
                     Overlay("ExistingNetworkOSD", "Cafe", OdToggle + "=False"),
-                }, sandbox.RecordsSince(mark, "sensing", "annunciator", "toast"));
+                }, sandbox.Since(mark, "sensing", "annunciator", "toast"));
             }
         }
 
@@ -139,14 +139,14 @@ namespace ProximitySensor.Tests
                 Assert.Equal("True", sandbox.Call("UpdateOnlookerNBCPActiveSetting", "Cafe", "False"));
                 Assert.Equal("True", sandbox.Call("IsOnlookerPaused"));
 
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 Assert.Equal("True", sandbox.Call("UpdateOnlookerNBCPActiveSetting", "Cafe", "True"));
                 Assert.Equal(new[]
                 {
                     "[sensing] ICST set Global Onlooker.FeatureEnabled = True",
                     "[annunciator] IProximitySensor: IProximitySensor.IsOnlookerPaused: True -> False",
                     "[telemetry] UPD-NBCP-OD DefaultState=Active ClientName=GUI",
-                }, sandbox.RecordsSince(mark, "telemetry", "sensing", "annunciator").Where(l => !l.Contains("NBCPActiveSettings")));
+                }, sandbox.Since(mark, "telemetry", "sensing", "annunciator").Where(l => !l.Contains("NBCPActiveSettings")));
                 Assert.Equal("Home=True,Cafe=True", sandbox.NetworkChoices("GetOnlookerNBCPActiveSettings"));
             }
         }
@@ -159,16 +159,16 @@ namespace ProximitySensor.Tests
                 sandbox.Network("Cafe");
                 sandbox.Action("NewNetworkOSD", "OnlookerNBCPActiveState", "Cafe=False");
 
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 sandbox.Notify("INetwork.State", "False");
-                Assert.True(sandbox.WaitForRecord("[annunciator] IProximitySensor: IProximitySensor.IsOnlookerPaused: True -> False", mark));
-                Assert.Contains("[sensing] ICST set Global Onlooker.FeatureEnabled = True", sandbox.RecordsSince(mark, "sensing"));
+                Assert.True(sandbox.WaitFor(mark, "[annunciator] IProximitySensor: IProximitySensor.IsOnlookerPaused: True -> False", 10000));
+                Assert.Contains("[sensing] ICST set Global Onlooker.FeatureEnabled = True", sandbox.Since(mark, "sensing"));
                 Assert.Equal("False", sandbox.Call("IsOnlookerPaused"));
                 Assert.Equal("failed Failed: The Network Plugin must be enabled for this setting to be available.", sandbox.Set("ODNetworkNotification", "False"));
 
-                mark = sandbox.MarkRecords();
+                mark = sandbox.Mark;
                 sandbox.Notify("INetwork.State", "True");
-                Assert.True(sandbox.WaitForRecord("[annunciator] IProximitySensor: IProximitySensor.IsOnlookerPaused: False -> True", mark));
+                Assert.True(sandbox.WaitFor(mark, "[annunciator] IProximitySensor: IProximitySensor.IsOnlookerPaused: False -> True", 10000));
                 Assert.Equal("True", sandbox.Call("IsOnlookerPaused"));
                 Assert.Equal("succeeded", sandbox.Set("ODNetworkNotification", "False"));
             }
@@ -212,9 +212,9 @@ namespace ProximitySensor.Tests
                 Assert.Equal("failed Failed: Network Based Privacy preferences must be on for this setting to be available.", sandbox.Set("ODNetworkNotificationTiming", "OnConnectionChange"));
 
                 // Without the notification no overlay is shown for a new network.
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 sandbox.Network("Cafe");
-                Assert.Empty(sandbox.RecordsSince(mark, "toast"));
+                Assert.Empty(sandbox.Since(mark, "toast"));
             }
         }
 
@@ -229,9 +229,9 @@ namespace ProximitySensor.Tests
 
                 // While paused, onlooker events show nothing.
                 Assert.Equal("succeeded", sandbox.Set("ODPrompt", "True"));
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 sandbox.Service("onlooker");
-                Assert.Empty(sandbox.RecordsSince(mark, "toast"));
+                Assert.Empty(sandbox.Since(mark, "toast"));
 
                 // A snooze lifts the onlooker pause only.
                 Assert.Equal("True", sandbox.Call("StartODSnooze"));
@@ -273,22 +273,22 @@ namespace ProximitySensor.Tests
                 // An external sensor attached while State is off: the category alone (Hybrid, no
                 // user selection kept aside) stops the pause once State is on again.
                 sandbox.Set("State", "False");
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 sandbox.AttachSensor("ext");
-                Assert.True(sandbox.WaitForRecord("[annunciator] IProximitySensor: IProximitySensor.SensorCategory: Internal -> Hybrid", mark));
+                Assert.True(sandbox.WaitFor(mark, "[annunciator] IProximitySensor: IProximitySensor.SensorCategory: Internal -> Hybrid", 10000));
                 Assert.Equal("succeeded", sandbox.Set("State", "True"));
                 Assert.Equal("Hybrid", sandbox.Call("GetSensorCategory"));
                 Assert.Equal("False", sandbox.Call("IsOnlookerPaused"));
 
-                mark = sandbox.MarkRecords();
+                mark = sandbox.Mark;
                 sandbox.DetachSensor("ext");
-                Assert.True(sandbox.WaitForRecord("[annunciator] IProximitySensor: IProximitySensor.SensorCategory: Hybrid -> Internal", mark));
+                Assert.True(sandbox.WaitFor(mark, "[annunciator] IProximitySensor: IProximitySensor.SensorCategory: Hybrid -> Internal", 10000));
                 Assert.Equal("True", sandbox.Call("IsOnlookerPaused"));
 
                 // Attached while State is on, the user's onlooker choice is kept aside as well.
-                mark = sandbox.MarkRecords();
+                mark = sandbox.Mark;
                 sandbox.AttachSensor("ext");
-                Assert.True(sandbox.WaitForRecord("[annunciator] IProximitySensor: IProximitySensor.SensorCategory: Internal -> Hybrid", mark));
+                Assert.True(sandbox.WaitFor(mark, "[annunciator] IProximitySensor: IProximitySensor.SensorCategory: Internal -> Hybrid", 10000));
                 Assert.Equal("False", sandbox.Call("IsOnlookerPaused"));
             }
         }

@@ -42,9 +42,9 @@ namespace ProximitySensor.Tests
         /// <summary>Raises the service event and returns the overlays and safe-screen writes it caused.</summary>
         private static string[] Raise(Sandbox sandbox, string serviceEvent)
         {
-            int mark = sandbox.MarkRecords();
+            int mark = sandbox.Mark;
             sandbox.Service(serviceEvent);
-            return sandbox.RecordsSince(mark, "toast", "privacy").Where(l => !l.StartsWith("[privacy] get")).ToArray();
+            return sandbox.Since(mark, "toast", "privacy").Where(l => !l.StartsWith("[privacy] get")).ToArray();
         }
 
         [Fact]
@@ -95,9 +95,9 @@ namespace ProximitySensor.Tests
                 Assert.Equal(new[] { Inform + FrequentTitle + " buttons=[Overlay_Snooze_Button:Snooze, Overlay_Yes_Button:KeepDetection]" + Esc },
                     Raise(sandbox, "onlooker-frequent"));
 
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 sandbox.Action("PresenceDetectionOverlayNotification", "Snooze");
-                Assert.Contains("[sensing] ICST set Global Onlooker.FeatureEnabled = False", sandbox.RecordsSince(mark, "sensing"));
+                Assert.Contains("[sensing] ICST set Global Onlooker.FeatureEnabled = False", sandbox.Since(mark, "sensing"));
                 Assert.Equal("True", sandbox.Call("IsODSnoozeEnabled"));
                 Assert.Empty(Raise(sandbox, "onlooker"));
             }
@@ -132,24 +132,24 @@ namespace ProximitySensor.Tests
             {
                 Choose(sandbox, "SafeScreen", true, true);
                 Raise(sandbox, "onlooker");
-                int mark = sandbox.MarkRecords();
+                int mark = sandbox.Mark;
                 sandbox.Action("PresenceDetectionSafeScreenOverlayNotification", "ApplyScreenEffect");
                 Assert.Equal(new[] { "[toast] closed PresenceDetectionSafeScreenOverlayNotification by ApplyScreenEffect", "[privacy] set IPrivacy.SafeScreen = True" },
-                    sandbox.RecordsSince(mark, "toast", "privacy").Where(l => !l.StartsWith("[privacy] get")));
+                    sandbox.Since(mark, "toast", "privacy").Where(l => !l.StartsWith("[privacy] get")));
 
                 // Gear removes the safe screen only while the prompt is off.
-                mark = sandbox.MarkRecords();
+                mark = sandbox.Mark;
                 sandbox.Action("PresenceDetectionSafeScreenOverlayNotification", "Gear");
-                Assert.Empty(sandbox.RecordsSince(mark, "privacy"));
+                Assert.Empty(sandbox.Since(mark, "privacy"));
                 Assert.Equal("succeeded", sandbox.Set("ODPrompt", "False"));
                 sandbox.Action("PresenceDetectionSafeScreenOverlayNotification", "Gear");
-                Assert.Equal(new[] { SafeScreenOff }, sandbox.RecordsSince(mark, "privacy").Where(l => !l.StartsWith("[privacy] get")));
+                Assert.Equal(new[] { SafeScreenOff }, sandbox.Since(mark, "privacy").Where(l => !l.StartsWith("[privacy] get")));
 
                 // Close, KeepDetection and an unknown action leave the screen alone; so does
                 // ApplyScreenEffect when the effect is not the safe screen.
                 Choose(sandbox, "Off", true, true);
                 Raise(sandbox, "onlooker");
-                mark = sandbox.MarkRecords();
+                mark = sandbox.Mark;
                 sandbox.Action("PresenceDetectionTexturizeOverlayNotification", "Bogus");
                 sandbox.Action("PresenceDetectionTexturizeOverlayNotification", "KeepDetection");
                 sandbox.Action("PresenceDetectionTexturizeOverlayNotification", "ApplyScreenEffect");
@@ -160,7 +160,7 @@ namespace ProximitySensor.Tests
                     "[toast] closed PresenceDetectionTexturizeOverlayNotification by ApplyScreenEffect",
                     Texturize + AskTitle + CloseApply + Esc,
                     "[toast] closed PresenceDetectionTexturizeOverlayNotification by Close",
-                }, sandbox.RecordsSince(mark, "toast", "privacy"));
+                }, sandbox.Since(mark, "toast", "privacy"));
             }
         }
 
@@ -186,7 +186,7 @@ namespace ProximitySensor.Tests
             {
                 sandbox.Start();
                 sandbox.Activate();
-                Assert.True(sandbox.WaitForRecord("[setting] ODScreenEffect metadata"));
+                Assert.True(sandbox.WaitFor(0, "[setting] ODScreenEffect metadata", 10000));
                 Assert.Contains("values=[Off,SafeScreen,NoEffect]", sandbox.SettingLine("ODScreenEffect"));
 
                 foreach (var (name, value) in new[] { ("ODSnoozeTimer", "60"), ("ODScreenEffect", "SafeScreen"), ("ODNotification", "False"), ("ODPrompt", "True"), ("ODNotificationFrequent", "False") })
@@ -196,10 +196,10 @@ namespace ProximitySensor.Tests
 
                 Assert.Equal("succeeded", sandbox.Set("OnlookerDetection", "True"));
                 Assert.Equal("succeeded", sandbox.Set("ODScreenEffect", "PauseVideo"));
-                Assert.True(sandbox.WaitForRecord("[setting] ODPrompt metadata: unlocked writable hidden"));
-                int mark = sandbox.MarkRecords();
+                Assert.True(sandbox.WaitFor(0, "[setting] ODPrompt metadata: unlocked writable hidden", 10000));
+                int mark = sandbox.Mark;
                 Assert.Equal("succeeded", sandbox.Set("ODScreenEffect", "SafeScreen"));
-                Assert.True(sandbox.WaitForRecord("[setting] ODPrompt metadata: unlocked writable values", mark));
+                Assert.True(sandbox.WaitFor(mark, "[setting] ODPrompt metadata: unlocked writable values", 10000));
                 Assert.Equal("ODPrompt = False (unlocked writable values=[True,False])", sandbox.SettingLine("ODPrompt"));
             }
         }
@@ -209,7 +209,7 @@ namespace ProximitySensor.Tests
         {
             using (var sandbox = ActiveWithOnlooker(Machines.AdlOnlooker(safeScreenSupported: false)))
             {
-                Assert.True(sandbox.WaitForRecord("[setting] ODScreenEffect metadata"));
+                Assert.True(sandbox.WaitFor(0, "[setting] ODScreenEffect metadata", 10000));
                 Assert.Equal("ODScreenEffect = NoEffect (unlocked writable values=[Off,NoEffect])", sandbox.SettingLine("ODScreenEffect"));
                 Assert.Equal("failed Failed: Cannot enable OD SafeScreen screen effect when BIOS parameter is not equal to 'Enabled'", sandbox.Set("ODScreenEffect", "SafeScreen"));
                 Assert.Equal("NoEffect", sandbox.Get("ODScreenEffect"));

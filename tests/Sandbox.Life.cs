@@ -43,10 +43,7 @@ namespace ProximitySensor.Tests
         /// <summary>Waits up to five seconds for the plugin state; returns the state then.</summary>
         public string WaitForState(string state)
         {
-            for (int i = 0; i < 50 && State != state; i++)
-            {
-                Thread.Sleep(100);
-            }
+            WaitUntil(() => State == state);
             return State;
         }
 

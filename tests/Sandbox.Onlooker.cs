@@ -11,43 +11,12 @@ namespace ProximitySensor.Tests
     {
         public void BiosAlert(string eventType) => _Agent.BiosAlert(eventType);
 
-        /// <summary>The number of lines printed so far, to read only what follows.</summary>
-        public int MarkRecords() => Output.Records.Count;
-
-        /// <summary>The lines printed after <paramref name="mark"/> with one of the prefixes, e.g. "toast".</summary>
-        public string[] RecordsSince(int mark, params string[] prefixes) =>
-            Output.Records.Skip(mark).Where(l => prefixes.Any(p => l.StartsWith("[" + p + "]"))).ToArray();
-
-        /// <summary>Waits until a line starting with <paramref name="start"/> is printed after <paramref name="mark"/>; false on timeout.</summary>
-        public bool WaitForRecord(string start, int mark = 0, int timeoutMs = 10000)
-        {
-            for (int waited = 0; waited < timeoutMs; waited += 50)
-            {
-                if (Output.Records.Skip(mark).Any(l => l.StartsWith(start)))
-                {
-                    return true;
-                }
-                Thread.Sleep(50);
-            }
-            return false;
-        }
-
         /// <summary>
         /// Waits until the plugin listens to the network plugin's NetworkChanged notification,
         /// the last step of making network-based privacy available; false on timeout.
         /// </summary>
-        public bool WaitForNetworkPrivacy(int timeoutMs = 10000)
-        {
-            for (int waited = 0; waited < timeoutMs; waited += 50)
-            {
-                if (_Agent.Plugin.NotifyingList.Contains(NetworkContextEvent.NetworkChanged))
-                {
-                    return true;
-                }
-                Thread.Sleep(50);
-            }
-            return false;
-        }
+        public bool WaitForNetworkPrivacy() =>
+            WaitUntil(() => _Agent.Plugin.NotifyingList.Contains(NetworkContextEvent.NetworkChanged), 10000);
 
         /// <summary>The per-network choices an IProximitySensor method returns, as "Home=True,Cafe=False".</summary>
         public string NetworkChoices(string method) =>

@@ -31,26 +31,5 @@ namespace ProximitySensor.Tests
             int offset = _ClockMinutes;
             LADDimmedRecorder.Now = () => DateTime.Now.AddMinutes(offset);
         }
-
-        /// <summary>Number of lines printed so far; a mark for <see cref="LinesAfter"/>.</summary>
-        public int LineCount => Output.Records.Count;
-
-        /// <summary>Lines with the prefix printed after the mark.</summary>
-        public string[] LinesAfter(int mark, string prefix) =>
-            Output.Records.Skip(mark).Where(l => l.StartsWith("[" + prefix + "]")).ToArray();
-
-        /// <summary>Waits until a line after the mark contains the text; false on timeout.</summary>
-        public bool WaitForLine(int mark, string text, int timeoutMs = 6000)
-        {
-            for (int waited = 0; waited < timeoutMs; waited += 50)
-            {
-                if (Output.Records.Skip(mark).Any(l => l.Contains(text)))
-                {
-                    return true;
-                }
-                Thread.Sleep(50);
-            }
-            return false;
-        }
     }
 }

@@ -32,17 +32,6 @@ namespace ProximitySensor.Tests
         }
 
         /// <summary>Waits up to 3 s until the trace file holds the text.</summary>
-        public bool WaitForTrace(string text)
-        {
-            for (int waited = 0; waited < 3000; waited += 50)
-            {
-                if (TraceLog?.Contains(text) == true)
-                {
-                    return true;
-                }
-                Thread.Sleep(50);
-            }
-            return false;
-        }
+        public bool WaitForTrace(string text) => WaitUntil(() => TraceLog?.Contains(text) == true, 3000);
     }
 }

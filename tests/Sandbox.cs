@@ -62,6 +62,30 @@ namespace ProximitySensor.Tests
         /// <summary>The lines the stand-ins printed so far.</summary>
         public string[] Records => Output.Records.ToArray();
 
+        /// <summary>The number of lines printed so far, to read only what follows with <see cref="Since"/>.</summary>
+        public int Mark => Output.Records.Count;
+
+        /// <summary>The lines printed after <paramref name="mark"/>, only those with one of the prefixes when any are given.</summary>
+        public string[] Since(int mark, params string[] prefixes) =>
+            Output.Records.Skip(mark).Where(l => prefixes.Length == 0 || prefixes.Any(p => l.StartsWith("[" + p + "]"))).ToArray();
+
+        /// <summary>Waits up to <paramref name="ms"/> for a line after <paramref name="mark"/> that contains the text.</summary>
+        public bool WaitFor(int mark, string text, int ms = 5000) => WaitUntil(() => Since(mark).Any(l => l.Contains(text)), ms);
+
+        /// <summary>Checks the condition every 50 ms for up to <paramref name="ms"/>; false on timeout.</summary>
+        private static bool WaitUntil(Func<bool> condition, int ms = 5000)
+        {
+            for (int waited = 0; waited < ms; waited += 50)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                System.Threading.Thread.Sleep(50);
+            }
+            return condition();
+        }
+
         /// <summary>The lines printed with the prefix, e.g. "sensing".</summary>
         public string[] Lines(string prefix) => Records.Where(l => l.StartsWith("[" + prefix + "]")).ToArray();
 

@@ -116,9 +116,9 @@ namespace ProximitySensor.Tests
                 // Activation's background work asks the service too; a request that meets the
                 // stopped service is a second error, which the user's stop no longer excuses.
                 Thread.Sleep(500);
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 Assert.Equal("succeeded", sandbox.Set("State", "False"));
-                Assert.Contains("[sensing] IUAS error ServiceUnavailable: InstantgoService is Stopped", sandbox.LinesAfter(mark, "sensing"));
+                Assert.Contains("[sensing] IUAS error ServiceUnavailable: InstantgoService is Stopped", sandbox.Since(mark, "sensing"));
                 Assert.Equal("Active", sandbox.State);
             }
         }
@@ -152,10 +152,10 @@ namespace ProximitySensor.Tests
                 sandbox.AdvanceClock(3);
                 sandbox.Service("undimmed");
 
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 sandbox.Expire(3);
-                Assert.True(sandbox.WaitForLine(mark, "[telemetry] DO-LADTelemetry"));
-                Assert.Matches(@"^\[telemetry\] DO-LADTelemetry \d{4}-\d\d-\d\d=10$", sandbox.LinesAfter(mark, "telemetry").Single());
+                Assert.True(sandbox.WaitFor(mark, "[telemetry] DO-LADTelemetry"));
+                Assert.Matches(@"^\[telemetry\] DO-LADTelemetry \d{4}-\d\d-\d\d=10$", sandbox.Since(mark, "telemetry").Single());
             }
         }
 
@@ -168,14 +168,14 @@ namespace ProximitySensor.Tests
                 sandbox.Service("dimmed");
                 sandbox.AdvanceClock(5);
                 sandbox.Service("undimmed");
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 sandbox.Expire(3);
                 Thread.Sleep(300);
 
                 sandbox.Set("LADTelemetryScreenDimmedState", "True");
                 sandbox.Expire(3);
-                Assert.True(sandbox.WaitForLine(mark, "[telemetry] DO-LADTelemetry"));
-                Assert.EndsWith("=0", sandbox.LinesAfter(mark, "telemetry").Single());
+                Assert.True(sandbox.WaitFor(mark, "[telemetry] DO-LADTelemetry"));
+                Assert.EndsWith("=0", sandbox.Since(mark, "telemetry").Single());
             }
         }
 

@@ -12,15 +12,15 @@ namespace ProximitySensor.Tests
             {
                 sandbox.Start();
                 sandbox.Activate();
-                int mark = sandbox.LineCount;
+                int mark = sandbox.Mark;
                 Assert.Equal("succeeded", sandbox.Set("State", "False"));
-                Assert.Contains("[sensing] IUAS error ServiceUnavailable: InstantgoService is Stopped", sandbox.LinesAfter(mark, "sensing"));
+                Assert.Contains("[sensing] IUAS error ServiceUnavailable: InstantgoService is Stopped", sandbox.Since(mark, "sensing"));
                 Assert.Equal("Active", sandbox.State);
 
                 // Turning State off also closed the link: a further error reaches no listener.
-                mark = sandbox.LineCount;
+                mark = sandbox.Mark;
                 sandbox.Service("error", "ServiceUnavailable");
-                Assert.Empty(sandbox.LinesAfter(mark, "sensing"));
+                Assert.Empty(sandbox.Since(mark, "sensing"));
 
                 // The excuse was used up: on the new link the same error is a soft failure.
                 Assert.Equal("succeeded", sandbox.Set("State", "True"));
