@@ -15,9 +15,7 @@ namespace ProximitySensor.Tests
 
         private static Sandbox Active()
         {
-            var sandbox = Sandbox.Create(Machines.AdlVision);
-            sandbox.Start();
-            sandbox.Activate();
+            var sandbox = Sandbox.Active(Machines.AdlVision);
             sandbox.Settle();
             return sandbox;
         }

@@ -12,18 +12,10 @@ namespace ProximitySensor.Tests
         private const string Started = "Debug tracing started to";
         private const string Stopped = "Debug tracing stopped.";
 
-        private static Sandbox Active(string machine)
-        {
-            var sandbox = Sandbox.Create(machine);
-            sandbox.Start();
-            sandbox.Activate();
-            return sandbox;
-        }
-
         [Fact]
         public void UpdTracingOfOneStartsTheDebugLogAndStopDeletesIt()
         {
-            using (var sandbox = Active(Machines.CometLake))
+            using (var sandbox = Sandbox.Active(Machines.CometLake))
             {
                 Assert.True(sandbox.RegistryKeyExists(Sandbox.LogsKey));
                 Assert.Null(sandbox.TraceLog);
@@ -42,7 +34,7 @@ namespace ProximitySensor.Tests
         public void StoredOneTracesFromActivationAndAnyOtherValueStopsTracing()
         {
             string seeded = $"<registry key='{Sandbox.LogsKey}' name='UpdTracing' value='1' />";
-            using (var sandbox = Active(Machines.CometLake.Replace("</machine>", seeded + "</machine>")))
+            using (var sandbox = Sandbox.Active(Machines.CometLake.Replace("</machine>", seeded + "</machine>")))
             {
                 // The handler runs once as the watch starts, so the stored value applies at once.
                 Assert.Contains(Started, sandbox.TraceLog);
@@ -58,7 +50,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void DeletingTheLogsKeyMakesTheWatchStartOver()
         {
-            using (var sandbox = Active(Machines.CometLake))
+            using (var sandbox = Sandbox.Active(Machines.CometLake))
             {
                 sandbox.DeleteRegistryKey(Sandbox.LogsKey);
                 for (int waited = 0; waited < 3000 && !sandbox.RegistryKeyExists(Sandbox.LogsKey); waited += 50)

@@ -12,18 +12,10 @@ namespace ProximitySensor.Tests
     {
         private const string ExtMonitorToast = "[toast] add action-center ProximityExternalMonitorSetting";
 
-        private static Sandbox Active(string machine, string client = "TorritixOptimizer")
-        {
-            var sandbox = Sandbox.Create(machine, client);
-            sandbox.Start();
-            sandbox.Activate();
-            return sandbox;
-        }
-
         [Fact]
         public void ExternalToFSensorMakesCategoryHybridUntilItLeaves()
         {
-            using (var sandbox = Active(Machines.CometLake, "FusionService"))
+            using (var sandbox = Sandbox.Active(Machines.CometLake, "FusionService"))
             {
                 int mark = sandbox.Mark;
                 sandbox.AttachSensor("ext");
@@ -49,7 +41,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void ExternalSensorSuspendsCameraFeaturesOfVisionMachineAndRestoresThem()
         {
-            using (var sandbox = Active(Machines.AdlVision))
+            using (var sandbox = Sandbox.Active(Machines.AdlVision))
             {
                 // Two monitors on Internal: activation makes EnableWithExternalMonitor writable.
                 Assert.True(sandbox.WaitFor(0, "EnableWithExternalMonitor metadata: unlocked writable"));
@@ -94,7 +86,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void HidCommandsFollowWakeOnApproachAndStateOnActivationAndPowerEvents()
         {
-            using (var sandbox = Active(Machines.CometLakeWithExternal))
+            using (var sandbox = Sandbox.Active(Machines.CometLakeWithExternal))
             {
                 Assert.Equal("Active", sandbox.State);
                 Assert.Single(sandbox.Lines("hid"), l => l.StartsWith("[hid] enable tof-external"));
@@ -124,7 +116,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void ExternalSensorConnectedToastIsShownForTheFirstThreeConnectionsOnly()
         {
-            using (var sandbox = Active(Machines.CometLakeWithExternal))
+            using (var sandbox = Sandbox.Active(Machines.CometLakeWithExternal))
             {
                 for (int i = 0; i < 3; i++)
                 {
@@ -138,7 +130,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void EnableWithExternalMonitorIsReadOnlyTrueWithOneMonitorAndKeepsTheUsersValue()
         {
-            using (var sandbox = Active(Machines.CometLake))
+            using (var sandbox = Sandbox.Active(Machines.CometLake))
             {
                 Assert.Contains("[toast] remove ProximityExternalMonitorSetting (not shown)", sandbox.Lines("toast"));
 
@@ -164,7 +156,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void LockedEnableWithExternalMonitorIsLeftAlone()
         {
-            using (var sandbox = Active(Machines.CometLake))
+            using (var sandbox = Sandbox.Active(Machines.CometLake))
             {
                 Assert.Equal("succeeded", sandbox.Meta("EnableWithExternalMonitor", "locked"));
                 int mark = sandbox.Mark;
@@ -178,7 +170,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void DisplayConnectedEventShowsExternalMonitorToastAtMostThreeTimes()
         {
-            using (var sandbox = Active(Machines.CometLake))
+            using (var sandbox = Sandbox.Active(Machines.CometLake))
             {
                 for (int i = 0; i < 4; i++)
                 {
@@ -191,7 +183,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void DisplayConnectedToastNeedsTheKeptValueAndWalOrWoa()
         {
-            using (var sandbox = Active(Machines.Make(Machines.User, Machines.Device(@"PCI\VEN_8086&DEV_02FC"), Machines.TofSensor,
+            using (var sandbox = Sandbox.Active(Machines.Make(Machines.User, Machines.Device(@"PCI\VEN_8086&DEV_02FC"), Machines.TofSensor,
                 Machines.Service("InstantgoService"), Machines.Monitors(2))))
             {
                 Assert.True(sandbox.WaitFor(0, "[setting] EnableWithExternalMonitor: False -> True"));
@@ -214,7 +206,7 @@ namespace ProximitySensor.Tests
         {
             // Recording stops on lock or logoff only for OIF and NonOIF sensors, which detection
             // never reports.
-            using (var sandbox = Active(Machines.AdlVision))
+            using (var sandbox = Sandbox.Active(Machines.AdlVision))
             {
                 sandbox.Service("dimmed");
                 sandbox.AdvanceClock(4);

@@ -29,6 +29,15 @@ namespace ProximitySensor.Tests
             return sandbox;
         }
 
+        /// <summary>A sandbox whose plugin the agent has started and activated.</summary>
+        public static Sandbox Active(string machineXml, string serviceName = "TorritixOptimizer", string dataFolder = null)
+        {
+            var sandbox = Create(machineXml, serviceName, dataFolder);
+            sandbox.Start();
+            sandbox.Activate();
+            return sandbox;
+        }
+
         public override object InitializeLifetimeService() => null;
 
         private void Load(string machineXml, string serviceName, string dataFolder)

@@ -12,14 +12,6 @@ namespace ProximitySensor.Tests
     {
         private const string WoaToast = "[toast] add action-center ProximityWOAEvent";
 
-        private static Sandbox Active(string machine, string dataFolder = null)
-        {
-            var sandbox = Sandbox.Create(machine, dataFolder: dataFolder);
-            sandbox.Start();
-            sandbox.Activate();
-            return sandbox;
-        }
-
         private static int WoaToasts(Sandbox sandbox) => sandbox.Lines("toast").Count(l => l.StartsWith(WoaToast));
 
         [Theory]
@@ -30,7 +22,7 @@ namespace ProximitySensor.Tests
         {
             string machine = library == "IUAS" ? Machines.CometLake : library == "ICSS" ? Machines.TigerLake : Machines.AdlVision;
             string data;
-            using (var sandbox = Active(machine))
+            using (var sandbox = Sandbox.Active(machine))
             {
                 data = sandbox.DataFolder;
                 sandbox.Service("wal");
@@ -40,7 +32,7 @@ namespace ProximitySensor.Tests
                     sandbox.Lines("notify").Where(l => l.Contains("WALGainsData")));
                 Assert.Equal("[telemetry] PresenceDetection-WAL NumberOfTimes=2", sandbox.Lines("telemetry").Last());
             }
-            using (var sandbox = Active(machine, data))
+            using (var sandbox = Sandbox.Active(machine, dataFolder: data))
             {
                 sandbox.Service("wal");
                 Assert.Equal("[telemetry] PresenceDetection-WAL NumberOfTimes=3", sandbox.Lines("telemetry").Last());
@@ -50,7 +42,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void WoaToastIsShownWhileOnboardingIsNotCompleteAtMostThreeTimes()
         {
-            using (var sandbox = Active(Machines.CometLake))
+            using (var sandbox = Sandbox.Active(Machines.CometLake))
             {
                 sandbox.Service("woa");
                 sandbox.Service("woa");
@@ -70,7 +62,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void FailedFirstWoaToastIsTriedAgainWhateverTheOnboarding()
         {
-            using (var sandbox = Active(Machines.TigerLake))
+            using (var sandbox = Sandbox.Active(Machines.TigerLake))
             {
                 sandbox.Call("SetOnboardingCompletionStatus", "True");
                 sandbox.Notify("IToast.State", "False");
@@ -87,14 +79,14 @@ namespace ProximitySensor.Tests
         [Fact]
         public void WoaEventShowsNoToastOnIcssVisionOnlySensorOrWithoutWakeOnApproach()
         {
-            using (var sandbox = Active(Machines.TigerLakeVision))
+            using (var sandbox = Sandbox.Active(Machines.TigerLakeVision))
             {
                 Assert.Equal("succeeded", sandbox.Set("WakeOnApproach", "True"));
                 sandbox.Service("woa");
                 Assert.Contains("[sensing] ICSS event woa", sandbox.Lines("sensing"));
                 Assert.Equal(0, WoaToasts(sandbox));
             }
-            using (var sandbox = Active(Machines.AdlVision))
+            using (var sandbox = Sandbox.Active(Machines.AdlVision))
             {
                 Assert.Equal("False", sandbox.Get("WakeOnApproach"));
                 sandbox.Service("woa");
@@ -106,7 +98,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void ServiceUnavailableIsSoftFailureUnlessTheUserStoppedTheService()
         {
-            using (var sandbox = Active(Machines.CometLake))
+            using (var sandbox = Sandbox.Active(Machines.CometLake))
             {
                 sandbox.Service("error", "ServiceUnavailable");
                 Assert.Equal("SoftDependencyFailure(ContextSensingServiceUnavailable)", sandbox.State);
@@ -126,7 +118,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void IcssDriverAndConnectionErrorsGiveTheirOwnSoftFailures()
         {
-            using (var sandbox = Active(Machines.TigerLake))
+            using (var sandbox = Sandbox.Active(Machines.TigerLake))
             {
                 sandbox.Service("error", "DTTDriverError", "scheme driver gone");
                 Assert.Equal("SoftDependencyFailure(ProximitySensor_SoftDependency_NoDTTDriver)", sandbox.State);
@@ -142,7 +134,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void LookAwayDimMinutesAreReportedWithTheirDayWhenTheTelemetryTimerExpires()
         {
-            using (var sandbox = Active(Machines.AdlVision))
+            using (var sandbox = Sandbox.Active(Machines.AdlVision))
             {
                 Assert.Contains(sandbox.Lines("scheduler"), l => l.StartsWith("[scheduler] registered 3 every 1 day(s)"));
                 sandbox.Service("dimmed");
@@ -162,7 +154,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void LookAwayDimTelemetryOffRecordsAndSendsNothing()
         {
-            using (var sandbox = Active(Machines.AdlVision))
+            using (var sandbox = Sandbox.Active(Machines.AdlVision))
             {
                 sandbox.Set("LADTelemetryScreenDimmedState", "False");
                 sandbox.Service("dimmed");
@@ -182,7 +174,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void WalkAwayDuringACallMutesItWhenWalkAwayMuteIsOn()
         {
-            using (var sandbox = Active(Machines.AdlVisionInCall))
+            using (var sandbox = Sandbox.Active(Machines.AdlVisionInCall))
             {
                 Assert.Equal("False", sandbox.Get("WalkAwayMute"));
                 sandbox.Service("wal");
@@ -198,7 +190,7 @@ namespace ProximitySensor.Tests
         [Fact]
         public void WalkAwayMuteTurnsItselfOffWithItsFeaturesAndChangesOnlyWhileStateIsOn()
         {
-            using (var sandbox = Active(Machines.AdlVisionInCall))
+            using (var sandbox = Sandbox.Active(Machines.AdlVisionInCall))
             {
                 sandbox.Set("WalkAwayMute", "True");
                 sandbox.Set("LookAwayDetect", "True");

@@ -8,9 +8,7 @@ namespace ProximitySensor.Tests
     {
         private static Sandbox Active(string machine)
         {
-            var sandbox = Sandbox.Create(machine);
-            sandbox.Start();
-            sandbox.Activate();
+            var sandbox = Sandbox.Active(machine);
             sandbox.Settle();
             return sandbox;
         }
