@@ -9,10 +9,11 @@ using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library;
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSettings
 {
     /// <summary>
-    /// Get/set of one on/off option of one feature on the global scope, read straight from the
-    /// link: what the Keep Alive, Adaptive Dimming, Onlooker Detection and application (privacy)
-    /// settings have in common. The third library's FeatureEvents reads only the lock and wake
-    /// generation of features, hence the direct read.
+    /// Get/set of one on/off option of one feature on the global scope: what the Wake On Approach,
+    /// Keep Alive, Adaptive Dimming, Onlooker Detection and application (privacy) settings have in
+    /// common. The options are read straight from the link, since the third library's
+    /// FeatureEvents reads only the lock and wake generation of features; Wake On Approach reads
+    /// through FeatureEvents as LockSettings does.
     /// </summary>
     public abstract class FeatureEnabledSettings
     {
@@ -103,14 +104,18 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
         /// </summary>
         protected bool GetEnabled()
         {
+            _FeatureListener.Reset();
             bool? enabled = ReadEnabled(GetOptions());
             _Logger.Info(string.Format("{0} - {1} Enabled: {2}", Plugin<ProximitySensor>.Instance.PluginIdentity, _FeatureName, enabled));
             return enabled ?? false;
         }
 
-        private object GetOptions()
+        /// <summary>
+        /// Reads the feature's global options object; null when the service is stopped or the
+        /// read fails.
+        /// </summary>
+        protected virtual object GetOptions()
         {
-            _FeatureListener.Reset();
             try
             {
                 if (!ProximitySensorConfiguration.WindowsServiceManager.IsServiceRunning())

@@ -19,22 +19,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
         /// <param name="sensors">Sensors.</param>
         internal static SensorInfoEx GetInternalToFSensorOrDefault(Sensor[] sensors)
         {
-            try
-            {
-                Sensor internalToFSensor = sensors
-                    .Where(sensorProp => sensorProp.SensorConnectionType != SensorInfoEx.ExternalConnectionType)
-                    .FirstOrDefault(customSensor => customSensor.HIDUsage == SensorInfoEx.ToFHidUsage);
-
-                if (null != internalToFSensor)
-                {
-                    return SensorInfoEx.CreateInternalToFSensor(internalToFSensor);
-                }
-            }
-            catch (Exception ex)
-            {
-                _Logger.Warn("GetInternalToFSensorOrDefault() Exception occurred!!", ex);
-            }
-            return null;
+            return GetInternalSensorOrDefault(sensors, SensorInfoEx.ToFHidUsage, SensorInfoEx.CreateInternalToFSensor);
         }
 
         /// <summary>
@@ -43,20 +28,25 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
         /// <param name="sensors">Sensors.</param>
         internal static SensorInfoEx GetInternalVisionSensorOrDefault(Sensor[] sensors)
         {
+            return GetInternalSensorOrDefault(sensors, SensorInfoEx.VisionHidUsage, SensorInfoEx.CreateInternalVisionSensor);
+        }
+
+        private static SensorInfoEx GetInternalSensorOrDefault(Sensor[] sensors, int hidUsage, Func<Sensor, SensorInfoEx> create)
+        {
             try
             {
-                Sensor internalVisionSensor = sensors
+                Sensor internalSensor = sensors
                     .Where(sensorProp => sensorProp.SensorConnectionType != SensorInfoEx.ExternalConnectionType)
-                    .FirstOrDefault(customSensor => customSensor.HIDUsage == SensorInfoEx.VisionHidUsage);
+                    .FirstOrDefault(customSensor => customSensor.HIDUsage == hidUsage);
 
-                if (null != internalVisionSensor)
+                if (null != internalSensor)
                 {
-                    return SensorInfoEx.CreateInternalVisionSensor(internalVisionSensor);
+                    return create(internalSensor);
                 }
             }
             catch (Exception ex)
             {
-                _Logger.Warn("GetInternalVisionSensorOrDefault() Exception occurred!!", ex);
+                _Logger.Warn($"GetInternalSensorOrDefault() Exception occurred for HID usage {hidUsage}!!", ex);
             }
             return null;
         }
