@@ -18,7 +18,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Extensions
         /// <summary>
         /// Version reported when IPF is not installed or its version cannot be read.
         /// </summary>
-        internal const string DefaultVersion = "0.0.0.0";
+        private const string DefaultVersion = "0.0.0.0";
 
         /// <summary>
         /// IPF counts as installed when its SDK version is in the registry.

@@ -19,7 +19,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library
         /// <summary>
         /// Version reported when ICST is not installed or its version cannot be read.
         /// </summary>
-        internal const string DefaultVersion = "0.0.0.0";
+        private const string DefaultVersion = "0.0.0.0";
 
         /// <summary>
         /// Gets the installed ICST version, or <see cref="DefaultVersion"/> when there is none.

@@ -103,16 +103,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMu
         }
 
         /// <summary>
-        /// The sensing service reports the user present (true) or gone (false). Leaving mutes
-        /// the calls in progress while walk-away mute is followed.
+        /// The sensing service reports that the user walked away: the calls in progress are muted
+        /// while walk-away mute is followed.
         /// </summary>
-        internal void OnPresenceChanged(bool userPresent)
+        internal void OnUserWalkedAway()
         {
-            if (userPresent)
-            {
-                return;
-            }
-
             lock (_Lock)
             {
                 // AutoTurnOffWAMCheck turns the setting off without a change event, so the

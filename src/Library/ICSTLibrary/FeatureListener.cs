@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using System.Threading;
 using Torritix.Asimov.Logger;
 using Torritix.Enterprise.Client.Framework.Contract.Common;
 using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
@@ -26,36 +25,20 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
     {
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(FeatureListener));
 
-        public bool Success { get; set; }
-
         public string ErrorType { get; set; }
 
         public string ErrorDescription { get; set; }
 
         /// <summary>
-        /// Signalled only by OnError, as in the other listeners.
-        /// </summary>
-        private readonly ManualResetEvent _FeatureResponse;
-
-        public FeatureListener()
-        {
-            _FeatureResponse = new ManualResetEvent(false);
-            Reset();
-        }
-
-        /// <summary>
-        /// Clears Success and the wait handle before a new request; ErrorType and ErrorDescription
-        /// keep their last values.
+        /// Called before each request, as on the other listeners. This listener keeps no state of
+        /// a request: ErrorType and ErrorDescription keep their last values.
         /// </summary>
         public void Reset()
         {
-            Success = false;
-            _FeatureResponse.Reset();
         }
 
         public void OnSuccess(FeatureType featureType, ResponseType responseType)
         {
-            Success = true;
             switch (responseType)
             {
                 case ResponseType.Enable:
@@ -82,7 +65,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                     GainsHelper.SendWALGainsData();
                     TelemetryNotifier.SendWALTelemetryData(Convert.ToUInt32((int)PersistentSettings.WALEventCount));
                     // The user walked away: walk-away mute mutes the calls in progress.
-                    WalkAwayMuteHandler.Instance.OnPresenceChanged(false);
+                    WalkAwayMuteHandler.Instance.OnUserWalkedAway();
                     break;
                 case EventType.WakeOnApproach:
                     WakeOnApproachCallback();
@@ -109,7 +92,6 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
 
         public void OnError(FeatureType featureType, Error state)
         {
-            Success = false;
             ErrorType = state.ErrorType.ToString();
             ErrorDescription = state.Description;
             if (ErrorType.Equals(Intel.Cst.Client.ErrorType.ServiceUnavailable.ToString()) && !Plugin<ProximitySensor>.Instance.IsServiceStoppedByUser)
@@ -128,7 +110,6 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             }
             // A user stop excuses only the next error, as in the other listeners.
             Plugin<ProximitySensor>.Instance.IsServiceStoppedByUser = false;
-            _FeatureResponse.Set();
         }
 
         /// <summary>
