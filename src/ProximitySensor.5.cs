@@ -97,7 +97,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 if (privacy)
                 {
                     // Inside this branch privacy is always true, so the stored value is always
-                    // Valid. A stored value of NotSet is never written here.
+                    // SetToTrue. A stored value of NotSet is never written here.
                     PersistentSettings.PrivacyEnabled = privacy ? SettingsValueType.SetToTrue : SettingsValueType.NotSet;
 
                     // The record that privacy was on is flushed to storage before privacy is
@@ -277,7 +277,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
         /// </summary>
         private bool IsPaused(Dictionary<string, bool> settings, bool precondition)
         {
-            // A feature is paused only when the state is on, the category is Presence, the
+            // A feature is paused only when the state is on, the category is Internal, the
             // precondition holds, a network is current, and that network has an explicit false
             // entry. A null network ID or a network with no entry counts as not paused.
             return (Settings.Settings.State.Value &&

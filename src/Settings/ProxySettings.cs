@@ -129,7 +129,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
                 new SettingsMetadata("Keep Presence Detection features enabled while connected to external monitor(s)", new string[] { "True", "False" }, true, false, false)));
          }
 
-         // Camera-based detection is listed only for the Camera sensor type.
+         // Camera-based detection is listed only for the VisionSensor type.
          if (sensorType == SensorType.VisionSensor) {
             items.Add(
                new ProxySettingsItem(
@@ -155,8 +155,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
          }
 
          _Logger.Info(string.Format("Proxy Settings - SensorType: {0}", sensorType));
-         // Look-away dimming is listed for both Camera and Proto sensors. The camera-specific
-         // privacy step inside runs only when the internal sensor type is Camera.
+         // Look-away dimming is listed for both VisionSensor and Proto sensors. The camera-specific
+         // privacy step inside runs only when the internal sensor type is VisionSensor.
          if (sensorType == SensorType.VisionSensor || sensorType == SensorType.Proto) {
             items.Add(new ProxySettingsItem(
                new SettingsName("LookAwayDetect"),
@@ -226,7 +226,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
                   bool settingsValue = Convert.ToBoolean(value);
 
                   // This matches the look-away branch. Privacy is turned on only when enabling
-                  // with a Camera internal sensor and privacy off.
+                  // with a VisionSensor internal sensor and privacy off.
                   if (PersistentSettings.InternalSensorType == SensorType.VisionSensor && (settingsValue &&
                   !ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled())) {
                      //Adding this setting may cause camera usage so

@@ -186,7 +186,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
         }
 
         /// <summary>
-        /// Returns true only when the toast service reports Added; any exception is logged and
+        /// Returns true only when the toast service reports Succeeded; any exception is logged and
         /// reported as false so the WOA counters stay unchanged.
         /// </summary>
         private static bool SendWOAEventToast()

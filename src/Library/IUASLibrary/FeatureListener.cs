@@ -203,7 +203,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IU
         }
 
         /// <summary>
-        /// Returns true only when the toast service reports Success. A thrown exception also yields
+        /// Returns true only when the toast service reports Succeeded. A thrown exception also yields
         /// false, so the caller does not increment the WOA count for a toast that was not shown.
         /// </summary>
         private static bool SendWOAEventToast()

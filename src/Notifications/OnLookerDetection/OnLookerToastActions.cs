@@ -48,7 +48,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
         {
             try
             {
-                // The safe screen is turned on only when the chosen effect is Safe; any other
+                // The safe screen is turned on only when the chosen effect is SafeScreen; any other
                 // effect leaves the button with no action.
                 if (ODScreenEffect.SafeScreen != (ODScreenEffect)Settings.Settings.ODScreenEffect.Value)
                 {
@@ -116,7 +116,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                 _Logger.Info(String.Format("{0} - Screen Effect selected: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, Settings.Settings.ODScreenEffect.Value));
 
                 // The checks that follow run in order, and each one that fails ends the call
-                // quietly: the effect must be Safe, notifications on, the prompt off and the safe
+                // quietly: the effect must be SafeScreen, notifications on, the prompt off and the safe
                 // screen active.
                 if (ODScreenEffect.SafeScreen != (ODScreenEffect)Settings.Settings.ODScreenEffect.Value)
                 {
