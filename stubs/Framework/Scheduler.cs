@@ -170,10 +170,13 @@ namespace Torritix.Enterprise.Client.Framework.Scheduler
 
 namespace Torritix.Asimov.HumanPresence
 {
-    /// <summary>Scheduler ids of the presence detection events.</summary>
+    /// <summary>
+    /// Scheduler ids of the presence detection events: the events that bring walk-away lock
+    /// (presence) and onlooker detection back, the plugin's WALSnoozeTimer and ODSnoozeTimer.
+    /// </summary>
     public enum EventType
     {
-        DetectPresence = 101,
-        DetectOnlooker = 102,
+        DetectPresence = 1,
+        DetectOnlooker = 2,
     }
 }
