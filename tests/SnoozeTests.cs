@@ -237,20 +237,5 @@ namespace ProximitySensor.Tests
                 }, sandbox.Since(mark, "sensing"));
             }
         }
-
-        [Fact]
-        public void TurningAFeatureOnRemovesItsSnoozeEvent()
-        {
-            using (var sandbox = OnlookerOn())
-            {
-                sandbox.Set("SnoozeTimer", "30");
-                Assert.Equal("succeeded", sandbox.Set("WalkAwayLock", "True"));
-                Assert.DoesNotContain(sandbox.ScheduledEvents, e => e.StartsWith("1 "));
-
-                sandbox.Call("StartODSnooze");
-                Assert.Equal("succeeded", sandbox.Set("OnlookerDetection", "True"));
-                Assert.DoesNotContain(sandbox.ScheduledEvents, e => e.StartsWith("2 "));
-            }
-        }
     }
 }

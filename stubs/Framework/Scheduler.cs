@@ -170,13 +170,10 @@ namespace Torritix.Enterprise.Client.Framework.Scheduler
 
 namespace Torritix.Asimov.HumanPresence
 {
-    /// <summary>
-    /// Scheduler ids of the presence detection events: the events that bring walk-away lock
-    /// (presence) and onlooker detection back, the plugin's WALSnoozeTimer and ODSnoozeTimer.
-    /// </summary>
+    /// <summary>Scheduler ids of the presence detection events.</summary>
     public enum EventType
     {
-        DetectPresence = 1,
-        DetectOnlooker = 2,
+        DetectPresence = 101,
+        DetectOnlooker = 102,
     }
 }
