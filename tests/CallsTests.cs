@@ -94,7 +94,7 @@ namespace ProximitySensor.Tests
                 sandbox.Service("woa");
                 sandbox.Call("SetOnboardingCompletionStatus", "True");
                 sandbox.Service("woa");
-                Assert.Single(sandbox.Lines("toast").Where(l => l.Contains("ProximityWOAEvent")));
+                Assert.Single(sandbox.Lines("toast"), l => l.Contains("ProximityWOAEvent"));
             }
             using (var sandbox = Activated(Machines.TigerLake, data))
             {
