@@ -219,19 +219,11 @@ namespace Torritix.Asimov.FrameworkCore.Storage
             int slash = fullKey.IndexOf('\\');
             string hive = slash < 0 ? fullKey : fullKey.Substring(0, slash);
             subKey = slash < 0 ? string.Empty : fullKey.Substring(slash + 1);
-            switch (hive.ToUpperInvariant())
+            if (!string.Equals(hive, "HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase))
             {
-                case "HKEY_LOCAL_MACHINE":
-                case "HKLM":
-                    return Microsoft.Win32.Registry.LocalMachine;
-                case "HKEY_CURRENT_USER":
-                case "HKCU":
-                    return Microsoft.Win32.Registry.CurrentUser;
-                case "HKEY_USERS":
-                    return Microsoft.Win32.Registry.Users;
-                default:
-                    throw new ArgumentException($"Unknown registry hive in {fullKey}.");
+                throw new ArgumentException($"Unknown registry hive in {fullKey}.");
             }
+            return Microsoft.Win32.Registry.LocalMachine;
         }
 
         public static bool KeyExists(string fullKey)

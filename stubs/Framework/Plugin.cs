@@ -96,9 +96,6 @@ namespace Torritix.Enterprise.Client.Framework.Plugin
             }
         }
 
-        /// <summary>The notifying mode set by the plugin.</summary>
-        public NotifyingActivationMode NotifyingMode { get; private set; }
-
         /// <summary>The notification ids the plugin wants to receive.</summary>
         public IReadOnlyCollection<Guid> NotifyingList
         {
@@ -111,21 +108,16 @@ namespace Torritix.Enterprise.Client.Framework.Plugin
             }
         }
 
-        /// <summary>Raised after the plugin state changed.</summary>
-        public event EventHandler<PluginStateChangedEventArgs> PluginStateChanged;
-
         protected virtual void OnPluginStateChanged(PluginStateChangedEventArgs e)
         {
             Stubs.Output.Print("state", $"{PluginName}: {e.ValueFrom} -> {e.ValueTo}");
-            PluginStateChanged?.Invoke(this, e);
         }
 
-        /// <summary>Sets which notifications the plugin receives.</summary>
+        /// <summary>Sets which notifications the plugin receives; the stand-in delivers them in any mode.</summary>
         protected void EnableNotifying(NotifyingActivationMode mode, NotifyIncluding including)
         {
             lock (_StateLock)
             {
-                NotifyingMode = mode;
                 _NotifyingList = new HashSet<Guid>(including.Events);
             }
         }

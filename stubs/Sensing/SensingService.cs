@@ -218,9 +218,6 @@ namespace Stubs.Sensing
             }
         }
 
-        /// <summary>Canonical feature names, as Raise("option", ...) takes them.</summary>
-        public static readonly string[] Features = { "Lock", "Wake", "NoLockOnPresence", "Application", "AdaptiveDimming", "Onlooker" };
-
         /// <summary>Whether the Windows service of a face runs, i.e. the service answers.</summary>
         public static bool IsReachable(string serviceName)
         {

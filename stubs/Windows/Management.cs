@@ -3,10 +3,10 @@
 // and event queries on Win32_DeviceChangeEvent (monitors and sensors arriving or leaving) and
 // RegistryTreeChangeEvent (changes under a registry key). Queries are parsed as WQL; a query on a
 // class, namespace or property this machine does not have fails with ManagementException, as WMI does.
+// The plugin reads no event's properties: an event only tells that something changed.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -25,18 +25,15 @@ namespace System.Management
         }
     }
 
-    /// <summary>A WMI object (instance or event) with its properties.</summary>
-    public class ManagementBaseObject
+    /// <summary>A WMI class instance with its properties.</summary>
+    public class ManagementObject
     {
         private readonly Dictionary<string, object> _Properties;
 
-        internal ManagementBaseObject(string className, Dictionary<string, object> properties)
+        internal ManagementObject(Dictionary<string, object> properties)
         {
-            ClassName = className;
             _Properties = new Dictionary<string, object>(properties, StringComparer.OrdinalIgnoreCase);
         }
-
-        internal string ClassName { get; }
 
         public object this[string propertyName]
         {
@@ -48,14 +45,6 @@ namespace System.Management
                 }
                 return value;
             }
-        }
-    }
-
-    /// <summary>A WMI class instance.</summary>
-    public class ManagementObject : ManagementBaseObject
-    {
-        internal ManagementObject(string className, Dictionary<string, object> properties) : base(className, properties)
-        {
         }
     }
 
@@ -87,10 +76,6 @@ namespace System.Management
         private readonly string _Scope;
         private readonly string _Query;
 
-        public ManagementObjectSearcher(string query) : this(Wmi.DefaultScope, query)
-        {
-        }
-
         public ManagementObjectSearcher(string scope, string query)
         {
             _Scope = scope;
@@ -100,15 +85,11 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             WqlQuery query = WqlQuery.Parse(_Query);
-            if (query.Within != null)
-            {
-                throw new ManagementException("Invalid query");
-            }
             WmiClass wmiClass = Wmi.FindClass(_Scope, query.ClassName, false);
             query.Validate(wmiClass);
             List<ManagementObject> result = wmiClass.Instances()
                 .Where(query.Matches)
-                .Select(p => new ManagementObject(wmiClass.Name, query.Project(p)))
+                .Select(p => new ManagementObject(query.Project(p)))
                 .ToList();
             return new ManagementObjectCollection(result);
         }
@@ -120,12 +101,6 @@ namespace System.Management
 
     public class EventArrivedEventArgs : EventArgs
     {
-        internal EventArrivedEventArgs(ManagementBaseObject newEvent)
-        {
-            NewEvent = newEvent;
-        }
-
-        public ManagementBaseObject NewEvent { get; }
     }
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
@@ -158,16 +133,8 @@ namespace System.Management
                 WqlQuery query = WqlQuery.Parse(_Query);
                 WmiClass wmiClass = Wmi.FindClass(_Scope, query.ClassName, true);
                 query.Validate(wmiClass);
-                _Subscription = wmiClass.Subscribe(query, properties =>
-                {
-                    if (!query.Matches(properties))
-                    {
-                        return;
-                    }
-                    var newEvent = new ManagementBaseObject(wmiClass.Name, query.Project(properties));
-                    // WMI delivers events on a thread of its own.
-                    Task.Run(() => EventArrived?.Invoke(this, new EventArrivedEventArgs(newEvent)));
-                });
+                // WMI delivers events on a thread of its own.
+                _Subscription = wmiClass.Subscribe(query, () => Task.Run(() => EventArrived?.Invoke(this, new EventArrivedEventArgs())));
             }
         }
 
@@ -193,7 +160,7 @@ namespace System.Management
         public string Name;
         public string[] Properties;
         public Func<IEnumerable<Dictionary<string, object>>> Instances;
-        public Func<WqlQuery, Action<Dictionary<string, object>>, IDisposable> Subscribe;
+        public Func<WqlQuery, Action, IDisposable> Subscribe;
 
         public bool IsEvent => Subscribe != null;
     }
@@ -216,8 +183,8 @@ namespace System.Management
             },
             new WmiClass
             {
-                Scope = @"root\wmi", Name = "WmiMonitorID", Properties = new[] { "InstanceName", "Active" },
-                Instances = () => Snapshot(() => Machine.Monitors).Select(name => Row("InstanceName", name, "Active", true)),
+                Scope = @"root\wmi", Name = "WmiMonitorID", Properties = new[] { "InstanceName" },
+                Instances = () => Snapshot(() => Machine.Monitors).Select(name => Row("InstanceName", name)),
             },
             new WmiClass
             {
@@ -229,21 +196,15 @@ namespace System.Management
                 Scope = @"root\cimv2", Name = "RegistryTreeChangeEvent", Properties = new[] { "Hive", "RootPath" },
                 Subscribe = (query, raise) => new RegistryTreeSubscription(query, raise),
             },
-            new WmiClass
-            {
-                Scope = @"root\default", Name = "RegistryTreeChangeEvent", Properties = new[] { "Hive", "RootPath" },
-                Subscribe = (query, raise) => new RegistryTreeSubscription(query, raise),
-            },
         };
 
         public static WmiClass FindClass(string scope, string className, bool eventQuery)
         {
-            string normalized = NormalizeScope(scope);
-            if (!_Classes.Any(c => c.Scope == normalized))
+            if (!_Classes.Any(c => string.Equals(c.Scope, scope, StringComparison.OrdinalIgnoreCase)))
             {
                 throw new ManagementException("Invalid namespace");
             }
-            WmiClass found = _Classes.FirstOrDefault(c => c.Scope == normalized
+            WmiClass found = _Classes.FirstOrDefault(c => string.Equals(c.Scope, scope, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(c.Name, className, StringComparison.OrdinalIgnoreCase));
             if (found == null)
             {
@@ -255,18 +216,6 @@ namespace System.Management
                 throw new ManagementException("Invalid query");
             }
             return found;
-        }
-
-        private static string NormalizeScope(string scope)
-        {
-            string s = (scope ?? string.Empty).Trim().Replace('/', '\\').ToLowerInvariant();
-            // "\\.\root\cimv2" and "\\localhost\root\cimv2" name the local machine.
-            Match m = Regex.Match(s, @"^\\\\(\.|localhost)\\(.*)$");
-            if (m.Success)
-            {
-                s = m.Groups[2].Value;
-            }
-            return s;
         }
 
         private static List<string> Snapshot(Func<List<string>> list)
@@ -288,33 +237,26 @@ namespace System.Management
         }
     }
 
-    /// <summary>Win32_DeviceChangeEvent from the machine's monitors and sensors: 1 changed, 2 arrival, 3 removal.</summary>
+    /// <summary>Win32_DeviceChangeEvent: raised when the machine's monitors or sensors change.</summary>
     internal sealed class DeviceChangeSubscription : IDisposable
     {
-        private readonly Action<Dictionary<string, object>> _Raise;
-        private int _MonitorCount;
+        private readonly Action _Raise;
 
-        public DeviceChangeSubscription(Action<Dictionary<string, object>> raise)
+        public DeviceChangeSubscription(Action raise)
         {
             _Raise = raise;
-            lock (Machine.Sync)
-            {
-                _MonitorCount = Machine.Monitors.Count;
-            }
             Machine.MonitorsChanged += Machine_MonitorsChanged;
             Machine.SensorChanged += Machine_SensorChanged;
         }
 
         private void Machine_MonitorsChanged(int count)
         {
-            int before = Interlocked.Exchange(ref _MonitorCount, count);
-            ushort eventType = (ushort)(count > before ? 2 : count < before ? 3 : 1);
-            _Raise(Wmi.Row("EventType", eventType));
+            _Raise();
         }
 
         private void Machine_SensorChanged(MachineSensor sensor, bool arrived)
         {
-            _Raise(Wmi.Row("EventType", (ushort)(arrived ? 2 : 3)));
+            _Raise();
         }
 
         public void Dispose()
@@ -332,30 +274,25 @@ namespace System.Management
     {
         private const int _PollMilliseconds = 250;
 
-        private readonly Action<Dictionary<string, object>> _Raise;
-        private readonly RegistryKey _Hive;
-        private readonly string _HiveName;
+        private readonly Action _Raise;
         private readonly string _RootPath;
         private readonly object _Lock = new object();
         private Timer _Timer;
         private string _Last;
 
-        public RegistryTreeSubscription(WqlQuery query, Action<Dictionary<string, object>> raise)
+        public RegistryTreeSubscription(WqlQuery query, Action raise)
         {
             _Raise = raise;
-            _HiveName = query.EqualsValue("Hive") as string;
-            _RootPath = query.EqualsValue("RootPath") as string;
-            if (_HiveName == null || _RootPath == null)
+            string hive = query.EqualsValue("Hive");
+            _RootPath = query.EqualsValue("RootPath");
+            if (hive == null || _RootPath == null)
             {
                 // WMI needs both Hive and RootPath named with '=' in the WHERE clause.
                 throw new ManagementException("Unparsable query");
             }
-            switch (_HiveName.ToUpperInvariant())
+            if (!string.Equals(hive, "HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase))
             {
-                case "HKEY_LOCAL_MACHINE": _Hive = Registry.LocalMachine; break;
-                case "HKEY_USERS": _Hive = Registry.Users; break;
-                case "HKEY_CURRENT_CONFIG": _Hive = Registry.CurrentConfig; break;
-                default: throw new ManagementException("Not supported");
+                throw new ManagementException("Not supported");
             }
             _Last = Read();
             if (_Last == null)
@@ -385,7 +322,7 @@ namespace System.Management
                 if (now != _Last)
                 {
                     _Last = now;
-                    _Raise(Wmi.Row("Hive", _HiveName, "RootPath", _RootPath));
+                    _Raise();
                 }
                 _Timer.Change(_PollMilliseconds, Timeout.Infinite);
             }
@@ -394,7 +331,7 @@ namespace System.Management
         /// <summary>The watched tree as text, or null when the key does not exist.</summary>
         private string Read()
         {
-            using (RegistryKey key = _Hive.OpenSubKey(_RootPath))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(_RootPath))
             {
                 if (key == null)
                 {
@@ -413,7 +350,7 @@ namespace System.Management
                 object value = key.GetValue(name);
                 string shown = value is Array array
                     ? string.Join(",", array.Cast<object>())
-                    : Convert.ToString(value, CultureInfo.InvariantCulture);
+                    : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
                 text.Append(path).Append(':').Append(name).Append('=').Append(shown).Append('\n');
             }
             foreach (string name in key.GetSubKeyNames().OrderBy(n => n, StringComparer.OrdinalIgnoreCase))
@@ -440,18 +377,18 @@ namespace System.Management
     }
 
     /// <summary>
-    /// A parsed WQL query: SELECT (* | property list) FROM class [WITHIN seconds]
-    /// [WHERE property = literal [AND property = literal ...]].
+    /// A parsed WQL query: SELECT (* | property list) FROM class
+    /// [WHERE property = 'string' [AND property = 'string' ...]].
     /// </summary>
     internal sealed class WqlQuery
     {
         private static readonly Regex _Pattern = new Regex(
             @"^\s*SELECT\s+(?<select>\*|[A-Za-z_][\w]*(\s*,\s*[A-Za-z_][\w]*)*)\s+FROM\s+(?<class>[A-Za-z_][\w]*)" +
-            @"(\s+WITHIN\s+(?<within>\d+(\.\d+)?))?(\s+WHERE\s+(?<where>.+?))?\s*$",
+            @"(\s+WHERE\s+(?<where>.+?))?\s*$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         private static readonly Regex _Condition = new Regex(
-            @"^\s*(?<name>[A-Za-z_][\w]*)\s*=\s*(?<value>'(?:[^'\\]|\\.)*'|""(?:[^""\\]|\\.)*""|-?\d+|TRUE|FALSE)\s*$",
+            @"^\s*(?<name>[A-Za-z_][\w]*)\s*=\s*(?<value>'(?:[^'\\]|\\.)*'|""(?:[^""\\]|\\.)*"")\s*$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         private WqlQuery()
@@ -460,12 +397,10 @@ namespace System.Management
 
         public string ClassName { get; private set; }
 
-        public string Within { get; private set; }
-
         /// <summary>Selected properties; null for *.</summary>
         public List<string> Selected { get; private set; }
 
-        public List<KeyValuePair<string, object>> Conditions { get; } = new List<KeyValuePair<string, object>>();
+        public List<KeyValuePair<string, string>> Conditions { get; } = new List<KeyValuePair<string, string>>();
 
         public static WqlQuery Parse(string text)
         {
@@ -475,10 +410,6 @@ namespace System.Management
                 throw new ManagementException("Invalid query");
             }
             var query = new WqlQuery { ClassName = m.Groups["class"].Value };
-            if (m.Groups["within"].Success)
-            {
-                query.Within = m.Groups["within"].Value;
-            }
             string select = m.Groups["select"].Value;
             if (select != "*")
             {
@@ -493,28 +424,16 @@ namespace System.Management
                     {
                         throw new ManagementException("Invalid query");
                     }
-                    query.Conditions.Add(new KeyValuePair<string, object>(c.Groups["name"].Value, Literal(c.Groups["value"].Value)));
+                    query.Conditions.Add(new KeyValuePair<string, string>(c.Groups["name"].Value, Literal(c.Groups["value"].Value)));
                 }
             }
             return query;
         }
 
-        private static object Literal(string token)
+        private static string Literal(string token)
         {
-            if (token.StartsWith("'") || token.StartsWith("\""))
-            {
-                // WQL strings escape with a backslash: 'A\\B' is A\B.
-                return Regex.Replace(token.Substring(1, token.Length - 2), @"\\(.)", "$1");
-            }
-            if (string.Equals(token, "TRUE", StringComparison.OrdinalIgnoreCase))
-            {
-                return true;
-            }
-            if (string.Equals(token, "FALSE", StringComparison.OrdinalIgnoreCase))
-            {
-                return false;
-            }
-            return long.Parse(token, CultureInfo.InvariantCulture);
+            // WQL strings escape with a backslash: 'A\\B' is A\B.
+            return Regex.Replace(token.Substring(1, token.Length - 2), @"\\(.)", "$1");
         }
 
         /// <summary>Fails as WMI does when the query names a property the class does not have.</summary>
@@ -527,31 +446,15 @@ namespace System.Management
             }
         }
 
-        public object EqualsValue(string property)
+        public string EqualsValue(string property)
         {
             return Conditions.FirstOrDefault(c => string.Equals(c.Key, property, StringComparison.OrdinalIgnoreCase)).Value;
         }
 
         public bool Matches(Dictionary<string, object> properties)
         {
-            return Conditions.All(c => properties.TryGetValue(c.Key, out object value) && ValueEquals(value, c.Value));
-        }
-
-        private static bool ValueEquals(object actual, object literal)
-        {
-            if (actual is string s && literal is string l)
-            {
-                return string.Equals(s, l, StringComparison.OrdinalIgnoreCase);
-            }
-            if (actual is bool b && literal is bool lb)
-            {
-                return b == lb;
-            }
-            if (actual != null && !(actual is string) && !(actual is bool) && literal is long n)
-            {
-                return Convert.ToInt64(actual, CultureInfo.InvariantCulture) == n;
-            }
-            return false;
+            return Conditions.All(c => properties.TryGetValue(c.Key, out object value)
+                && string.Equals(Convert.ToString(value), c.Value, StringComparison.OrdinalIgnoreCase));
         }
 
         public Dictionary<string, object> Project(Dictionary<string, object> properties)

@@ -8,18 +8,12 @@ namespace System.ServiceProcess
     public enum ServiceControllerStatus
     {
         Stopped = 1,
-        StartPending = 2,
-        StopPending = 3,
         Running = 4,
-        ContinuePending = 5,
-        PausePending = 6,
         Paused = 7,
     }
 
     public enum ServiceStartMode
     {
-        Boot = 0,
-        System = 1,
         Automatic = 2,
         Manual = 3,
         Disabled = 4,
@@ -110,14 +104,6 @@ namespace System.ServiceProcess
                 Output.Print("service", $"{service.Name} {status}");
                 Machine.RaiseServiceChanged(service);
             }
-        }
-
-        public void Refresh()
-        {
-        }
-
-        public void Close()
-        {
         }
 
         public void Dispose()
