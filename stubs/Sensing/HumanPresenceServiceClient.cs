@@ -3,7 +3,6 @@
 // (Stubs.Sensing.SensingService) with the names its callers in the plugin use.
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using Stubs.Sensing;
 
 namespace HumanPresenceServiceClient
@@ -146,8 +145,16 @@ namespace HumanPresenceServiceClient
     }
 
     /// <summary>A link of the application to the service; the callback gets responses, events and errors.</summary>
-    public class ClientBackendLink : SensingLink<FeatureType, FeatureProperty, SettingsAccessType, FeatureSetting>
+    public class ClientBackendLink : SensingLink<FeatureType, FeatureProperty, SettingsAccessType, FeatureSetting, ErrorType>
     {
+        /// <summary>The service's event names (see SensingService.Raise) and this library's events for them.</summary>
+        private static readonly Dictionary<string, (FeatureType Feature, EventType Event)> _Events = new Dictionary<string, (FeatureType, EventType)>
+        {
+            ["wal"] = (FeatureType.LockOnLeave, EventType.WalEvent),
+            ["woa"] = (FeatureType.WakeOnApproach, EventType.WoaEvent),
+            ["display"] = (FeatureType.Application, EventType.DisplayConnected),
+        };
+
         private readonly IFeatureCallback _Callback;
 
         public ClientBackendLink(IFeatureCallback applicationCallback) : base("IUAS", "InstantgoService")
@@ -156,118 +163,37 @@ namespace HumanPresenceServiceClient
             Open();
         }
 
-        public Task<FeatureSetting> GetOptions(FeatureType featureType, SettingsAccessType settingsAccessType)
+        protected override (string Name, FeatureType Feature, Func<SensingOptions> Create)[] Features { get; } =
         {
-            return ReadOptions(featureType, settingsAccessType);
-        }
-
-        /// <summary>Reads the global options.</summary>
-        public Task<FeatureSetting> GetOptions(FeatureType featureType)
-        {
-            return ReadOptions(featureType, SettingsAccessType.Global);
-        }
-
-        protected Task SetOption(FeatureType featureType, FeatureProperty property, object propertyValue, SettingsAccessType settingsAccessType)
-        {
-            return WriteOption(featureType, property, propertyValue, settingsAccessType);
-        }
-
-        protected void Enable(FeatureType featureType)
-        {
-            SetFeature(featureType, true);
-        }
-
-        protected void Disable(FeatureType featureType)
-        {
-            SetFeature(featureType, false);
-        }
-
-        protected override string FeatureOf(FeatureType feature)
-        {
-            switch (feature)
-            {
-                case FeatureType.LockOnLeave: return "Lock";
-                case FeatureType.WakeOnApproach: return "Wake";
-                case FeatureType.NoLockOnPresence: return "NoLockOnPresence";
-                case FeatureType.Application: return "Application";
-                default: return null;
-            }
-        }
-
-        protected override FeatureType FeatureFor(string feature)
-        {
-            switch (feature)
-            {
-                case "Lock": return FeatureType.LockOnLeave;
-                case "Wake": return FeatureType.WakeOnApproach;
-                case "NoLockOnPresence": return FeatureType.NoLockOnPresence;
-                default: return FeatureType.Application;
-            }
-        }
-
-        protected override SensingScope ScopeOf(SettingsAccessType access)
-        {
-            return access == SettingsAccessType.Local ? SensingScope.Local : SensingScope.Global;
-        }
-
-        public override SensingOptions Create(string feature)
-        {
-            switch (feature)
-            {
-                case "Lock": return new LockFeatures();
-                case "Wake": return new WakeFeatures();
-                case "NoLockOnPresence": return new NoLockOnPresenceFeatures();
-                case "Application": return new ApplicationFeatures();
-                default: return null;
-            }
-        }
+            ("Lock", FeatureType.LockOnLeave, () => new LockFeatures()),
+            ("Wake", FeatureType.WakeOnApproach, () => new WakeFeatures()),
+            ("NoLockOnPresence", FeatureType.NoLockOnPresence, () => new NoLockOnPresenceFeatures()),
+            ("Application", FeatureType.Application, () => new ApplicationFeatures()),
+        };
 
         public override bool DeliverEvent(string name)
         {
-            switch (name)
-            {
-                case "wal":
-                    _Callback.OnEvent(FeatureType.LockOnLeave, EventType.WalEvent, null);
-                    return true;
-                case "woa":
-                    _Callback.OnEvent(FeatureType.WakeOnApproach, EventType.WoaEvent, null);
-                    return true;
-                case "display":
-                    _Callback.OnEvent(FeatureType.Application, EventType.DisplayConnected, null);
-                    return true;
-                default:
-                    return false;
-            }
-        }
-
-        private static ErrorType? ErrorOf(string kind)
-        {
-            if (Enum.TryParse(kind, true, out ErrorType errorType))
-            {
-                return errorType;
-            }
-            return null;
-        }
-
-        protected override bool ReportError(FeatureType feature, string kind, string description)
-        {
-            ErrorType? errorType = ErrorOf(kind);
-            if (errorType == null)
+            if (!_Events.TryGetValue(name, out var e))
             {
                 return false;
             }
-            _Callback.OnError(feature, new Error(errorType.Value, description));
+            _Callback.OnEvent(e.Feature, e.Event, null);
             return true;
-        }
-
-        protected override Exception ErrorFor(string kind, string description)
-        {
-            return new ErrorException(ErrorOf(kind) ?? ErrorType.InvalidArgument, description);
         }
 
         protected override void ReportSuccess(FeatureType feature, bool enabled)
         {
             _Callback.OnSuccess(feature, enabled ? ResponseType.Enabled : ResponseType.Disabled);
+        }
+
+        protected override void ReportError(FeatureType feature, ErrorType error, string description)
+        {
+            _Callback.OnError(feature, new Error(error, description));
+        }
+
+        protected override Exception ErrorFor(ErrorType error, string description)
+        {
+            return new ErrorException(error, description);
         }
     }
 }

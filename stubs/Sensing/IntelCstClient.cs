@@ -3,7 +3,6 @@
 // (Stubs.Sensing.SensingService) with the names its callers in the plugin use.
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using Stubs.Sensing;
 
 namespace Intel.Cst.Client
@@ -199,8 +198,21 @@ namespace Intel.Cst.Client
     }
 
     /// <summary>A link of the application to the service; the callback gets responses, events and errors.</summary>
-    public class ClientBackendLink : SensingLink<FeatureType, FeatureProperty, SettingsAccessType, FeatureSetting>
+    public class ClientBackendLink : SensingLink<FeatureType, FeatureProperty, SettingsAccessType, FeatureSetting, ErrorType>
     {
+        /// <summary>The service's event names (see SensingService.Raise) and this library's events for them.</summary>
+        private static readonly Dictionary<string, (FeatureType Feature, EventType Event)> _Events = new Dictionary<string, (FeatureType, EventType)>
+        {
+            ["wal"] = (FeatureType.LockOnLeaveEx, EventType.WalkAwayLock),
+            ["woa"] = (FeatureType.WakeOnApproachEx, EventType.WakeOnApproach),
+            ["display"] = (FeatureType.Application, EventType.ExternalMonitor),
+            ["dimmed"] = (FeatureType.AdaptiveDimming, EventType.ScreenDimmed),
+            ["undimmed"] = (FeatureType.AdaptiveDimming, EventType.ScreenUndimmed),
+            ["onlooker"] = (FeatureType.OnlookerDetection, EventType.OnlookerDetected),
+            ["onlooker-frequent"] = (FeatureType.OnlookerDetection, EventType.FrequentOnlookerDetected),
+            ["onlooker-left"] = (FeatureType.OnlookerDetection, EventType.OnlookerLeft),
+        };
+
         private readonly IFeatureCallback _Callback;
 
         /// <param name="context">Not used by the stand-in; the plugin passes null.</param>
@@ -210,141 +222,39 @@ namespace Intel.Cst.Client
             Open();
         }
 
-        public Task<FeatureSetting> GetOptions(FeatureType featureType, SettingsAccessType settingsAccessType)
+        protected override (string Name, FeatureType Feature, Func<SensingOptions> Create)[] Features { get; } =
         {
-            return ReadOptions(featureType, settingsAccessType);
-        }
-
-        /// <summary>Reads the global options.</summary>
-        public Task<FeatureSetting> GetOptions(FeatureType featureType)
-        {
-            return ReadOptions(featureType, SettingsAccessType.Global);
-        }
-
-        protected Task SetOption(FeatureType featureType, FeatureProperty property, object propertyValue, SettingsAccessType settingsAccessType)
-        {
-            return WriteOption(featureType, property, propertyValue, settingsAccessType);
-        }
-
-        protected void Enable(FeatureType featureType)
-        {
-            SetFeature(featureType, true);
-        }
-
-        protected void Disable(FeatureType featureType)
-        {
-            SetFeature(featureType, false);
-        }
-
-        protected override string FeatureOf(FeatureType feature)
-        {
-            switch (feature)
-            {
-                case FeatureType.LockOnLeaveEx: return "Lock";
-                case FeatureType.WakeOnApproachEx: return "Wake";
-                case FeatureType.NoLockOnPresence: return "NoLockOnPresence";
-                case FeatureType.AdaptiveDimming: return "AdaptiveDimming";
-                case FeatureType.OnlookerDetection: return "Onlooker";
-                case FeatureType.Application: return "Application";
-                default: return null;
-            }
-        }
-
-        protected override FeatureType FeatureFor(string feature)
-        {
-            switch (feature)
-            {
-                case "Lock": return FeatureType.LockOnLeaveEx;
-                case "Wake": return FeatureType.WakeOnApproachEx;
-                case "NoLockOnPresence": return FeatureType.NoLockOnPresence;
-                case "AdaptiveDimming": return FeatureType.AdaptiveDimming;
-                case "Onlooker": return FeatureType.OnlookerDetection;
-                default: return FeatureType.Application;
-            }
-        }
-
-        protected override SensingScope ScopeOf(SettingsAccessType access)
-        {
-            // Default (the settings in effect) is answered from the global scope, where the
-            // application writes its settings.
-            return access == SettingsAccessType.Local ? SensingScope.Local : SensingScope.Global;
-        }
-
-        public override SensingOptions Create(string feature)
-        {
-            switch (feature)
-            {
-                case "Lock": return new LockFeatures();
-                case "Wake": return new WakeFeatures();
-                case "NoLockOnPresence": return new NoLockOnPresenceFeatures();
-                case "AdaptiveDimming": return new AdaptiveDimmingFeatures();
-                case "Onlooker": return new OnlookerDetectionFeatures();
-                case "Application": return new ApplicationFeatures();
-                default: return null;
-            }
-        }
+            ("Lock", FeatureType.LockOnLeaveEx, () => new LockFeatures()),
+            ("Wake", FeatureType.WakeOnApproachEx, () => new WakeFeatures()),
+            ("NoLockOnPresence", FeatureType.NoLockOnPresence, () => new NoLockOnPresenceFeatures()),
+            ("AdaptiveDimming", FeatureType.AdaptiveDimming, () => new AdaptiveDimmingFeatures()),
+            ("Onlooker", FeatureType.OnlookerDetection, () => new OnlookerDetectionFeatures()),
+            ("Application", FeatureType.Application, () => new ApplicationFeatures()),
+        };
 
         public override bool DeliverEvent(string name)
         {
-            switch (name)
-            {
-                case "wal":
-                    _Callback.OnEvent(FeatureType.LockOnLeaveEx, EventType.WalkAwayLock, null);
-                    return true;
-                case "woa":
-                    _Callback.OnEvent(FeatureType.WakeOnApproachEx, EventType.WakeOnApproach, null);
-                    return true;
-                case "display":
-                    _Callback.OnEvent(FeatureType.Application, EventType.ExternalMonitor, null);
-                    return true;
-                case "dimmed":
-                    _Callback.OnEvent(FeatureType.AdaptiveDimming, EventType.ScreenDimmed, null);
-                    return true;
-                case "undimmed":
-                    _Callback.OnEvent(FeatureType.AdaptiveDimming, EventType.ScreenUndimmed, null);
-                    return true;
-                case "onlooker":
-                    _Callback.OnEvent(FeatureType.OnlookerDetection, EventType.OnlookerDetected, null);
-                    return true;
-                case "onlooker-frequent":
-                    _Callback.OnEvent(FeatureType.OnlookerDetection, EventType.FrequentOnlookerDetected, null);
-                    return true;
-                case "onlooker-left":
-                    _Callback.OnEvent(FeatureType.OnlookerDetection, EventType.OnlookerLeft, null);
-                    return true;
-                default:
-                    return false;
-            }
-        }
-
-        private static ErrorType? ErrorOf(string kind)
-        {
-            if (Enum.TryParse(kind, true, out ErrorType errorType))
-            {
-                return errorType;
-            }
-            return null;
-        }
-
-        protected override bool ReportError(FeatureType feature, string kind, string description)
-        {
-            ErrorType? errorType = ErrorOf(kind);
-            if (errorType == null)
+            if (!_Events.TryGetValue(name, out var e))
             {
                 return false;
             }
-            _Callback.OnError(feature, new Error(errorType.Value, description));
+            _Callback.OnEvent(e.Feature, e.Event, null);
             return true;
-        }
-
-        protected override Exception ErrorFor(string kind, string description)
-        {
-            return new ErrorException(ErrorOf(kind) ?? ErrorType.InvalidArgument, description);
         }
 
         protected override void ReportSuccess(FeatureType feature, bool enabled)
         {
             _Callback.OnSuccess(feature, enabled ? ResponseType.Enable : ResponseType.Disable);
+        }
+
+        protected override void ReportError(FeatureType feature, ErrorType error, string description)
+        {
+            _Callback.OnError(feature, new Error(error, description));
+        }
+
+        protected override Exception ErrorFor(ErrorType error, string description)
+        {
+            return new ErrorException(error, description);
         }
     }
 }
