@@ -10,9 +10,7 @@ namespace Torritix.Asimov.Logger
     public interface ILog
     {
         void Debug(object message);
-        void Debug(object message, Exception exception);
         void Info(object message);
-        void Info(object message, Exception exception);
         void Warn(object message);
         void Warn(object message, Exception exception);
         void Error(object message);
@@ -59,9 +57,7 @@ namespace Torritix.Asimov.Logger
             }
 
             public void Debug(object message) => Write("DEBUG", _Name, message, null);
-            public void Debug(object message, Exception exception) => Write("DEBUG", _Name, message, exception);
             public void Info(object message) => Write("INFO", _Name, message, null);
-            public void Info(object message, Exception exception) => Write("INFO", _Name, message, exception);
             public void Warn(object message) => Write("WARN", _Name, message, null);
             public void Warn(object message, Exception exception) => Write("WARN", _Name, message, exception);
             public void Error(object message) => Write("ERROR", _Name, message, null);

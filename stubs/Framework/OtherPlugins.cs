@@ -80,12 +80,6 @@ namespace Stubs
     {
         private readonly Dictionary<string, Toast> _Shown = new Dictionary<string, Toast>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>The toasts shown now.</summary>
-        public IReadOnlyList<Toast> Shown
-        {
-            get { lock (_Shown) { return _Shown.Values.ToList(); } }
-        }
-
         public ToastAddRemoveResult Add(Toast toast)
         {
             if (string.Equals(Machine.GetSetting("IToast.State"), bool.FalseString, StringComparison.OrdinalIgnoreCase))

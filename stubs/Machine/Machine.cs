@@ -225,10 +225,5 @@ namespace Stubs
         {
             get { lock (_Records) { return new List<string>(_Records); } }
         }
-
-        public static void Clear()
-        {
-            lock (_Records) { _Records.Clear(); }
-        }
     }
 }
