@@ -52,7 +52,7 @@ namespace Stubs
         /// <summary>Who the host's requests come from.</summary>
         public static readonly ClientInfo HostClient = new ClientInfo("Host", "1.0");
 
-        public Agent(string serviceName = "TorritixOptimizer")
+        public Agent(string serviceName)
         {
             ServiceName = serviceName;
         }
@@ -240,17 +240,14 @@ namespace Stubs
             }
         }
 
-        public void Session(string change, string user = null)
+        public void Session(string change, string user)
         {
             SessionChangeEventType reason;
             switch (change?.ToLowerInvariant())
             {
                 case "lock": reason = SessionChangeEventType.Lock; break;
                 case "logoff": reason = SessionChangeEventType.Logoff; Machine.LoggedOnUser = null; break;
-                case "logon":
-                    reason = SessionChangeEventType.Logon;
-                    Machine.LoggedOnUser = user ?? Machine.LoggedOnUser ?? "user";
-                    break;
+                case "logon": reason = SessionChangeEventType.Logon; Machine.LoggedOnUser = user; break;
                 default: throw new ArgumentException($"Unknown session change '{change}' (lock, logoff, logon).");
             }
             Raise(new SessionChangeEventArgs(reason, Machine.LoggedOnUser));

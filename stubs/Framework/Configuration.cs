@@ -198,11 +198,11 @@ namespace Torritix.Asimov.Configuration
         /// <summary>
         /// Persists the configuration class <paramref name="type"/> through the selector: the
         /// stored values are loaded now (a broken file throws), values not read yet come from them,
-        /// and with <paramref name="autoSave"/> every change is written at once.
+        /// and every change is written at once (all callers pass <paramref name="autoSave"/> true).
         /// </summary>
         public static void Configure(Type type, IConfigSelector selector, bool autoSave)
         {
-            GetStore(type).Attach(selector, autoSave);
+            GetStore(type).Attach(selector);
         }
 
         /// <summary>Writes the stored values of the configuration class now.</summary>
@@ -217,16 +217,14 @@ namespace Torritix.Asimov.Configuration
     {
         private readonly Dictionary<string, object> _Values = new Dictionary<string, object>();
         private IConfigSelector _Selector;
-        private bool _AutoSave;
 
-        public void Attach(IConfigSelector selector, bool autoSave)
+        public void Attach(IConfigSelector selector)
         {
             selector.Load();
             lock (_Values)
             {
                 _Values.Clear();
                 _Selector = selector;
-                _AutoSave = autoSave;
             }
         }
 
@@ -256,10 +254,7 @@ namespace Torritix.Asimov.Configuration
                 if (_Selector != null)
                 {
                     _Selector.Write(name, ToText(value));
-                    if (_AutoSave)
-                    {
-                        _Selector.Save();
-                    }
+                    _Selector.Save();
                 }
             }
         }

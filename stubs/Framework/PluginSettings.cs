@@ -14,6 +14,7 @@ using Torritix.Asimov.Configuration.Selector;
 using Torritix.Asimov.Configuration.Storage;
 using Torritix.Asimov.Logger;
 using Torritix.Enterprise.Client.Framework.Contract;
+using Torritix.Enterprise.Client.Framework.Configuration;
 using Torritix.Enterprise.Client.Framework.Contract.Settings;
 using Torritix.Enterprise.Client.Framework.Core;
 using Torritix.Enterprise.Client.Framework.Request;
@@ -47,17 +48,13 @@ namespace Torritix.Enterprise.Client.Framework.Settings
     {
         private readonly Dictionary<string, PropertyInfo> _Properties;
 
-        /// <param name="persist">Whether the values are kept in the data folder across runs.</param>
+        /// <param name="persist">Whether the values are kept in the data folder across runs (the stand-in always keeps them: its caller passes true).</param>
         public StaticSettingsHandler(bool persist)
         {
             _Properties = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Static)
                 .Where(p => typeof(ConfigItem).IsAssignableFrom(p.PropertyType))
                 .ToDictionary(p => p.Name, StringComparer.OrdinalIgnoreCase);
-            if (persist)
-            {
-                string file = ApplicationData.GetLocalPathName(typeof(T).FullName + ".cfg");
-                ConfigManager.Configure(typeof(T), new FirstReadLastWriteSelector(new XmlFileStorage(file)), true);
-            }
+            new ConfigurationHandler<T>().Configure();
         }
 
         private ConfigItem Item(string name) => (ConfigItem)_Properties[name].GetValue(null);
@@ -92,14 +89,12 @@ namespace Torritix.Enterprise.Client.Framework.Settings
     public class ProxySettingsHandler : SettingsRequestHandler
     {
         private readonly Dictionary<string, ProxySettingsItem> _Items;
-        private readonly Func<bool> _IsAvailable;
 
         /// <param name="items">The settings.</param>
-        /// <param name="isAvailable">When given and false, requests to these settings fail as not available.</param>
+        /// <param name="isAvailable">Not used by the stand-in: its caller passes null (always available).</param>
         public ProxySettingsHandler(ProxySettingsItem[] items, Func<bool> isAvailable)
         {
             _Items = items.ToDictionary(i => i.Name.ToString(), StringComparer.OrdinalIgnoreCase);
-            _IsAvailable = isAvailable;
         }
 
         internal override IEnumerable<string> Names => _Items.Keys;
@@ -111,10 +106,6 @@ namespace Torritix.Enterprise.Client.Framework.Settings
         internal override Result SetValue(string name, string value, out string canonical)
         {
             canonical = value;
-            if (_IsAvailable != null && !_IsAvailable())
-            {
-                return SettingsChangeResult.Fail(FailCode.SettingNotAvailable);
-            }
             return _Items[name].Setter(value) ?? SettingsChangeResult.Fail(FailCode.Failed);
         }
     }
