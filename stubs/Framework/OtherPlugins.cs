@@ -3,8 +3,8 @@
 // work over Stubs.Machine and print what reaches them (prefixes of shared/HOST.md).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
+using Torritix.Asimov.Configuration;
 using Torritix.Enterprise.Client.Framework.Contract;
 using Torritix.Enterprise.Client.Framework.Contract.ClientAnnunciator;
 using Torritix.Enterprise.Client.Framework.Contract.Common;
@@ -17,6 +17,7 @@ using Torritix.Enterprise.Client.Framework.Contract.Toast;
 using Torritix.Enterprise.Client.Framework.Contract.UwpClientAnnunciator;
 using Torritix.Enterprise.Client.Framework.Plugin;
 using Torritix.Enterprise.Client.Framework.Request.Contract;
+using Torritix.Enterprise.Client.Framework.Settings;
 
 namespace Stubs
 {
@@ -57,6 +58,12 @@ namespace Stubs
             Output.Print("notify", $"all {eventType}{Arguments(args)}");
         }
 
+        /// <summary>Whether the machine setting <paramref name="name"/> is "True" or "False" as <paramref name="value"/> says.</summary>
+        internal static bool SettingIs(string name, bool value)
+        {
+            return string.Equals(Machine.GetSetting(name), value.ToString(), StringComparison.OrdinalIgnoreCase);
+        }
+
         internal static string Arguments(IEnumerable<NotificationArgument> args)
         {
             return args == null || !args.Any() ? string.Empty : " " + string.Join(" ", args);
@@ -82,7 +89,7 @@ namespace Stubs
 
         public ToastAddRemoveResult Add(Toast toast)
         {
-            if (string.Equals(Machine.GetSetting("IToast.State"), bool.FalseString, StringComparison.OrdinalIgnoreCase))
+            if (OtherPlugins.SettingIs("IToast.State", false))
             {
                 Output.Print("toast", $"add {toast.FriendlyName} failed: the toast plugin is off");
                 return ToastAddRemoveResult.Failed;
@@ -135,7 +142,7 @@ namespace Stubs
     {
         public PluginStateInfo GetPluginState()
         {
-            bool enabled = string.Equals(Machine.GetSetting("INetwork.State"), bool.TrueString, StringComparison.OrdinalIgnoreCase);
+            bool enabled = OtherPlugins.SettingIs("INetwork.State", true);
             var state = new PluginStateInfo(enabled ? PluginState.Active : PluginState.Disabled);
             Output.Print("network", $"plugin state {state}");
             return state;
@@ -158,7 +165,7 @@ namespace Stubs
     {
         public bool IsSetSafeScreenSupported()
         {
-            bool supported = string.Equals(Machine.GetSetting("IPrivacy.SetSafeScreenSupported"), bool.TrueString, StringComparison.OrdinalIgnoreCase);
+            bool supported = OtherPlugins.SettingIs("IPrivacy.SetSafeScreenSupported", true);
             Output.Print("privacy", $"IsSetSafeScreenSupported: {supported}");
             return supported;
         }
@@ -196,19 +203,21 @@ namespace Stubs
             {
                 return plugin.PluginSettings.SetValue(name.LastPart, value);
             }
-            string text = Convert.ToString(value, CultureInfo.InvariantCulture);
-            if (Machine.GetSetting(name.ToString()) == null)
+            string fullName = name.ToString();
+            string prefix = OtherPlugins.PrefixOf(fullName);
+            string text = ConfigStore.ToText(value);
+            if (Machine.GetSetting(fullName) == null)
             {
-                Output.Print(OtherPlugins.PrefixOf(name.ToString()), $"set {name} = {text}: no such setting");
-                return SettingsChangeResult.Fail(FailCode.SettingNotAvailable, new DisplayableValue<string>($"There is no setting {name}."));
+                Output.Print(prefix, $"set {name} = {text}: no such setting");
+                return PluginSettings.NoSuchSetting(name);
             }
-            if (Machine.IsReadOnlySetting(name.ToString()))
+            if (Machine.IsReadOnlySetting(fullName))
             {
-                Output.Print(OtherPlugins.PrefixOf(name.ToString()), $"set {name} = {text}: refused, read-only");
+                Output.Print(prefix, $"set {name} = {text}: refused, read-only");
                 return SettingsChangeResult.Fail(FailCode.Failed, new DisplayableValue<string>($"The setting {name} is read-only."));
             }
-            Machine.SetSetting(name.ToString(), text);
-            Output.Print(OtherPlugins.PrefixOf(name.ToString()), $"set {name} = {text}");
+            Machine.SetSetting(fullName, text);
+            Output.Print(prefix, $"set {name} = {text}");
             return SettingsChangeResult.Success();
         }
     }

@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using Torritix.Asimov.Configuration;
@@ -214,16 +213,11 @@ namespace Torritix.Enterprise.Client.Framework.Settings
             }
         }
 
-        private static string ToText(object value)
-        {
-            return value == null ? string.Empty : Convert.ToString(value, CultureInfo.InvariantCulture);
-        }
-
         private static SettingsValue ReadValue(SettingsRequestHandler handler, string name)
         {
             try
             {
-                string text = ToText(handler.GetValue(name));
+                string text = ConfigStore.ToText(handler.GetValue(name));
                 return new SettingsValue(text, text);
             }
             catch (Exception ex)
@@ -259,7 +253,7 @@ namespace Torritix.Enterprise.Client.Framework.Settings
         {
             if (!TryFind(name, out SettingsRequestHandler handler, out string local))
             {
-                return SettingsChangeResult.Fail(FailCode.SettingNotAvailable, new DisplayableValue<string>($"There is no setting {name}."));
+                return NoSuchSetting(name);
             }
             SettingsItemMetadata metadata = Metadata(handler, local);
             if (RequestContext.IsExternal(out ExternalRequestContext context) && (metadata.IsLocked || metadata.IsReadOnly))
@@ -268,7 +262,7 @@ namespace Torritix.Enterprise.Client.Framework.Settings
                     new DisplayableValue<string>($"Setting {local} is {(metadata.IsLocked ? "locked" : "read-only")}."));
             }
 
-            string valueTo = value is bool b ? (b ? bool.TrueString : bool.FalseString) : ToText(value);
+            string valueTo = value is bool b ? (b ? bool.TrueString : bool.FalseString) : ConfigStore.ToText(value);
             SettingsValue valueFrom = ReadValue(handler, local);
             SettingsName settingName = local;
             try
@@ -307,7 +301,7 @@ namespace Torritix.Enterprise.Client.Framework.Settings
         {
             if (!TryFind(name, out SettingsRequestHandler handler, out string local))
             {
-                return SettingsChangeResult.Fail(FailCode.SettingNotAvailable, new DisplayableValue<string>($"There is no setting {name}."));
+                return NoSuchSetting(name);
             }
             SettingsName settingName = local;
             try
@@ -336,6 +330,11 @@ namespace Torritix.Enterprise.Client.Framework.Settings
                 _Logger.Error($"A MetadataChanged handler of {local} failed.", ex);
             }
             return SettingsChangeResult.Success();
+        }
+
+        internal static Result NoSuchSetting(SettingsName name)
+        {
+            return SettingsChangeResult.Fail(FailCode.SettingNotAvailable, new DisplayableValue<string>($"There is no setting {name}."));
         }
 
         private static SettingsBaseItemMetadata Merge(SettingsBaseItemMetadata earlier, SettingsBaseItemMetadata later)
