@@ -138,21 +138,12 @@ namespace Torritix.Client.Framework.Helper
 
         public bool DisableService(string serviceName)
         {
-            ServiceController.SetStartMode(serviceName, ServiceStartMode.Disabled);
-            return true;
+            return SetServiceStartMode(serviceName, ServiceStartMode.Disabled);
         }
 
         public bool StartService(string serviceName, int timeoutSeconds)
         {
-            using (var controller = new ServiceController(serviceName))
-            {
-                if (controller.Status != ServiceControllerStatus.Running)
-                {
-                    controller.Start();
-                    controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(timeoutSeconds));
-                }
-                return true;
-            }
+            return Bring(serviceName, ServiceControllerStatus.Running, c => c.Start(), timeoutSeconds);
         }
 
         public Task<bool> StartServiceAsync(string serviceName, int timeoutSeconds)
@@ -162,12 +153,18 @@ namespace Torritix.Client.Framework.Helper
 
         public bool StopService(string serviceName, int timeoutSeconds)
         {
+            return Bring(serviceName, ServiceControllerStatus.Stopped, c => c.Stop(), timeoutSeconds);
+        }
+
+        /// <summary>Unless the service already has the status <paramref name="target"/>, runs <paramref name="change"/> and waits for it.</summary>
+        private static bool Bring(string serviceName, ServiceControllerStatus target, Action<ServiceController> change, int timeoutSeconds)
+        {
             using (var controller = new ServiceController(serviceName))
             {
-                if (controller.Status != ServiceControllerStatus.Stopped)
+                if (controller.Status != target)
                 {
-                    controller.Stop();
-                    controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(timeoutSeconds));
+                    change(controller);
+                    controller.WaitForStatus(target, TimeSpan.FromSeconds(timeoutSeconds));
                 }
                 return true;
             }

@@ -31,7 +31,8 @@ namespace Stubs
     /// </summary>
     public static class Machine
     {
-        private static readonly object _Lock = new object();
+        /// <summary>Lock of the machine's lists (the stand-ins hold it while they read or change them).</summary>
+        public static object Sync { get; } = new object();
 
         public static List<string> DeviceIds { get; } = new List<string>();
         public static List<string> Monitors { get; } = new List<string>();
@@ -63,8 +64,6 @@ namespace Stubs
             ServiceChanged?.Invoke(service);
         }
 
-        public static object Sync => _Lock;
-
         /// <summary>
         /// Reads a machine file and replaces the current machine with it. Without a data folder in
         /// the file, each machine file gets one of its own (named after the file), so that registry
@@ -84,7 +83,7 @@ namespace Stubs
 
         private static void Parse(XElement root)
         {
-            lock (_Lock)
+            lock (Sync)
             {
                 DeviceIds.Clear(); Monitors.Clear(); Sensors.Clear(); Services.Clear();
                 Settings.Clear(); ReadOnlySettings.Clear(); Networks.Clear(); Calls.Clear(); VoipApplications.Clear();
@@ -133,7 +132,7 @@ namespace Stubs
 
         public static MachineService FindService(string name)
         {
-            lock (_Lock)
+            lock (Sync)
             {
                 return Services.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
             }
@@ -141,7 +140,7 @@ namespace Stubs
 
         public static string GetSetting(string name)
         {
-            lock (_Lock)
+            lock (Sync)
             {
                 return Settings.TryGetValue(name, out var value) ? value : null;
             }
@@ -149,7 +148,7 @@ namespace Stubs
 
         public static bool IsReadOnlySetting(string name)
         {
-            lock (_Lock)
+            lock (Sync)
             {
                 return ReadOnlySettings.Contains(name);
             }
@@ -157,7 +156,7 @@ namespace Stubs
 
         public static void SetSetting(string name, string value)
         {
-            lock (_Lock)
+            lock (Sync)
             {
                 Settings[name] = value;
             }
@@ -166,7 +165,7 @@ namespace Stubs
         /// <summary>A sensor arrives; raises <see cref="SensorChanged"/>.</summary>
         public static void AttachSensor(MachineSensor sensor)
         {
-            lock (_Lock)
+            lock (Sync)
             {
                 Sensors.Add(sensor);
             }
@@ -177,7 +176,7 @@ namespace Stubs
         public static void DetachSensor(string id)
         {
             MachineSensor sensor;
-            lock (_Lock)
+            lock (Sync)
             {
                 sensor = Sensors.FirstOrDefault(s => s.Id == id);
                 if (sensor == null)
@@ -192,7 +191,7 @@ namespace Stubs
         /// <summary>Sets the number of connected monitors; raises <see cref="MonitorsChanged"/>.</summary>
         public static void SetMonitorCount(int count)
         {
-            lock (_Lock)
+            lock (Sync)
             {
                 while (Monitors.Count > count) Monitors.RemoveAt(Monitors.Count - 1);
                 while (Monitors.Count < count) Monitors.Add("Monitor" + (Monitors.Count + 1));
