@@ -38,7 +38,6 @@ namespace ProximitySensorHelper.Sensors
 
         private readonly object _Lock = new object();
         private SensorLeaveEventHandler _SensorLeave;
-        private bool _Subscribed;
 
         internal Sensor(MachineSensor machineSensor)
         {
@@ -67,22 +66,23 @@ namespace ProximitySensorHelper.Sensors
             {
                 lock (_Lock)
                 {
-                    _SensorLeave += value;
-                    if (!_Subscribed)
+                    // The machine's event is listened to while this sensor has handlers.
+                    if (_SensorLeave == null)
                     {
                         Machine.SensorChanged += Machine_SensorChanged;
-                        _Subscribed = true;
                     }
+                    _SensorLeave += value;
                 }
             }
             remove
             {
                 lock (_Lock)
                 {
+                    bool had = _SensorLeave != null;
                     _SensorLeave -= value;
-                    if (_SensorLeave == null)
+                    if (had && _SensorLeave == null)
                     {
-                        DisableEvents();
+                        Machine.SensorChanged -= Machine_SensorChanged;
                     }
                 }
             }
@@ -93,10 +93,9 @@ namespace ProximitySensorHelper.Sensors
         {
             lock (_Lock)
             {
-                if (_Subscribed)
+                if (_SensorLeave != null)
                 {
                     Machine.SensorChanged -= Machine_SensorChanged;
-                    _Subscribed = false;
                 }
                 _SensorLeave = null;
             }
@@ -184,7 +183,6 @@ namespace ProximitySensorHelper.Sensors
     {
         private static readonly object _Lock = new object();
         private static SensorEnterEventHandler _SensorEnter;
-        private static bool _Subscribed;
 
         /// <summary>Raised when a sensor arrives on the machine.</summary>
         public static event SensorEnterEventHandler SensorEnter
@@ -193,23 +191,23 @@ namespace ProximitySensorHelper.Sensors
             {
                 lock (_Lock)
                 {
-                    _SensorEnter += value;
-                    if (!_Subscribed)
+                    // The machine's event is listened to while there are handlers.
+                    if (_SensorEnter == null)
                     {
                         Machine.SensorChanged += Machine_SensorChanged;
-                        _Subscribed = true;
                     }
+                    _SensorEnter += value;
                 }
             }
             remove
             {
                 lock (_Lock)
                 {
+                    bool had = _SensorEnter != null;
                     _SensorEnter -= value;
-                    if (_SensorEnter == null && _Subscribed)
+                    if (had && _SensorEnter == null)
                     {
                         Machine.SensorChanged -= Machine_SensorChanged;
-                        _Subscribed = false;
                     }
                 }
             }
