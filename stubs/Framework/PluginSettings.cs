@@ -339,12 +339,8 @@ namespace Torritix.Enterprise.Client.Framework.Settings
 
         private static SettingsBaseItemMetadata Merge(SettingsBaseItemMetadata earlier, SettingsBaseItemMetadata later)
         {
-            return new SettingsBaseItemMetadata(
-                later.Description.HasValue ? later.Description : earlier.Description,
-                later.Values.HasValue ? later.Values : earlier.Values,
-                later.IsReadOnly.HasValue ? later.IsReadOnly : earlier.IsReadOnly,
-                later.IsHidden.HasValue ? later.IsHidden : earlier.IsHidden,
-                later.IsLocked.HasValue ? later.IsLocked : earlier.IsLocked);
+            return new SettingsBaseItemMetadata(later.Description.Or(earlier.Description), later.Values.Or(earlier.Values),
+                later.IsReadOnly.Or(earlier.IsReadOnly), later.IsHidden.Or(earlier.IsHidden), later.IsLocked.Or(earlier.IsLocked));
         }
     }
 }

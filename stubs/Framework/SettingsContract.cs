@@ -70,12 +70,8 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Settings
         /// <summary>This metadata with the fields that <paramref name="change"/> carries replaced.</summary>
         public SettingsItemMetadata With(SettingsBaseItemMetadata change)
         {
-            return new SettingsItemMetadata(
-                change.Description.HasValue ? change.Description.Value : Description,
-                change.Values.HasValue ? change.Values.Value : Values,
-                change.IsReadOnly.HasValue ? change.IsReadOnly.Value : IsReadOnly,
-                change.IsHidden.HasValue ? change.IsHidden.Value : IsHidden,
-                change.IsLocked.HasValue ? change.IsLocked.Value : IsLocked);
+            return new SettingsItemMetadata(change.Description.Or(Description), change.Values.Or(Values),
+                change.IsReadOnly.Or(IsReadOnly), change.IsHidden.Or(IsHidden), change.IsLocked.Or(IsLocked));
         }
 
         public override string ToString()
@@ -130,6 +126,12 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Settings
         public T Value { get; }
 
         public static implicit operator Optional<T>(T value) => new Optional<T>(value);
+
+        /// <summary>The value when there is one, else <paramref name="fallback"/>.</summary>
+        internal T Or(T fallback) => HasValue ? Value : fallback;
+
+        /// <summary>This when it has a value, else <paramref name="fallback"/>.</summary>
+        internal Optional<T> Or(Optional<T> fallback) => HasValue ? this : fallback;
 
         public override string ToString() => HasValue ? Convert.ToString(Value) : string.Empty;
     }
