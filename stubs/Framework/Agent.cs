@@ -250,7 +250,7 @@ namespace Stubs
                 case "logon": reason = SessionChangeEventType.Logon; Machine.LoggedOnUser = user; break;
                 default: throw new ArgumentException($"Unknown session change '{change}' (lock, logoff, logon).");
             }
-            Raise(new SessionChangeEventArgs(reason, Machine.LoggedOnUser));
+            Raise(new SessionChangeEventArgs(reason));
         }
 
         private void Raise(EventManagerArgs e)

@@ -70,22 +70,20 @@ namespace Torritix.Client.Framework.Interfaces.AgentEvents
 
     public sealed class SessionChangeDescription
     {
-        public SessionChangeDescription(SessionChangeEventType reason, string userName)
+        public SessionChangeDescription(SessionChangeEventType reason)
         {
             Reason = reason;
-            UserName = userName;
         }
 
         public SessionChangeEventType Reason { get; }
-        public string UserName { get; }
     }
 
     public class SessionChangeEventArgs : EventManagerArgs
     {
-        public SessionChangeEventArgs(SessionChangeEventType reason, string userName)
+        public SessionChangeEventArgs(SessionChangeEventType reason)
             : base(AgentEventIds.SessionChange, "SessionChange")
         {
-            Description = new SessionChangeDescription(reason, userName);
+            Description = new SessionChangeDescription(reason);
         }
 
         public SessionChangeDescription Description { get; }

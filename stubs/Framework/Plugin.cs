@@ -27,11 +27,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin
     {
         public PluginInfoAttribute(string id, string name)
         {
-            Id = new Guid(id);
             Name = name;
         }
 
-        public Guid Id { get; }
         public string Name { get; }
         public string Version { get; set; }
         public string Description { get; set; }
@@ -49,15 +47,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin
 
         protected PluginBase(IAgent agent)
         {
-            Agent = agent;
             Storage = new PluginStorage(agent);
             CommandRouter = new CommandRouter();
             Scheduler = new PluginScheduler();
             _PluginSettings = new Lazy<PluginSettings>(() => new PluginSettings(CreateSettingsHandler()));
             (agent as Stubs.Agent)?.Attach(this);
         }
-
-        public IAgent Agent { get; }
 
         public string PluginName => GetType().GetCustomAttribute<PluginInfoAttribute>()?.Name ?? GetType().Name;
 

@@ -59,28 +59,25 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
 
     public sealed class ToastKey
     {
-        public ToastKey(string text, string name, PressKey key)
+        public ToastKey(string text, PressKey key)
         {
             Text = text;
-            Name = name;
             Key = key;
         }
 
         public string Text { get; }
-        public string Name { get; }
         public PressKey Key { get; }
     }
 
     /// <summary>A toast or overlay as the toast plugin shows it.</summary>
     public sealed class Toast
     {
-        internal Toast(string kind, string friendlyName, string contract, string title, string description,
+        internal Toast(string kind, string friendlyName, string title, string description,
             IEnumerable<ToastButton> buttons, IEnumerable<ToastToggle> toggles, IEnumerable<ToastKey> keys,
             IDictionary<string, string> wordingTokens, IDictionary<string, string> data)
         {
             Kind = kind;
             FriendlyName = friendlyName;
-            Contract = contract;
             Title = title;
             Description = description;
             Buttons = buttons.ToList();
@@ -93,7 +90,6 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
         /// <summary>"overlay" or "action-center".</summary>
         public string Kind { get; }
         public string FriendlyName { get; }
-        public string Contract { get; }
         public string Title { get; }
         public string Description { get; }
         public IReadOnlyList<ToastButton> Buttons { get; }
@@ -125,13 +121,11 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
         public GenericDialogTemplate(string friendlyName, string contract, string title, string description = "")
         {
             FriendlyName = friendlyName;
-            Contract = contract;
             Title = title;
             Description = description;
         }
 
         public string FriendlyName { get; }
-        public string Contract { get; }
         public string Title { get; }
         public string Description { get; }
 
@@ -153,12 +147,12 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
 
         public void AddKey(string text, string name, PressKey key)
         {
-            _Keys.Add(new ToastKey(text, name, key));
+            _Keys.Add(new ToastKey(text, key));
         }
 
         public Toast ToToast()
         {
-            return new Toast("overlay", FriendlyName, Contract, Title, Description, _Buttons, _Toggles, _Keys, WordingTokenDictionary, NotificationData);
+            return new Toast("overlay", FriendlyName, Title, Description, _Buttons, _Toggles, _Keys, WordingTokenDictionary, NotificationData);
         }
     }
 
@@ -170,12 +164,10 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
         public GenericActionCenterTemplate(string friendlyName, string contract, string description)
         {
             FriendlyName = friendlyName;
-            Contract = contract;
             Description = description;
         }
 
         public string FriendlyName { get; }
-        public string Contract { get; }
         public string Description { get; }
 
         public void AddButton(string text, string action)
@@ -185,7 +177,7 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
 
         public Toast ToToast()
         {
-            return new Toast("action-center", FriendlyName, Contract, string.Empty, Description, _Buttons,
+            return new Toast("action-center", FriendlyName, string.Empty, Description, _Buttons,
                 new ToastToggle[0], new ToastKey[0], new Dictionary<string, string>(), new Dictionary<string, string>());
         }
     }
@@ -196,7 +188,6 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
         public OneButtonToastTemplate(string friendlyName, string contract, string title, string description, string action, string buttonText)
         {
             FriendlyName = friendlyName;
-            Contract = contract;
             Title = title;
             Description = description;
             Action = action;
@@ -204,7 +195,6 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
         }
 
         public string FriendlyName { get; }
-        public string Contract { get; }
         public string Title { get; }
         public string Description { get; }
         public string Action { get; }
@@ -212,7 +202,7 @@ namespace Torritix.Enterprise.Client.Framework.Contract.Toast
 
         public Toast ToToast()
         {
-            return new Toast("action-center", FriendlyName, Contract, Title, Description, new[] { new ToastButton(ButtonText, Action) },
+            return new Toast("action-center", FriendlyName, Title, Description, new[] { new ToastButton(ButtonText, Action) },
                 new ToastToggle[0], new ToastKey[0], new Dictionary<string, string>(), new Dictionary<string, string>());
         }
     }

@@ -14,7 +14,6 @@ namespace Stubs
         public int Usage { get; set; }
         public string DevicePath { get; set; }
         public bool External { get; set; }
-        public bool Enabled { get; set; } = true;
     }
 
     /// <summary>A Windows service of the machine.</summary>

@@ -255,10 +255,6 @@ namespace ProximitySensorHelper.Sensors
             lock (Machine.Sync)
             {
                 target = Machine.Sensors.FirstOrDefault(s => Sensor.ToGuid(s.Id) == sensorId);
-                if (target != null)
-                {
-                    target.Enabled = isEnabled;
-                }
             }
             if (target == null)
             {
