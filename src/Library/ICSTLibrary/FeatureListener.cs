@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using Torritix.Asimov.Logger;
 using Torritix.Enterprise.Client.Framework.Contract.Common;
 using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
-using Torritix.Enterprise.Client.Framework.Contract.Toast;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Helpers;
 using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications;
@@ -56,7 +55,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             switch (eventType)
             {
                 case EventType.ExternalMonitor:
-                    ExternalMonitorConnectedCallback();
+                    IUASLibrary.FeatureListener.ExternalMonitorConnectedCallback();
                     break;
                 case EventType.WalkAwayLock:
                     // The count includes this event before gains and telemetry are sent.
@@ -187,7 +186,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 return;
             if ((bool)PersistentSettings.IsFirstToast)
             {
-                if (SendWOAEventToast())
+                if (IUASLibrary.FeatureListener.SendWOAEventToast())
                 {
                     _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event - Toast triggered successfully.");
                     PersistentSettings.WOAEventCount = (int)woaEventCount + 1;
@@ -210,7 +209,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 return;
             }
             _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event - Onboarding has not been completed by the user.");
-            if (SendWOAEventToast())
+            if (IUASLibrary.FeatureListener.SendWOAEventToast())
             {
                 _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event Toast triggered successfully.");
                 PersistentSettings.WOAEventCount = (int)woaEventCount + 1;
@@ -220,46 +219,6 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             {
                 _Logger.Error(Plugin<ProximitySensor>.Instance.PluginIdentity + " - Failure occurred when triggering WOA Event Toast.");
             }
-        }
-
-        /// <summary>
-        /// Returns true only when the toast service reports Succeeded; an exception also yields
-        /// false, so the WOA count is not raised for a toast that was not shown.
-        /// </summary>
-        private static bool SendWOAEventToast()
-        {
-            try
-            {
-                var toast = (new OneButtonToastTemplate("ProximityWOAEvent", "IProximitySensor", string.Empty, "Toast_ProximityWOAEvent_Notification", GenericToastAction.ExternalMonitorNotification.ToString(), "Toast_ProximityWOAEvent_Button")).ToToast();
-                return Plugin<ProximitySensor>.Instance.CommandRouter.Get<IToast>().Add(toast) == ToastAddRemoveResult.Succeeded;
-            }
-            catch (Exception e)
-            {
-                _Logger.Error("Some error occurred while trying to send Toast event.", e);
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// Shows the external-monitor toast while WAL or WOA is enabled and the external monitor
-        /// setting is on, at most three times.
-        /// </summary>
-        private static void ExternalMonitorConnectedCallback()
-        {
-            var walStatus = ProximitySensorConfiguration.HumanPresenceClient.LockSettings.GetIsEnabled();
-            var woaStatus = ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled();
-
-            if (!walStatus && !woaStatus || PersistentSettings.EnableWithExternalMonitorValue == false || PersistentSettings.ExtMonitorConnectedCounter >= 3)
-            {
-                _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - Presence Detection: External monitor notification limit of 3 reached or either of ( WAL or WOA ) or External Monitor settings are disabled.");
-                return;
-            }
-
-            var toast = (new OneButtonToastTemplate("ProximityExternalMonitorSetting", "IProximitySensor", string.Empty, "Toast_ProximityExtMon_PrimaryMon_Notification", GenericToastAction.ExternalMonitorNotification.ToString(), "Toast_ProximityExtMon_PrimaryMon_Button")).ToToast();
-            Plugin<ProximitySensor>.Instance.CommandRouter.Get<IToast>().Add(toast);
-            // Counted on every attempt, as in the other listeners.
-            PersistentSettings.ExtMonitorConnectedCounter = PersistentSettings.ExtMonitorConnectedCounter + 1;
-            _Logger.Info(string.Format("{0} - Presence Detection: External monitor notification sent to user ({1} of 3)", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.ExtMonitorConnectedCounter));
         }
     }
 }

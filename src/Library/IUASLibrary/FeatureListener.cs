@@ -206,7 +206,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IU
         /// Returns true only when the toast service reports Succeeded. A thrown exception also yields
         /// false, so the caller does not increment the WOA count for a toast that was not shown.
         /// </summary>
-        private static bool SendWOAEventToast()
+        internal static bool SendWOAEventToast()
         {
             try
             {
@@ -221,7 +221,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IU
             }
         }
 
-        private void ExternalMonitorConnectedCallback()
+        internal static void ExternalMonitorConnectedCallback()
         {
             var walStatus = ProximitySensorConfiguration.HumanPresenceClient.LockSettings.GetIsEnabled();
             var woaStatus = ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled();
