@@ -106,9 +106,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
         }
 
         /// <summary>
-        /// Copies the local application, wake, lock and no-lock-on-presence options into the global
-        /// scope, one property per blocking write, as UpdateGlobalSettingsForCML does but with the
-        /// lock timings as they are. Failures are logged and never rethrown.
+        /// Copies the local application, wake, lock and no-lock-on-presence options, and whether
+        /// adaptive dimming and onlooker detection are enabled, into the global scope, one property
+        /// per blocking write, as UpdateGlobalSettingsForCML does but with the lock timings as they
+        /// are. Failures are logged and never rethrown.
         /// </summary>
         private static void UpdateGlobalSettingsForADL()
         {
@@ -118,6 +119,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 var wakeResult = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.GetOptionsByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.WAKE), SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.LOCAL));
                 var lockResult = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.GetOptionsByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.LOCK), SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.LOCAL));
                 var noLockOnPresenceResult = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.GetOptionsByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.NOLOCKONPRESENCE), SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.LOCAL));
+                var adaptiveDimmingResult = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.GetOptionsByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.ADAPTIVEDIMMING), SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.LOCAL));
+                var onlookerDetectionResult = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.GetOptionsByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.ONLOOKERDETECTION), SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.LOCAL));
 
                 // Every read is awaited before the first global write, so a failed read changes
                 // nothing global.
@@ -125,11 +128,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 var lockSettings = lockResult.Result;
                 var wakeSettings = wakeResult.Result;
                 var noLockOnPresenceSettings = noLockOnPresenceResult.Result;
+                var adaptiveDimmingSettings = adaptiveDimmingResult.Result;
+                var onlookerDetectionSettings = onlookerDetectionResult.Result;
 
                 SetGlobalOption(SettingsWrapper.IntelFeatureType.APPLICATION, SettingsWrapper.IntelFeatureProperty.AppName, applicationSettings.AppName);
                 SetGlobalOption(SettingsWrapper.IntelFeatureType.APPLICATION, SettingsWrapper.IntelFeatureProperty.MonitorApp, applicationSettings.MonitorApp);
                 SetGlobalOption(SettingsWrapper.IntelFeatureType.APPLICATION, SettingsWrapper.IntelFeatureProperty.LaunchOnUserLogIn, applicationSettings.LaunchOnUserLogIn);
                 SetGlobalOption(SettingsWrapper.IntelFeatureType.APPLICATION, SettingsWrapper.IntelFeatureProperty.EnabledEvents, applicationSettings.EnabledEvents);
+                SetGlobalOption(SettingsWrapper.IntelFeatureType.APPLICATION, SettingsWrapper.IntelFeatureProperty.PrivacyEnabled, applicationSettings.PrivacyEnabled);
 
                 SetGlobalOption(SettingsWrapper.IntelFeatureType.LOCK, SettingsWrapper.IntelFeatureProperty.DimmingInterval, lockSettings.DimmingInterval);
                 SetGlobalOption(SettingsWrapper.IntelFeatureType.LOCK, SettingsWrapper.IntelFeatureProperty.WaitInterval, lockSettings.WaitInterval);
@@ -152,6 +158,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 SetGlobalOption(SettingsWrapper.IntelFeatureType.NOLOCKONPRESENCE, SettingsWrapper.IntelFeatureProperty.WaitInterval, noLockOnPresenceSettings.WaitInterval);
                 SetGlobalOption(SettingsWrapper.IntelFeatureType.NOLOCKONPRESENCE, SettingsWrapper.IntelFeatureProperty.LowBatteryRemainingMinutesLimit, noLockOnPresenceSettings.LowBatteryRemainingMinutesLimit);
                 SetGlobalOption(SettingsWrapper.IntelFeatureType.NOLOCKONPRESENCE, SettingsWrapper.IntelFeatureProperty.EnableOnBattery, noLockOnPresenceSettings.EnableOnBattery);
+
+                SetGlobalOption(SettingsWrapper.IntelFeatureType.ADAPTIVEDIMMING, SettingsWrapper.IntelFeatureProperty.FeatureEnabled, adaptiveDimmingSettings.AdaptiveDimmingEnabled);
+                SetGlobalOption(SettingsWrapper.IntelFeatureType.ONLOOKERDETECTION, SettingsWrapper.IntelFeatureProperty.FeatureEnabled, onlookerDetectionSettings.OnlookerDetectionEnabled);
 
                 _Logger.Info("Successfully updated the global settings for ADL platform.");
             }

@@ -55,9 +55,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
                 if ((ServiceType)PersistentSettings.ServiceType == ServiceType.InstantgoService)
                 {
-                    // InstantgoService checks ownership against TorritixOptimizerAppName, while HumanPresenceAgent uses
-                    // ClientApplicationName.
-                    if ((globalSettings.AppName.ToUpperInvariant() != TorritixOptimizerAppName.ToUpperInvariant()) && (localSettings.AppName.ToUpperInvariant() == TorritixOptimizerAppName.ToUpperInvariant()))
+                    if ((globalSettings.AppName.ToUpperInvariant() != ClientApplicationName.ToUpperInvariant()) && (localSettings.AppName.ToUpperInvariant() == ClientApplicationName.ToUpperInvariant()))
                     {
                         _Logger.Info($"{PluginIdentity} - Applying user settings to Global file using User settings data");
                         UpdateGlobalSettingsForCML();

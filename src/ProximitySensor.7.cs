@@ -127,13 +127,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         // first. If that fails, the camera change is cancelled, so no dependent
                         // option is left on without camera detection. The onlooker branch runs
                         // only when look-away detection was already off or was switched off
-                        // successfully. It applies only on an unsupported platform.
+                        // successfully. It applies only on ADL, the platform with onlooker detection.
                         if (Convert.ToBoolean(((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().GetValue((SettingsName)"IProximitySensor.LookAwayDetect")) &&
                             !((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().SetValue((SettingsName)"IProximitySensor.LookAwayDetect", false).IsSucceeded())
                         {
                             ((CancelEventArgs)(object)e).Cancel = true;
                         }
-                        else if (Settings.PersistentSettings.PlatformType == PlatformType.NoSensor &&
+                        else if (Settings.PersistentSettings.PlatformType == PlatformType.ADL &&
                             Convert.ToBoolean(((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().GetValue((SettingsName)"IProximitySensor.OnlookerDetection")) &&
                             !((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().SetValue((SettingsName)"IProximitySensor.OnlookerDetection", false).IsSucceeded())
                         {
@@ -158,8 +158,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 switch (e.Name.ToString())
                 {
                     case nameof(Settings.Settings.KeepAlive):
-                        // A KeepAlive change is reported under the WalkAwayLock name, not its own.
-                        AnnunciatorNotifications.SendAnnunciatorMessages(nameof(Settings.Settings.WalkAwayLock), e.ValueFrom, e.ValueTo);
+                        AnnunciatorNotifications.SendAnnunciatorMessages(nameof(Settings.Settings.KeepAlive), e.ValueFrom, e.ValueTo);
 
                         if (!Convert.ToBoolean(e.ValueTo))
                         {

@@ -161,8 +161,11 @@ namespace ProximitySensor.Tests
         {
             using (var sandbox = Activated(Machines.AdlOneMonitor, Sandbox.Seed(null, Sandbox.PersistedFile, Upgraded),
                 "Local Application AppName " + App, "Local Application EnabledEvents AdaptiveDimming,WalkAwayLock",
-                "Local Lock PreDimInterval 110000", "Local Wake FeatureEnabled True", "Local NoLockOnPresence WaitInterval 7000"))
+                "Local Lock PreDimInterval 110000", "Local Wake FeatureEnabled True", "Local NoLockOnPresence WaitInterval 7000",
+                "Local Application PrivacyEnabled True", "Local Onlooker FeatureEnabled True"))
             {
+                Assert.Equal(new[] { "True", "True" }, new[] { "CameraBasedDetection", "OnlookerDetection" }.Select(sandbox.Get));
+                Assert.DoesNotContain(sandbox.Lines("bios"), l => l.Contains(" set "));
                 Assert.Contains("[sensing] ICST set Global Application.AppName = " + App, sandbox.Records);
                 Assert.Contains("[sensing] ICST set Global Application.EnabledEvents = [AdaptiveDimming,WalkAwayLock]", sandbox.Records);
                 Assert.Contains("[sensing] ICST set Global Lock.PreDimInterval = 110000", sandbox.Records);
@@ -189,6 +192,22 @@ namespace ProximitySensor.Tests
                     Assert.Equal(new[] { $"LockAfterDimInterval = {globalLockAfterDim}", $"PreDimInterval = {globalPreDim}" },
                         GlobalSets(sandbox, "Lock", 3).Where(l => l.Contains("DimInterval =")).Select(l => l.Substring(l.IndexOf("Lock.") + 5)));
                 }
+            }
+        }
+
+        [Fact]
+        public void ReturningStartOnCometLakeCopiesTheLocalScopeOfTheAgentsOwnApplication()
+        {
+            const string fusionApp = "TorritixInc.MyTorritix";
+            using (var sandbox = Sandbox.Create(Machines.CometLake, "FusionService", Sandbox.Seed(null, Sandbox.PersistedFile, Upgraded)))
+            {
+                sandbox.Start();
+                sandbox.Service("option", "Local", "Application", "AppName", fusionApp);
+                sandbox.Service("option", "Local", "Lock", "PreDimInterval", "60000");
+                sandbox.Service("option", "Local", "Lock", "LockAfterDimInterval", "55000");
+                sandbox.Activate();
+                Assert.Contains("[sensing] IUAS set Global Application.AppName = " + fusionApp, sandbox.Records);
+                Assert.Equal("120", sandbox.Get("WalkAwayLockTimer"));
             }
         }
 

@@ -21,7 +21,7 @@ namespace ProximitySensor.Tests
         }
 
         [Fact]
-        public void CameraOffTurnsLookAwayDimOffFirstAndLookAwayDimOnTurnsPrivacyOn()
+        public void CameraOffTurnsLookAwayDimAndOnlookerDetectionOffFirstAndLookAwayDimOnTurnsPrivacyOn()
         {
             using (var sandbox = Active())
             {
@@ -40,14 +40,15 @@ namespace ProximitySensor.Tests
                 {
                     "[sensing] ICST set Global AdaptiveDimming.FeatureEnabled = False",
                     "[setting] LookAwayDetect: True -> False",
+                    "[sensing] ICST set Global Onlooker.FeatureEnabled = False",
+                    "[setting] OnlookerDetection: True -> False",
                     "[sensing] ICST set Global Application.PrivacyEnabled = False",
                     "[setting] CameraBasedDetection: True -> False",
                 }, sandbox.Since(mark).Where(l => l.StartsWith("[sensing]") || l.StartsWith("[setting]")));
                 Assert.Contains("[annunciator] IProximitySensor: IProximitySensor.CameraBasedDetection: True -> False", sandbox.Since(mark));
                 Assert.Equal("False", sandbox.Get("CameraBasedDetection"));
                 Assert.Equal("False", sandbox.Get("LookAwayDetect"));
-                // The code turns onlooker detection off with the camera only on an unsupported platform.
-                Assert.Equal("True", sandbox.Get("OnlookerDetection"));
+                Assert.Equal("False", sandbox.Get("OnlookerDetection"));
 
                 mark = sandbox.Mark;
                 Assert.Equal("succeeded", sandbox.Set("LookAwayDetect", "True"));
@@ -84,8 +85,9 @@ namespace ProximitySensor.Tests
                     "[setting] OnlookerDetection" + Unlocked,
                 }, sandbox.Since(mark, "setting"));
 
-                // Camera detection off (look-away dim goes off with it): its lock spreads to the
-                // feature the user no longer has on, and unlocking that feature unlocks it again.
+                // Camera detection off (look-away dim and onlooker detection go off with it): its
+                // lock spreads to the features the user no longer has on, and unlocking one of
+                // them unlocks it again.
                 sandbox.Set("CameraBasedDetection", "False");
                 mark = sandbox.Mark;
                 Assert.Equal("succeeded", sandbox.Meta("CameraBasedDetection", "locked"));
@@ -95,6 +97,7 @@ namespace ProximitySensor.Tests
                 {
                     "[setting] CameraBasedDetection" + Locked,
                     "[setting] LookAwayDetect" + Locked,
+                    "[setting] OnlookerDetection" + Locked,
                     "[setting] LookAwayDetect" + Unlocked,
                     "[setting] CameraBasedDetection" + Unlocked,
                 }, sandbox.Since(mark, "setting"));

@@ -125,9 +125,9 @@ namespace ProximitySensor.Tests
                     "[sensing] IUAS set Global Wake.FeatureEnabled = True",
                     "[sensing] IUAS set Global NoLockOnPresence.FeatureEnabled = False",
                 }, sandbox.Since(mark, "sensing"));
-                // The code reports a KeepAlive change under the WalkAwayLock name.
                 Assert.Contains("[annunciator] IProximitySensor: IProximitySensor.WakeOnApproach: True -> False", sandbox.Since(mark));
-                Assert.Contains("[annunciator] IProximitySensor: IProximitySensor.WalkAwayLock: False -> True", sandbox.Since(mark));
+                Assert.Contains("[annunciator] IProximitySensor: IProximitySensor.KeepAlive: False -> True", sandbox.Since(mark));
+                Assert.DoesNotContain(sandbox.Since(mark), l => l.Contains("IProximitySensor.WalkAwayLock:"));
             }
         }
 
