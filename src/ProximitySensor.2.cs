@@ -392,9 +392,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                                                                              true,
                                                                              SettingsWrapper.GetIntelSettingAccessType(IntelSettingsAccessType.GLOBAL)
                         );
-                        // This blocks until the service call finishes. A faulted task is only
-                        // logged, and the flag below is still set, so the call is never retried.
-                        task.Wait();
+                        // This blocks until the service call finishes, without throwing. A faulted
+                        // or cancelled task is only logged, and the flag below is still set, so the
+                        // call is never retried.
+                        Task.WaitAny(task);
                         if (task.Status == TaskStatus.RanToCompletion)
                         {
                             _Logger.Info("PrivacyEnabled value is set to True after upgrading to DO 2.0");
@@ -480,16 +481,16 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         var globalOptions = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.GetOptionsByFeature(
                                                                             SettingsWrapper.GetIntelFeatureType(IntelFeatureType.LOCK),
                                                                             SettingsWrapper.GetIntelSettingAccessType(IntelSettingsAccessType.GLOBAL));
-                        globalOptions.Wait();
+                        Task.WaitAny(globalOptions);
 
                         _Logger.Info(globalOptions.Status == TaskStatus.RanToCompletion
                             ? "Setting default values for Adaptive dimming when upgraded from 2.0 to 3.0"
                             : "failed to set default values for Adaptive dimming when upgraded from 2.0 to 3.0");
 
-                        // This defaults to false when the global lock options are not a
-                        // LockFeatures result.
+                        // This defaults to false when the global lock options could not be read
+                        // or are not a LockFeatures result.
                         bool enableLockWithExternalMonitor = false;
-                        if (globalOptions.Result is LockFeatures)
+                        if (globalOptions.Status == TaskStatus.RanToCompletion && globalOptions.Result is LockFeatures)
                         {
                             // The existing lock-with-external-monitor choice is carried over into
                             // the adaptive dimming ExternalMonitor option set below, so the user's

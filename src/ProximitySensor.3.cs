@@ -81,6 +81,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 if (!Registry.KeyExists(_WatcherKey))
                 {
                     _registryWatcher.Stop();
+                    _registryWatcher.Dispose();
                     _registryWatcher = null;
                     // Deleting the watched key invalidates the WMI subscription, so the watcher is
                     // dropped and StartMonitoring recreates the key and a new watcher on a pool

@@ -119,9 +119,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 case nameof(Settings.Settings.CameraBasedDetection):
 
                     // Acts only when camera-based detection actually goes from on to off. The old
-                    // value is read through its Localized form.
+                    // value is read through its invariant form, which parses in any UI language.
                     if (!Convert.ToBoolean(e.ValueTo) &&
-                        Convert.ToBoolean(e.ValueTo) != Convert.ToBoolean(e.ValueFrom.Localized))
+                        Convert.ToBoolean(e.ValueTo) != Convert.ToBoolean(e.ValueFrom.Invariant))
                     {
                         // Dependent options are switched off through the shared settings router
                         // first. If that fails, the camera change is cancelled, so no dependent
@@ -260,7 +260,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     case nameof(Settings.Settings.ODScreenEffect):
                         // Only the PauseVideo effect marks ODPrompt with true in the fourth
                         // metadata flag. Every other effect uses false. The metadata update runs
-                        // on a thread-pool task and is not awaited.
+                        // on a thread-pool task, which is waited for so that the annunciator
+                        // refresh below reflects the new metadata.
                         if (e.ValueTo.Equals(ODScreenEffect.PauseVideo.ToString()))
                         {
                             Task.Run(() =>
@@ -279,7 +280,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                                         true,
                                         false
                                     ));
-                            });
+                            }).Wait();
 
                             // refresh annunciator to turn on/off ODPrompt if needed
                             AnnunciatorNotifications.SendAnnunciatorMessages(nameof(Settings.Settings.ODPrompt), "", "");
@@ -302,7 +303,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                                         false,
                                         false
                                     ));
-                            });
+                            }).Wait();
 
                             // refresh annunciator to turn on/off ODPrompt if needed
                             AnnunciatorNotifications.SendAnnunciatorMessages(nameof(Settings.Settings.ODPrompt), "", "");

@@ -210,8 +210,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             // below depend on what it sets.
             SetEssentials();
 
-            // An unknown platform marks the plugin as failed but does not return. The sensor check
-            // below still runs and can register events anyway.
+            // An unknown platform marks the plugin as failed but does not return here. The sensor
+            // check below still loads the persistent settings, and then ends startup.
             if (Platform == PlatformType.NoSensor)
             {
                 ProximityPluginState = PluginStateInfo.HardDependencyFailure(DependencyFailCode.SensorUnavailable);
@@ -226,6 +226,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 // because the handlers read Settings.PersistentSettings.
                 SavePersistentSettingsFile();
                 SetPersistentSettings();
+                // No event is registered for a plugin that failed on an unknown platform, as the
+                // agent will not activate it.
+                if (Platform == PlatformType.NoSensor)
+                {
+                    return;
+                }
                 Storage.RegisterForEvent("{0C8444C4-22DF-4C24-86DE-0198B828DEEF}", OnPowerEvent);
                 Storage.RegisterForEvent("{B1F1608F-D309-4190-BDC0-80EBF85FD4BD}", OnSessionChangeEvent);
                 RegisterNotifyingEvent(BiosAlertEvent.OnEvent);

@@ -263,6 +263,37 @@ namespace ProximitySensor.Tests
         }
 
         [Fact]
+        public void UpgradeToVersion3ThatCannotReadTheGlobalLockOptionsLogsItAndWritesTheDefaults()
+        {
+            string data = Sandbox.Seed(null, Sandbox.PersistedFile, "IsFirstLaunch=False", "IsAppliationUpgradedToVersion3=False");
+            using (var sandbox = Sandbox.Create(Machines.TigerLake, dataFolder: data))
+            {
+                sandbox.Start();
+                sandbox.StopServiceWhenPrinted("SensingService", "set Global Application.EnabledEvents");
+                sandbox.SetServiceWhenLogged("SensingService", "failed to set default values for Adaptive dimming", "Running");
+                sandbox.Activate();
+                Assert.Equal("Active", sandbox.State);
+                Assert.Contains("[sensing] ICSS set Global AdaptiveDimming.NotPresentDimWaitTime = 3600000", sandbox.Records);
+                Assert.Equal("True", sandbox.Persisted("IsAppliationUpgradedToVersion3"));
+            }
+        }
+
+        [Fact]
+        public void PrivacyUpgradeThatFailsIsLoggedAndActivationGoesOn()
+        {
+            string data = Sandbox.Seed(null, Sandbox.PersistedFile, Upgraded.Select(f => f.Replace("IsPrivacyEnabledUpdated=True", "IsPrivacyEnabledUpdated=False")).ToArray());
+            using (var sandbox = Sandbox.Create(Machines.AdlVision, dataFolder: data))
+            {
+                sandbox.Start();
+                sandbox.SetServiceWhenLogged("IntelCstService", "IsFirstLaunch: False", "Stopped");
+                sandbox.SetServiceWhenLogged("IntelCstService", "PrivacyEnabled value not changed", "Running");
+                sandbox.Activate();
+                Assert.Equal("Active", sandbox.State);
+                Assert.Equal("True", sandbox.Persisted("IsPrivacyEnabledUpdated"));
+            }
+        }
+
+        [Fact]
         public void UpgradeToVersion41TurnsTheAudioModeOffOnCometLakeOnce()
         {
             string data = Sandbox.Seed(null, Sandbox.PersistedFile, "IsFirstLaunch=False", "IsApplicationUpgradedToVersion4_1=False");

@@ -199,7 +199,9 @@ namespace ProximitySensor.Tests
                 Assert.True(sandbox.WaitFor(0, "[setting] ODPrompt metadata: unlocked writable hidden", 10000));
                 int mark = sandbox.Mark;
                 Assert.Equal("succeeded", sandbox.Set("ODScreenEffect", "SafeScreen"));
-                Assert.True(sandbox.WaitFor(mark, "[setting] ODPrompt metadata: unlocked writable values", 10000));
+                // The GUI's ODPrompt refresh comes after the new metadata, so it shows the prompt.
+                Assert.Equal(new[] { "[setting] ODPrompt metadata: unlocked writable values=[True,False]", "[annunciator] IProximitySensor: IProximitySensor.ODPrompt:  -> " },
+                    sandbox.Since(mark).Where(l => l.Contains("ODPrompt")));
                 Assert.Equal("ODPrompt = False (unlocked writable values=[True,False])", sandbox.SettingLine("ODPrompt"));
             }
         }

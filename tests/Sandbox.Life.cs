@@ -56,6 +56,12 @@ namespace ProximitySensor.Tests
             Console.SetOut(new Watch(Console.Out, text, () => Machine.FindService(service).Status = "Stopped"));
         }
 
+        /// <summary>Sets the Windows service's status as soon as a line of the plugin's log contains the text.</summary>
+        public void SetServiceWhenLogged(string service, string text, string status)
+        {
+            Console.SetError(new Watch(Console.Error, text, () => Machine.FindService(service).Status = status));
+        }
+
         private sealed class Watch : TextWriter
         {
             private readonly TextWriter _Inner;

@@ -1107,8 +1107,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                                 return false;
                             }
                             // This is reached when the write did not succeed and IsFailed gave no
-                            // reason. In that case the method returns true.
-                            return true;
+                            // reason. The method returns false either way.
+                            return false;
                         }
                     }
                 }

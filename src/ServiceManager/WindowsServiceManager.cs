@@ -55,8 +55,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.ServiceMan
             {
                 _Logger.Debug($@"GetCurrentServiceStatus method - Current Instance Service Name: {ServiceController?.ServiceName}");
                 // A fresh controller is built so Status is read from the service now, not from the
-                // cached state of the shared instance.
-                return new ServiceController() { ServiceName = ServiceController?.ServiceName }.Status;
+                // cached state of the shared instance. It is disposed once read.
+                using (var controller = new ServiceController() { ServiceName = ServiceController?.ServiceName })
+                {
+                    return controller.Status;
+                }
             }
             catch (Exception ex)
             {

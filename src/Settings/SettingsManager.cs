@@ -16,9 +16,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(SettingsManager));
 
         /// <summary>
-        /// setting retry count to retry if GetSettings call fails.
+        /// setting retry count to retry if GetSettings call fails. Each thread has its own count.
         /// </summary>
-        private static int _RetryCount = 10;
+        [ThreadStatic]
+        private static int _RetryCount;
 
         /// <summary>
         /// Gets a setting value from the plugin settings.
@@ -28,8 +29,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
         /// <returns>The desired setting.</returns>
         internal static T GetSettingValue<T>(string settingName)
         {
-            // The retry counter is a shared static field, so calls from different threads reset
-            // and decrement each other's count; each method sets it back to 10 on entry.
+            // The retry counter is per thread; each method sets it back to 10 on entry.
             _RetryCount = 10;
             do
             {
