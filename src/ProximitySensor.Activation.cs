@@ -147,7 +147,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 ExternalSensors.RestoreCameraBasedFeatures_OnRestart();
 
                 // If state is disabled
-                if ((bool)Settings.Settings.State.Value == false)
+                if (Settings.Settings.State.Value == false)
                 {
                     // Verifying if service is not stopped before attempting to stop it.
                     if (ProximitySensorConfiguration.WindowsServiceManager.GetCurrentServiceStatus() != ServiceControllerStatus.Stopped)
@@ -379,8 +379,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 // This migration runs at most once. The flag is set afterwards whether or not the
                 // call succeeded, and on first launch the flag is set in the first-launch branch
                 // instead.
-                if ((bool)PersistentSettings.IsPrivacyEnabledUpdated == false // We only need to set the threshold once per process and/or user.
-                    && (bool)PersistentSettings.IsFirstLaunch == false)        // If this is the first launch, skip Privacy Enabled check.
+                if (PersistentSettings.IsPrivacyEnabledUpdated == false // We only need to set the threshold once per process and/or user.
+                    && PersistentSettings.IsFirstLaunch == false)        // If this is the first launch, skip Privacy Enabled check.
                 {
                     if (PersistentSettings.InternalSensorType == SensorType.VisionSensor
                         || PersistentSettings.InternalSensorType == SensorType.TofAndVisionSensor)
@@ -416,7 +416,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 // used after RetainUserOrDefaultSettings.
                 bool isFirstLaunch = false;
 
-                if ((bool)PersistentSettings.IsFirstLaunch)
+                if (PersistentSettings.IsFirstLaunch)
                 {
                     // assigning default user settings
                     AssignDefaultUserSettings(PersistentSettings.InternalSensorType, PersistentSettings.ServiceType);
@@ -647,7 +647,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 }
 
                 // This is checked on every activation, not only after first launch or an upgrade.
-                if ((SettingsValueType)PersistentSettings.PrivacyEnabled == SettingsValueType.SetToTrue)
+                if (PersistentSettings.PrivacyEnabled == SettingsValueType.SetToTrue)
                 {
                     _Logger.Info($"{Instance.PluginIdentity} -  Attempting to disable privacy");
                     ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.SetPrivacyEnabled(true);
@@ -656,7 +656,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 // Enable Walk-Away lock on Torritix App Sign-out
                 if (SensorType == SensorType.TofSensor
                     && Platform == PlatformType.ADL
-                    && (SettingsValueType)PersistentSettings.PluginStateUserselection == SettingsValueType.NotSet)
+                    && PersistentSettings.PluginStateUserselection == SettingsValueType.NotSet)
                 {
                     // The flag brackets this single State write so the change handlers can tell it
                     // came from the application. It is reset right after so later writes are not
@@ -723,7 +723,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             #region External monitor based On-looker Detection
             // A snooze left active from before activation is stopped here. The outcome is only
             // logged.
-            if ((bool)PersistentSettings.IsODSnoozeActive)
+            if (PersistentSettings.IsODSnoozeActive)
             {
                 bool Isdeleted = OnLookerToastActions.StopSnooze();
                 _Logger.Info(Isdeleted ? $"{Instance.PluginIdentity} - ODSnooze: On Looker Detection Snooze is stopped successfully from OnActivateMethod()." : $"{Instance.PluginIdentity} - ODSnooze: On Looker Detection Snooze is stopped Unsuccessfully from OnActivateMethod().");
@@ -734,7 +734,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
             // A nonzero timer at activation means a snooze was left running. Lock is re-enabled
             // and the timer is zeroed, so the snooze does not carry over.
-            if ((int)Settings.Settings.SnoozeTimer.Value != 0)
+            if (Settings.Settings.SnoozeTimer.Value != 0)
             {
                 ProximitySensorConfiguration.HumanPresenceClient.LockSettings.SetIsEnabled(true);
 
@@ -778,7 +778,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         {
                             _Logger.Info($"{Instance.PluginIdentity} - IsSetSafeScreenSupported is False.");
                             // Without safe screen support, only Off and NoEffect are offered.
-                            this.PluginSettings.SetMetadata(SettingsNames.ODScreenEffect, new SettingsBaseItemMetadata("Applies specified screen effect to protect content", new string[] { ODScreenEffect.Off.ToString(), ODScreenEffect.NoEffect.ToString() }, false, !(bool)PersistentSettings.IsADLPlatformWithVisionSensor, false));
+                            this.PluginSettings.SetMetadata(SettingsNames.ODScreenEffect, new SettingsBaseItemMetadata("Applies specified screen effect to protect content", new string[] { ODScreenEffect.Off.ToString(), ODScreenEffect.NoEffect.ToString() }, false, !PersistentSettings.IsADLPlatformWithVisionSensor, false));
 
                             ConfigValue<ODScreenEffect> effect = Settings.Settings.ODScreenEffect.Value;
                             // Off is kept as it is. Any other value, including SafeScreen which is not
@@ -793,7 +793,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         _Logger.Info($"{Instance.PluginIdentity} - IsSetSafeScreenSupported is True.");
                         // With safe screen support, SafeScreen is offered in addition to Off and
                         // NoEffect.
-                        this.PluginSettings.SetMetadata(SettingsNames.ODScreenEffect, new SettingsBaseItemMetadata("Applies specified screen effect to protect content", new string[] { ODScreenEffect.Off.ToString(), ODScreenEffect.SafeScreen.ToString(), ODScreenEffect.NoEffect.ToString() }, false, !(bool)PersistentSettings.IsADLPlatformWithVisionSensor, false));
+                        this.PluginSettings.SetMetadata(SettingsNames.ODScreenEffect, new SettingsBaseItemMetadata("Applies specified screen effect to protect content", new string[] { ODScreenEffect.Off.ToString(), ODScreenEffect.SafeScreen.ToString(), ODScreenEffect.NoEffect.ToString() }, false, !PersistentSettings.IsADLPlatformWithVisionSensor, false));
                     });
                 }
 

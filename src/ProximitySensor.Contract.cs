@@ -90,7 +90,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             _Logger.Info($"{Instance.PluginIdentity} - OnStop");
 
             // Only the IPF sensor type has its privacy setting recorded and switched off on stop.
-            if ((SensorType)PersistentSettings.InternalSensorType == SensorType.IPF)
+            if (PersistentSettings.InternalSensorType == SensorType.IPF)
             {
                 var privacy = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
 
@@ -113,7 +113,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
             // A non-zero snooze timer means lock settings are switched back on before the plugin
             // stops. With a timer of 0 they are left as they are.
-            if ((int)Settings.Settings.SnoozeTimer.Value != 0)
+            if (Settings.Settings.SnoozeTimer.Value != 0)
             {
                 ProximitySensorConfiguration.HumanPresenceClient.LockSettings.SetIsEnabled(true);
             }
@@ -149,22 +149,22 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
         public SensorType GetSensorType()
         {
-            return (SensorType)PersistentSettings.InternalSensorType;
+            return PersistentSettings.InternalSensorType;
         }
 
         public PlatformType GetPlatform()
         {
-            return (PlatformType)PersistentSettings.PlatformType;
+            return PersistentSettings.PlatformType;
         }
 
         public ServiceType GetService()
         {
-            return (ServiceType)PersistentSettings.ServiceType;
+            return PersistentSettings.ServiceType;
         }
 
         public SensorCategory GetSensorCategory()
         {
-            return (SensorCategory)PersistentSettings.SensoryCategory;
+            return PersistentSettings.SensoryCategory;
         }
 
         public bool IsDPeMInstalled()
@@ -281,7 +281,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             // precondition holds, a network is current, and that network has an explicit false
             // entry. A null network ID or a network with no entry counts as not paused.
             return (Settings.Settings.State.Value &&
-                    (SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Internal) &&
+                    PersistentSettings.SensoryCategory == SensorCategory.Internal) &&
                     precondition &&
                     currentNetworkID != null && settings.ContainsKey(currentNetworkID) && settings[currentNetworkID] == false;
         }

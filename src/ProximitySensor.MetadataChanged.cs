@@ -46,20 +46,20 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                                 // Only the last argument is given, true here and false when
                                 // unlocking. The other metadata fields stay as default Optional
                                 // values.
-                                if (!(bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser)
+                                if (!PersistentSettings.IsAdaptiveDimmingEnabledByUser)
                                     Instance.PluginSettings.SetMetadata((SettingsName)"LookAwayDetect", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
 
                                 // OnlookerDetection is tied to the camera setting only on the ADL
                                 // platform.
-                                if ((Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && !(bool)PersistentSettings.IsOnlookerEnabledByUser)
+                                if (PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && !PersistentSettings.IsOnlookerEnabledByUser)
                                     Instance.PluginSettings.SetMetadata((SettingsName)"OnlookerDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
                             }
                         }
                         else if (cameraBasedDetection)
                         {
-                            if ((bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser)
+                            if (PersistentSettings.IsAdaptiveDimmingEnabledByUser)
                                 Instance.PluginSettings.SetMetadata((SettingsName)"LookAwayDetect", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
-                            if ((Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && (bool)PersistentSettings.IsOnlookerEnabledByUser)
+                            if (PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && PersistentSettings.IsOnlookerEnabledByUser)
                                 Instance.PluginSettings.SetMetadata((SettingsName)"OnlookerDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
                         }
                         break;
@@ -69,13 +69,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                             // A lock on LookAwayDetect spreads to CameraBasedDetection only when
                             // the user enabled adaptive dimming. The unlock below releases it only
                             // when the user did not and privacy is off.
-                            if ((bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser)
+                            if (PersistentSettings.IsAdaptiveDimmingEnabledByUser)
                                 Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
                         }
                         else
                         {
                             var privacyEnabled = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
-                            if (!(bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser && !privacyEnabled)
+                            if (!PersistentSettings.IsAdaptiveDimmingEnabledByUser && !privacyEnabled)
                                 Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
                         }
                         break;
@@ -84,13 +84,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         {
                             // This follows the same rule as LookAwayDetect, keyed on the user's
                             // onlooker choice.
-                            if ((bool)PersistentSettings.IsOnlookerEnabledByUser)
+                            if (PersistentSettings.IsOnlookerEnabledByUser)
                                 Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
                         }
                         else
                         {
                             var privacyEnabled = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
-                            if (!(bool)PersistentSettings.IsOnlookerEnabledByUser && !privacyEnabled)
+                            if (!PersistentSettings.IsOnlookerEnabledByUser && !privacyEnabled)
                                 Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
                         }
                         break;

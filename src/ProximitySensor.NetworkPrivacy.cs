@@ -49,7 +49,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             var intelServiceStartupType = ProximitySensorConfiguration.WindowsServiceManager.GetServiceStartMode();
             _Logger.Info($@"{PluginIdentity} - Startup type of intel service is {intelServiceStartupType}.");
 
-            if ((PlatformType)PersistentSettings.PlatformType != PlatformType.ADL)
+            if (PersistentSettings.PlatformType != PlatformType.ADL)
             {
                 return intelServiceStartupType;
             }
@@ -75,7 +75,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
         private void TryStopODSnooze()
         {
-            if ((SensorCategory)PersistentSettings.SensoryCategory != SensorCategory.Internal)
+            if (PersistentSettings.SensoryCategory != SensorCategory.Internal)
             {
                 return;
             }
@@ -92,7 +92,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     return;
                 }
 
-                if ((bool)PersistentSettings.IsODSnoozeActive == true)
+                if (PersistentSettings.IsODSnoozeActive == true)
                 {
                     var result = OnLookerToastActions.StopSnooze();
                     _Logger.Info($@"{Instance.PluginIdentity} - ODSnooze: On Looker Detection Snooze is stopped {(result ? "successfully" : "unsuccessful")}.");
@@ -170,7 +170,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 var active = OnlookerNBCPActiveDictionary;
                 if (!active.ContainsKey(currentNetworkID))
                 {
-                    if ((bool)Settings.Settings.ODNetworkNotification.Value)
+                    if (Settings.Settings.ODNetworkNotification.Value)
                     {
                         _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Will trigger onlooker NBCP notification due to new network is connected");
                         triggerOnlookerNotificationWithState = true;
@@ -178,7 +178,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
                     InternalUpdateOnlookerNBCPActiveSetting(currentNetworkID, true);
                 }
-                else if ((bool)Settings.Settings.ODNetworkNotification.Value && (NBCPNotificationMode)Settings.Settings.ODNetworkNotificationTiming.Value == NBCPNotificationMode.OnConnectionChange)
+                else if (Settings.Settings.ODNetworkNotification.Value && Settings.Settings.ODNetworkNotificationTiming.Value == NBCPNotificationMode.OnConnectionChange)
                 {
                     _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Will trigger onlooker NBCP notification due to notification mode is all");
                     triggerOnlookerNotificationWithState = active[currentNetworkID];
@@ -188,7 +188,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 var active2 = AdaptiveDimmingNBCPActiveDictionary;
                 if (!active2.ContainsKey(currentNetworkID))
                 {
-                    if ((bool)Settings.Settings.LADNetworkNotification.Value)
+                    if (Settings.Settings.LADNetworkNotification.Value)
                     {
                         _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Will trigger adaptive dimming NBCP notification due to new network is connected");
                         triggerAdaptiveDimmingNotificationWithState = true;
@@ -196,7 +196,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
                     InternalUpdateAdaptiveDimmingNBCPActiveSetting(currentNetworkID, true);
                 }
-                else if ((bool)Settings.Settings.LADNetworkNotification.Value && (NBCPNotificationMode)Settings.Settings.LADNetworkNotificationTiming.Value == NBCPNotificationMode.OnConnectionChange)
+                else if (Settings.Settings.LADNetworkNotification.Value && Settings.Settings.LADNetworkNotificationTiming.Value == NBCPNotificationMode.OnConnectionChange)
                 {
                     _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Will trigger adaptive dimming NBCP notification due to notification mode is all");
                     triggerAdaptiveDimmingNotificationWithState = active2[currentNetworkID];
@@ -302,7 +302,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Not Vision sensor, NBCP initialization aborted");
                 return false;
             }
-            if ((bool)Settings.Settings.State.Value == false)
+            if (Settings.Settings.State.Value == false)
             {
                 _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - ProximitySensor plugin not enabled, NBCP initialization aborted");
                 return false;
@@ -364,16 +364,16 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
         public Result RefreshOnlookerState()
         {
-            bool desiredState = (bool)PersistentSettings.IsOnlookerEnabledByUser;
+            bool desiredState = PersistentSettings.IsOnlookerEnabledByUser;
             _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing onlooker state: enabled by user = {desiredState}");
 
-            if ((SettingsValueType)PersistentSettings.OnLookerUserselection != SettingsValueType.NotSet)
+            if (PersistentSettings.OnLookerUserselection != SettingsValueType.NotSet)
             {
                 _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing onlooker state: disabled due to TOF external sensor");
                 desiredState = false;
             }
 
-            if ((bool)PersistentSettings.IsODSnoozeActive == true)
+            if (PersistentSettings.IsODSnoozeActive == true)
             {
                 _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing onlooker state: disabled due to OD snooze");
                 desiredState = false;
@@ -399,10 +399,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
         public Result RefreshAdaptiveDimmingState()
         {
-            bool desiredState = (bool)PersistentSettings.IsAdaptiveDimmingEnabledByUser;
+            bool desiredState = PersistentSettings.IsAdaptiveDimmingEnabledByUser;
             _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing adaptive dimming state: enabled by user = {desiredState}");
 
-            if ((SettingsValueType)PersistentSettings.AdaptiveDimmingUserselection != SettingsValueType.NotSet)
+            if (PersistentSettings.AdaptiveDimmingUserselection != SettingsValueType.NotSet)
             {
                 _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing adaptive dimming state: disabled due to TOF external sensor");
                 desiredState = false;

@@ -40,11 +40,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 if (configRefresh)
                 {
                     _Logger.Info($"{PluginIdentity} - Applying Torritix default settings as both Global and User settings are having INTEL Defaults");
-                    AssignDefaultUserSettings((SensorType)PersistentSettings.InternalSensorType, (ServiceType)PersistentSettings.ServiceType);
+                    AssignDefaultUserSettings(PersistentSettings.InternalSensorType, PersistentSettings.ServiceType);
                 }
                 // These checks use the settings read before AssignDefaultUserSettings, so they do
                 // not see defaults applied in this same call.
-                if ((ServiceType)PersistentSettings.ServiceType == ServiceType.HumanPresenceAgent)
+                if (PersistentSettings.ServiceType == ServiceType.HumanPresenceAgent)
                 {
                     if ((globalSettings.AppName.ToUpperInvariant() != ClientApplicationName.ToUpperInvariant()) && (localSettings.AppName.ToUpperInvariant() == ClientApplicationName.ToUpperInvariant()))
                     {
@@ -53,7 +53,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     }
                 }
 
-                if ((ServiceType)PersistentSettings.ServiceType == ServiceType.InstantgoService)
+                if (PersistentSettings.ServiceType == ServiceType.InstantgoService)
                 {
                     if ((globalSettings.AppName.ToUpperInvariant() != ClientApplicationName.ToUpperInvariant()) && (localSettings.AppName.ToUpperInvariant() == ClientApplicationName.ToUpperInvariant()))
                     {
@@ -67,7 +67,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 // retried on the next call.
                 if (!PersistentSettings.IsApplicationUpgradedToVersion4_1)
                 {
-                    if ((PlatformType)PersistentSettings.PlatformType == PlatformType.CometLake)
+                    if (PersistentSettings.PlatformType == PlatformType.CometLake)
                     {
                         var getResult = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.SetOptionByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.LOCK), SettingsWrapper.GetIntelFeatureProperty(SettingsWrapper.IntelFeatureProperty.EnableAudioMode), false, SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.GLOBAL));
                         // Waiting here makes a failed SetOptionByFeature reach the catch before

@@ -376,7 +376,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             // This variable holds the KeepAlive item, whatever its name says.
             var onlookerDetectionSettingsItem = ((PluginPrinciple)this).PluginSettings.GetItem(new SettingsName(nameof(Settings.Settings.KeepAlive)));
 
-            if ((bool)Settings.Settings.WalkAwayMute.GetValue())
+            if (Settings.Settings.WalkAwayMute.GetValue())
             {
                 if (!Convert.ToBoolean(wamSettingsItem.Value.Invariant))
                 {

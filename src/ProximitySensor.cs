@@ -242,7 +242,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
                 // The monitor event listener starts only when the plugin setting is on. The
                 // handler is still attached either way.
-                if ((bool)Settings.Settings.State.Value)
+                if (Settings.Settings.State.Value)
                 {
                     MonitorEventsListener.StartEventListener();
                 }
@@ -283,8 +283,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     {                                                                       
                         // Dim recording is stopped only for OIF and NonOIF internal sensors. Other
                         // sensor types are left as they are on lock or logoff.
-                        if((SensorType) Settings.PersistentSettings.InternalSensorType == SensorType.OIF ||
-                          (SensorType) Settings.PersistentSettings.InternalSensorType == SensorType.NonOIF)
+                        if(Settings.PersistentSettings.InternalSensorType == SensorType.OIF ||
+                          Settings.PersistentSettings.InternalSensorType == SensorType.NonOIF)
                         {
                             LADDimmedRecorder.StopRecording();
                         }
@@ -316,7 +316,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     {
                         _Logger.Info($"{PluginIdentity} -  power state value {eArgs.Status}.");
                         //Trigger Enable external when resume suspend.
-                        if ((bool)Settings.Settings.State.Value)
+                        if (Settings.Settings.State.Value)
                         {
                             if (Container.ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled())
                             {
@@ -334,7 +334,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 case PowerBroadcastStatusChange.Suspend:
                     {
                         _Logger.Info($"{PluginIdentity} -  power state value {eArgs.Status}.");
-                        if ((bool)Settings.Settings.State.Value)
+                        if (Settings.Settings.State.Value)
                         {
                             if (Container.ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled())
                             {
@@ -368,7 +368,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             catch (System.AggregateException ae) when (ae.InnerExceptions.Any(x => IsIntelErrorException(x)))
             {
                 _Logger.Warn("OnActivate() Failed to excute Intel command and change plugin to SoftDependencyFailure!!", ae);
-                FailCodeMapper.ServiceFailCode((ServiceType)Settings.PersistentSettings.ServiceType, Constants.FailReason.ServiceUnavailable);
+                FailCodeMapper.ServiceFailCode(Settings.PersistentSettings.ServiceType, Constants.FailReason.ServiceUnavailable);
                 return;
             }
             catch (System.Exception e)

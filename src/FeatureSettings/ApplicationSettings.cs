@@ -45,7 +45,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
             string action = value ? "Enabling" : "Disabling";
             Result result = SetCameraBasedDetectionWithoutBiosAttr(value, action);
 
-            if (result.IsSucceeded() && (SensorType)PersistentSettings.InternalSensorType == SensorType.VisionSensor)
+            if (result.IsSucceeded() && PersistentSettings.InternalSensorType == SensorType.VisionSensor)
             {
                 SetCameraVisionSensing(value);
             }

@@ -59,7 +59,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
         {
             try
             {
-                if (!(bool)Settings.Settings.State.Value)
+                if (!Settings.Settings.State.Value)
                 {
                     return SettingsChangeResult.Fail(FailCode.ServiceUnavailable);
                 }

@@ -11,7 +11,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
         public Result SetLockTimer(int value)
         {
             // Changes are rejected while the feature state is off.
-            if (!(bool)Settings.Settings.State.Value)
+            if (!Settings.Settings.State.Value)
             {
                 return SettingsChangeResult.Fail(FailCode.InvalidSettings);
             }

@@ -44,9 +44,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
 
             try
             {
-                // A null state value makes the cast throw, and the catch reports that as
-                // ServiceNotResponding.
-                if (!(bool)Settings.Settings.State.Value)
+                if (!Settings.Settings.State.Value)
                 {
                     return SettingsChangeResult.Fail(FailCode.ServiceUnavailable);
                 }

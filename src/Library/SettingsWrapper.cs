@@ -73,7 +73,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library
 
         private static ServiceType Service
         {
-            get { return (ServiceType)PersistentSettings.ServiceType; }
+            get { return PersistentSettings.ServiceType; }
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		{
 			get
 			{
-				return (Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL;
+				return PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL;
 			}
 		}
 
@@ -121,8 +121,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		{
 			get
 			{
-				return (((Contract.ProximitySensor.PlatformType)(PersistentSettings.PlatformType)) == Contract.ProximitySensor.PlatformType.ADL)
-					|| (((Contract.ProximitySensor.PlatformType)(PersistentSettings.PlatformType)) == Contract.ProximitySensor.PlatformType.IPC3);
+				return PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL
+					|| PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.IPC3;
 			}
 		}
 
@@ -192,7 +192,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 
 					// On ADL only, the plugin state saved by Item_SensorLeave (when the last
 					// sensor left) is restored. NotSet means nothing was saved.
-					if ((Contract.ProximitySensor.PlatformType)PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && PersistentSettings.PluginStateUserselection != SettingsValueType.NotSet)
+					if (PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && PersistentSettings.PluginStateUserselection != SettingsValueType.NotSet)
 					{
 						Settings.Settings.State.Value = (PersistentSettings.PluginStateUserselection == SettingsValueType.SetToTrue) ? true : false;
 					}
@@ -219,7 +219,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 
 					Task.Run(() =>
 					{
-						if (oldSensorType != (SensorCategory)PersistentSettings.SensoryCategory)
+						if (oldSensorType != PersistentSettings.SensoryCategory)
 						{
 							AnnunciatorNotifications.SendAnnunciatorMessages("SensorCategory", oldSensorType.ToString(),
 								PersistentSettings.SensoryCategory.ToString());
@@ -345,7 +345,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		{
 			// This applies only in the restart case when the stored external type is not ToF and
 			// the plugin is on. Hybrid and Vision also pass this check.
-			if ((SensorType)PersistentSettings.ExternalSensorType != SensorType.TofSensor //Restart scenario with no external ToF sensor
+			if (PersistentSettings.ExternalSensorType != SensorType.TofSensor //Restart scenario with no external ToF sensor
 				&& Settings.Settings.State.Value == true)
 			{
 				RestoreCameraBasedFeatures();
@@ -390,7 +390,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 					// The setting should be read-only when there is one monitor or none, or
 					// whenever the category is anything but Internal. Example: two monitors and
 					// category Internal gives false; two monitors and category Hybrid gives true.
-					bool readOnlyToBe = monitorCount <= 1 || (SensorCategory)PersistentSettings.SensoryCategory != SensorCategory.Internal;
+					bool readOnlyToBe = monitorCount <= 1 || PersistentSettings.SensoryCategory != SensorCategory.Internal;
 
 					_Logger.Info($"Current Monitor Count: {monitorCount}, readonly expected: {readOnlyToBe}");
 
@@ -629,7 +629,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 			{
 				isExternalSensorInitialized = false;
 
-				sensorTypeBefore = (SensorCategory)PersistentSettings.SensoryCategory;
+				sensorTypeBefore = PersistentSettings.SensoryCategory;
 
 				// When no internal sensor remains, the plugin is switched off and its previous
 				// state is saved in PluginStateUserselection. RegisterForExternalSensor restores
@@ -645,7 +645,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 				{
 					PersistentSettings.SensoryCategory = SensorCategory.Internal;
 				}
-				sensorTypeAfter = (SensorCategory)PersistentSettings.SensoryCategory;
+				sensorTypeAfter = PersistentSettings.SensoryCategory;
 
 				_Logger.Info(string.Format("{0} - External Sensor {1} is disconnected. Sensor Type: {2}.",
 						Plugin<ProximitySensor>.Instance.PluginIdentity,
@@ -728,7 +728,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 				// Features are suspended only when a vision-capable internal sensor sits beside
 				// the external one. The user's choices are saved first so
 				// RestoreCameraBasedFeatures can put them back.
-				if ((SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Hybrid
+				if (PersistentSettings.SensoryCategory == SensorCategory.Hybrid
 					&& (PersistentSettings.InternalSensorType == SensorType.VisionSensor
 					|| PersistentSettings.InternalSensorType == SensorType.TofAndVisionSensor))
 				{
@@ -769,7 +769,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 			{
 				// Restoration needs the category to be back to Internal. Each saved choice is
 				// applied once and then reset to NotSet.
-				if ((SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Internal
+				if (PersistentSettings.SensoryCategory == SensorCategory.Internal
 							&& (PersistentSettings.InternalSensorType == SensorType.VisionSensor
 							|| PersistentSettings.InternalSensorType == SensorType.TofAndVisionSensor))
 				{
@@ -851,8 +851,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		{
 			// Only External and Hybrid count as connected. None and Internal give false.
 			bool connected =
-				(SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.External ||
-				(SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Hybrid;
+				PersistentSettings.SensoryCategory == SensorCategory.External ||
+				PersistentSettings.SensoryCategory == SensorCategory.Hybrid;
 
 			var result = SettingsManager.SetSetting<bool>("ExternalSensorConnected", connected);
 			_Logger.Info($"{nameof(UpdateExternalSensorConnectedState)}() connected: {connected}, result: {result} ");

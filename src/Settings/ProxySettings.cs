@@ -168,7 +168,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
                   }
 
                   //If LookAwayDetect is not enabled, the following setting changes have to fail
-                  if (!(bool)Settings.State.Value) {
+                  if (!Settings.State.Value) {
                      return SettingsChangeResult.Fail(FailCode.FeatureNotAvailable);
                   }
 
@@ -219,7 +219,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings {
                      return SettingsChangeResult.Fail(FailCode.NotApplicable, new DisplayableValue<string>("This setting is unavailable as an external device with presence detection capabilities is connected"));
                   }
                   //If OnlookerDetection is not enabled, the following setting changes have to fail
-                  if (!(bool)Settings.State.Value) {
+                  if (!Settings.State.Value) {
                      return SettingsChangeResult.Fail(FailCode.FeatureNotAvailable);
                   }
 

@@ -101,11 +101,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                     // A network monitor platform with no internal sensor can only be toggled here
                     // once the application has set the state itself. Until then every request is
                     // refused before the service is touched.
-                    if ((PlatformType)PersistentSettings.PlatformType == PlatformType.NetworkMonitor &&
-                        (SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.None &&
-                        !(bool)PersistentSettings.IsStateSetThroughApplication)
+                    if (PersistentSettings.PlatformType == PlatformType.NetworkMonitor &&
+                        PersistentSettings.SensoryCategory == SensorCategory.None &&
+                        !PersistentSettings.IsStateSetThroughApplication)
                     {
-                        return FailCodeMapper.ServiceFailResult((ServiceType)PersistentSettings.ServiceType,
+                        return FailCodeMapper.ServiceFailResult(PersistentSettings.ServiceType,
                             ChangeResultFailReason.PresenceDetectionHasNoInternalSensor);
                     }
 
@@ -123,7 +123,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                     if (!Convert.ToBoolean(value))
                     {
                         //Check for hardware IR which is used for Screen lock as well
-                        if ((SensorType)PersistentSettings.InternalSensorType == SensorType.HumanPresenceDetection)
+                        if (PersistentSettings.InternalSensorType == SensorType.HumanPresenceDetection)
                         {
                             //Store the current privacy setting so that it can be restored when the feature is enabled.
                             PersistentSettings.PrivacyEnabled = (ConfigValue<SettingsValueType>)(
@@ -148,7 +148,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
 
                         // The user's selection is persisted only on machines without an internal
                         // sensor. Other sensor types keep their state elsewhere.
-                        if ((SensorType)PersistentSettings.InternalSensorType == SensorType.None)
+                        if (PersistentSettings.InternalSensorType == SensorType.None)
                         {
                             PersistentSettings.PluginStateUserselection = (ConfigValue<SettingsValueType>)(Convert.ToBoolean(value) ? SettingsValueType.SetToTrue : SettingsValueType.SetToFalse);
                         }
@@ -169,7 +169,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                         ProximitySensorConfiguration.Configure();
 
                         // Added the below if clause as the service is taking about 1.5s to start in NMON laptops.
-                        if ((PlatformType)PersistentSettings.PlatformType == PlatformType.NetworkMonitor)
+                        if (PersistentSettings.PlatformType == PlatformType.NetworkMonitor)
                         {
                             // On network monitor platforms this adds 2000 ms on top of the 1000 ms
                             // wait inside ChangeServiceStates before the status is read.
@@ -199,22 +199,22 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
 
                             // Infrared sensors always get privacy re-enabled. Presence detection
                             // sensors only do when the preference saved on disable was true.
-                            if ((SensorType)PersistentSettings.InternalSensorType == SensorType.InfraredSensor)
+                            if (PersistentSettings.InternalSensorType == SensorType.InfraredSensor)
                             {
                                 ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.SetPrivacyEnabled(true);
                             }
 
                             //Re-enable the setting only if it's enabled before.
-                            else if ((SensorType)PersistentSettings.InternalSensorType == SensorType.HumanPresenceDetection &&
-                                     (SettingsValueType)PersistentSettings.PrivacyEnabled == SettingsValueType.SetToTrue)
+                            else if (PersistentSettings.InternalSensorType == SensorType.HumanPresenceDetection &&
+                                     PersistentSettings.PrivacyEnabled == SettingsValueType.SetToTrue)
                             {
                                 _Logger.Info($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Attempting to disable the privacy.");
                                 ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.SetPrivacyEnabled(true);
                             }
 
                             // For sensors with screen lock support, the external FS sensor follows the wake setting.
-                            if ((SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.External ||
-                                (SensorCategory)PersistentSettings.SensoryCategory == SensorCategory.Hybrid)
+                            if (PersistentSettings.SensoryCategory == SensorCategory.External ||
+                                PersistentSettings.SensoryCategory == SensorCategory.Hybrid)
                             {
                                 if (ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled())
                                     IEXTERNALSENSORS.EnableExternalToFSensor();
@@ -236,7 +236,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                         _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - {Plugin<ProximitySensor>.Instance.ServiceFullName} is not running.");
                         //Disable plugin if the service was unable to start.
                         DeActivatePlugin($"Service is not in running state. Current status of service: {serviceStatus}");
-                        return FailCodeMapper.ServiceFailResult((ServiceType)PersistentSettings.ServiceType,
+                        return FailCodeMapper.ServiceFailResult(PersistentSettings.ServiceType,
                         ChangeResultFailReason.PresenceDetectionOperationFailed,
                         new DisplayableValue<string>($"{Plugin<ProximitySensor>.Instance.ServiceFullName} is not running when feature state is attempted to be enabled."));
                     }
@@ -245,13 +245,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                     // sensors it is turned back on when the stop did not happen, so a failed
                     // disable does not leave privacy off.
                     if (!Convert.ToBoolean(value) &&
-                        (SensorType)PersistentSettings.InternalSensorType == SensorType.InfraredSensor)
+                        PersistentSettings.InternalSensorType == SensorType.InfraredSensor)
                     {
                         ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.SetPrivacyEnabled(true);
                     }
 
                     _Logger.Info($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Feature state change value: {value} not changed.");
-                    return FailCodeMapper.ServiceFailResult((ServiceType)PersistentSettings.ServiceType,
+                    return FailCodeMapper.ServiceFailResult(PersistentSettings.ServiceType,
                         ChangeResultFailReason.PresenceDetectionOperationFailed,
                         new DisplayableValue<string>($"{Plugin<ProximitySensor>.Instance.ServiceFullName} is not running when feature state is attempted to be enabled."));
                 }
@@ -259,14 +259,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
             catch (Exception ex)
             {
                 _Logger.Error("Some error occurred while attempting to change the state values.", ex);
-                return FailCodeMapper.ServiceFailResult((ServiceType)PersistentSettings.ServiceType,
+                return FailCodeMapper.ServiceFailResult(PersistentSettings.ServiceType,
                     ChangeResultFailReason.PresenceDetectionSetOptionsError);
             }
 
             // Reached only when the service is not available. The plugin is deactivated before the
             // failure result is returned.
             DeActivatePlugin("Service is unavailable.");
-            return FailCodeMapper.ServiceFailResult((ServiceType)PersistentSettings.ServiceType,
+            return FailCodeMapper.ServiceFailResult(PersistentSettings.ServiceType,
                     ChangeResultFailReason.ServiceUnavailable);
         }
 
@@ -330,13 +330,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                 }
                 else
                 {
-                    return FailCodeMapper.ServiceFailResult((ServiceType)PersistentSettings.ServiceType,
+                    return FailCodeMapper.ServiceFailResult(PersistentSettings.ServiceType,
                         ChangeResultFailReason.ServiceStopped);
                 }
             }
             else
             {
-                return FailCodeMapper.ServiceFailResult((ServiceType)PersistentSettings.ServiceType,
+                return FailCodeMapper.ServiceFailResult(PersistentSettings.ServiceType,
                        ChangeResultFailReason.ServiceUnavailable);
             }
             return SettingsChangeResult.Success();
@@ -351,7 +351,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
         {
             // Walk-away mute can only change while the plugin state is on. The value itself is not
             // checked.
-            if (!(bool)Settings.State.Value)
+            if (!Settings.State.Value)
             {
                 return SettingsChangeResult.Fail((FailCode)FailureCode.PluginStateDisabled);
             }
@@ -362,7 +362,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
         {
             // Child settings of onlooker detection are locked while the user has onlooker
             // detection off.
-            if ((bool)PersistentSettings.IsOnlookerEnabledByUser == false)
+            if (PersistentSettings.IsOnlookerEnabledByUser == false)
             {
                 return SettingsChangeResult.Fail(FailCode.Failed, new DisplayableValue<string>("Cannot change setting when Onlooker Detection is false"));
             }
@@ -475,7 +475,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
 
                 // If the service is not stopped while the stored state is off, it is restarted
                 // (stop, then start) so it comes up fresh.
-                if (!(bool)Settings.State.GetValue())
+                if (!Settings.State.GetValue())
                 {
                     var stopTask = ProximitySensorConfiguration.WindowsServiceManager.StopService();
 

@@ -85,9 +85,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMu
                 try
                 {
                     listen = _Client != null
-                        && (bool)Settings.Settings.State.Value
-                        && (bool)Settings.Settings.WalkAwayMute.Value
-                        && (SensorCategory)PersistentSettings.SensoryCategory != SensorCategory.None;
+                        && Settings.Settings.State.Value
+                        && Settings.Settings.WalkAwayMute.Value
+                        && PersistentSettings.SensoryCategory != SensorCategory.None;
                 }
                 catch (Exception ex)
                 {
@@ -112,7 +112,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMu
             {
                 // AutoTurnOffWAMCheck turns the setting off without a change event, so the
                 // setting is read again here.
-                if (!_IsListening || !(bool)Settings.Settings.WalkAwayMute.Value)
+                if (!_IsListening || !Settings.Settings.WalkAwayMute.Value)
                 {
                     return;
                 }

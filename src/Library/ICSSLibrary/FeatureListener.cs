@@ -70,7 +70,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 _Logger.Info(string.Format("{0} - Event Type: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, eventType));
                 // The WAL count is incremented before gains and telemetry are sent, so both see
                 // the count that includes this event.
-                PersistentSettings.WALEventCount = (int)PersistentSettings.WALEventCount + 1;
+                PersistentSettings.WALEventCount = PersistentSettings.WALEventCount + 1;
                 _Logger.Info(string.Format("{0} - WAL Event Count: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WALEventCount));
                 GainsHelper.SendWALGainsData();
                 // Telemetry takes the count as uint; Convert.ToUInt32 throws OverflowException if
@@ -96,7 +96,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 // WOA toasts stop once the stored count exceeds 2; the count only rises when a
                 // toast is added, so at most three WOA toasts can succeed (counts 0, 1 and 2 pass
                 // this check, 3 does not).
-                if ((int)PersistentSettings.WOAEventCount > 2)
+                if (PersistentSettings.WOAEventCount > 2)
                     return;
                 bool walStatus = ProximitySensorConfiguration.HumanPresenceClient.LockSettings.GetIsEnabled();
                 bool woaStatus = ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled();
@@ -105,12 +105,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 // nothing is counted and no toast is shown.
                 if (!walStatus || !woaStatus)
                     return;
-                if ((bool)PersistentSettings.IsFirstToast)
+                if (PersistentSettings.IsFirstToast)
                 {
                     if (SendWOAEventToast())
                     {
                         _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event - Toast triggered successfully.");
-                        PersistentSettings.WOAEventCount = (int)woaCounter + 1;
+                        PersistentSettings.WOAEventCount = woaCounter + 1;
                         _Logger.Info(string.Format("{0} - WOA Event Count is incremented: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WOAEventCount));
                         // IsFirstToast is cleared only after a toast is actually added, so a
                         // failed first attempt is retried on the next WOA event.
@@ -122,12 +122,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                         _Logger.Error(Plugin<ProximitySensor>.Instance.PluginIdentity + " - Failure occurred when triggering WOA Event Toast.");
                     }
                 }
-                else if (!(bool)PersistentSettings.IsFirstToast)
+                else if (!PersistentSettings.IsFirstToast)
                 {
                     _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event - This is not the first Toast.");
                     // After the first toast, further WOA toasts are shown only while onboarding is
                     // not complete.
-                    if ((bool)PersistentSettings.OnboardingCompletionStatus)
+                    if (PersistentSettings.OnboardingCompletionStatus)
                     {
                         _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event - Onboarding has been completed by the user and so Toast will not be triggered.");
                         return;
@@ -136,7 +136,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                     if (SendWOAEventToast())
                     {
                         _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event Toast triggered successfully.");
-                        PersistentSettings.WOAEventCount = (int)woaCounter + 1;
+                        PersistentSettings.WOAEventCount = woaCounter + 1;
                         _Logger.Info(string.Format("{0} - WOA Event Count is incremented: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WOAEventCount));
                     }
                     else

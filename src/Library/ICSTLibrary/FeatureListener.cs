@@ -59,7 +59,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                     break;
                 case EventType.WalkAwayLock:
                     // The count includes this event before gains and telemetry are sent.
-                    PersistentSettings.WALEventCount = (int)PersistentSettings.WALEventCount + 1;
+                    PersistentSettings.WALEventCount = PersistentSettings.WALEventCount + 1;
                     _Logger.Info(string.Format("{0} - WAL Event Count: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WALEventCount));
                     GainsHelper.SendWALGainsData();
                     TelemetryNotifier.SendWALTelemetryData(Convert.ToUInt32((int)PersistentSettings.WALEventCount));
@@ -121,7 +121,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
         /// </summary>
         private static void OnlookerDetectedCallback(bool frequent)
         {
-            if ((bool)PersistentSettings.IsODSnoozeActive)
+            if (PersistentSettings.IsODSnoozeActive)
             {
                 _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - Onlooker event ignored as On Looker Detection is snoozed.");
                 return;
@@ -133,7 +133,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 return;
             }
 
-            if (frequent && !(bool)Settings.Settings.ODNotificationFrequent.Value)
+            if (frequent && !Settings.Settings.ODNotificationFrequent.Value)
             {
                 _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - Frequent onlooker event ignored as frequent onlooker notification is disabled.");
                 return;
@@ -177,19 +177,19 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             var woaEventCount = PersistentSettings.WOAEventCount;
             _Logger.Info(string.Format("{0} - WOA Event Count: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, woaEventCount));
             // The count only rises after a toast is shown, so at most three WOA toasts are shown.
-            if ((int)PersistentSettings.WOAEventCount > 2)
+            if (PersistentSettings.WOAEventCount > 2)
                 return;
             var walStatus = ProximitySensorConfiguration.HumanPresenceClient.LockSettings.GetIsEnabled();
             var woaStatus = ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled();
             _Logger.Info(string.Format("{0} - WAL status: {1} and WOA status: {2}", Plugin<ProximitySensor>.Instance.PluginIdentity, walStatus, woaStatus));
             if (!walStatus || !woaStatus)
                 return;
-            if ((bool)PersistentSettings.IsFirstToast)
+            if (PersistentSettings.IsFirstToast)
             {
                 if (IUASLibrary.FeatureListener.SendWOAEventToast())
                 {
                     _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event - Toast triggered successfully.");
-                    PersistentSettings.WOAEventCount = (int)woaEventCount + 1;
+                    PersistentSettings.WOAEventCount = woaEventCount + 1;
                     _Logger.Info(string.Format("{0} - WOA Event Count is incremented: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WOAEventCount));
                     // Cleared only after a toast is added, so a failed first toast is tried again.
                     PersistentSettings.IsFirstToast = false;
@@ -203,7 +203,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             }
 
             _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event - This is not the first Toast.");
-            if ((bool)PersistentSettings.OnboardingCompletionStatus)
+            if (PersistentSettings.OnboardingCompletionStatus)
             {
                 _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event - Onboarding has been completed by the user and so Toast will not be triggered.");
                 return;
@@ -212,7 +212,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             if (IUASLibrary.FeatureListener.SendWOAEventToast())
             {
                 _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event Toast triggered successfully.");
-                PersistentSettings.WOAEventCount = (int)woaEventCount + 1;
+                PersistentSettings.WOAEventCount = woaEventCount + 1;
                 _Logger.Info(string.Format("{0} - WOA Event Count is incremented: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WOAEventCount));
             }
             else

@@ -92,9 +92,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IU
                 _Logger.Info(string.Format("{0} - Event Type: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, eventType));
 
 
-                // The stored count is read back through an int cast, so the setting must hold an
-                // int value or the cast throws.
-                PersistentSettings.WALEventCount = (int)PersistentSettings.WALEventCount + 1;
+                PersistentSettings.WALEventCount = PersistentSettings.WALEventCount + 1;
 
                 _Logger.Info(string.Format("{0} - WAL Event Count: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WALEventCount));
 

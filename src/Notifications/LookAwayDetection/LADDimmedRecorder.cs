@@ -42,7 +42,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
             try
             {
                 var scheduler = Plugin<ProximitySensor>.Instance.Scheduler;
-                int days = (int)Settings.Settings.LADTelemetryTimerInDays.Value;
+                int days = Settings.Settings.LADTelemetryTimerInDays.Value;
 
                 if (scheduler.GetEvents().Select(x => x.EventID).Contains((EventID)(int)SchedulerEventType.LADTelemetryTimer))
                 {
@@ -66,7 +66,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
         {
             lock (_Lock)
             {
-                if (!(bool)Settings.Settings.LADTelemetryScreenDimmedState.Value)
+                if (!Settings.Settings.LADTelemetryScreenDimmedState.Value)
                 {
                     return;
                 }
@@ -107,7 +107,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
         {
             lock (_Lock)
             {
-                if (!(bool)Settings.Settings.LADTelemetryScreenDimmedState.Value)
+                if (!Settings.Settings.LADTelemetryScreenDimmedState.Value)
                 {
                     _Logger.Info($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - LAD telemetry is turned off; no report is sent.");
                     return;

@@ -50,7 +50,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
             {
                 // The safe screen is turned on only when the chosen effect is SafeScreen; any other
                 // effect leaves the button with no action.
-                if (ODScreenEffect.SafeScreen != (ODScreenEffect)Settings.Settings.ODScreenEffect.Value)
+                if (ODScreenEffect.SafeScreen != Settings.Settings.ODScreenEffect.Value)
                 {
                     return;
                 }
@@ -118,7 +118,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
                 // The checks that follow run in order, and each one that fails ends the call
                 // quietly: the effect must be SafeScreen, notifications on, the prompt off and the safe
                 // screen active.
-                if (ODScreenEffect.SafeScreen != (ODScreenEffect)Settings.Settings.ODScreenEffect.Value)
+                if (ODScreenEffect.SafeScreen != Settings.Settings.ODScreenEffect.Value)
                 {
                     return;
                 }
