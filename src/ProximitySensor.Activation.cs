@@ -78,7 +78,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             {
                 //Is "LookAwayDetection" event alreay scheduled
                 //in scheduller during framework start
-                if (!IsSchedulerEventRegistered(3))
+                if (!IsSchedulerEventRegistered((int)SchedulerEventType.LADTelemetryTimer))
                 {
                     LADDimmedRecorder.ScheduleLADevent();
                 }
@@ -156,7 +156,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         // Attempting to stop service if it is running
                         try
                         {
-                            Task oTask = Task.Factory.StartNew(() =>
+                            Task stopTask = Task.Factory.StartNew(() =>
                                                                 ProximitySensorConfiguration.WindowsServiceManager.StopService()
                                                               );
                             // The stop runs on a pool thread while this thread waits a fixed 5
@@ -167,7 +167,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                             // An exception thrown inside StopService stays in the task and shows
                             // up here as a Faulted status, not in the catch blocks below. Those
                             // catches only see exceptions from StartNew or the delay itself.
-                            if (oTask.IsCompleted && oTask.Status == TaskStatus.RanToCompletion)
+                            if (stopTask.IsCompleted && stopTask.Status == TaskStatus.RanToCompletion)
                             {
                                 // A finished task alone is not taken as success. The service
                                 // status is read again to confirm it actually stopped.
@@ -214,7 +214,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     // For a disabled sensor the snooze timer is cleared, the state is set to Busy
                     // and the container is disposed before returning. So the HID, monitor toast,
                     // snooze and screen-effect steps further down never run in this case.
-                    Settings.Settings.SnoozeTimer.SetValue(0);
+                    Settings.Settings.SnoozeTimer.SetValue((int)SnoozeTimers.SnoozeTimerOff);
                     ProximityPluginState = PluginStateInfo.Busy;
 
                     _Logger.Info(string.Format("{0} - Plugin state is updated to {1}.",
@@ -235,7 +235,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
                     try
                     {
-                        Task oTask = Task.Factory.StartNew(() =>
+                        Task startTask = Task.Factory.StartNew(() =>
                                                             ProximitySensorConfiguration.WindowsServiceManager.StartService()
                                                           );
                         // The start gets a fixed 10 second wait, twice the stop wait. A start
@@ -243,7 +243,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         Task.Delay(TimeSpan.FromSeconds(10)).Wait();
                         // As with the stop, an exception from StartService surfaces here as a
                         // Faulted status rather than reaching the catch blocks.
-                        if (oTask.IsCompleted && oTask.Status == TaskStatus.RanToCompletion)
+                        if (startTask.IsCompleted && startTask.Status == TaskStatus.RanToCompletion)
                         {
                             if (ProximitySensorConfiguration.WindowsServiceManager.IsServiceRunning())
                             {
@@ -290,14 +290,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     // Attempting to start service if it is Stopped
                     try
                     {
-                        Task oTask = Task.Factory.StartNew(() =>
+                        Task startTask = Task.Factory.StartNew(() =>
                                                             ProximitySensorConfiguration.WindowsServiceManager.StartService()
                                                           );
                         // Same fixed 10 second wait as the enable-then-start path. Both start
                         // paths must keep identical failure handling so the fail code stays
                         // ServiceStartFailed.
                         Task.Delay(TimeSpan.FromSeconds(10)).Wait();
-                        if (oTask.IsCompleted && oTask.Status == TaskStatus.RanToCompletion)
+                        if (startTask.IsCompleted && startTask.Status == TaskStatus.RanToCompletion)
                         {
                             if (ProximitySensorConfiguration.WindowsServiceManager.IsServiceRunning())
                             {
@@ -725,8 +725,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             // logged.
             if (PersistentSettings.IsODSnoozeActive)
             {
-                bool Isdeleted = OnLookerToastActions.StopSnooze();
-                _Logger.Info(Isdeleted ? $"{Instance.PluginIdentity} - ODSnooze: On Looker Detection Snooze is stopped successfully from OnActivateMethod()." : $"{Instance.PluginIdentity} - ODSnooze: On Looker Detection Snooze is stopped Unsuccessfully from OnActivateMethod().");
+                bool isStopped = OnLookerToastActions.StopSnooze();
+                _Logger.Info(isStopped ? $"{Instance.PluginIdentity} - ODSnooze: On Looker Detection Snooze is stopped successfully from OnActivateMethod()." : $"{Instance.PluginIdentity} - ODSnooze: On Looker Detection Snooze is stopped Unsuccessfully from OnActivateMethod().");
             }
             #endregion
 
@@ -734,11 +734,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
             // A nonzero timer at activation means a snooze was left running. Lock is re-enabled
             // and the timer is zeroed, so the snooze does not carry over.
-            if (Settings.Settings.SnoozeTimer.Value != 0)
+            if (Settings.Settings.SnoozeTimer.Value != (int)SnoozeTimers.SnoozeTimerOff)
             {
                 ProximitySensorConfiguration.HumanPresenceClient.LockSettings.SetIsEnabled(true);
 
-                Settings.Settings.SnoozeTimer.SetValue(0);
+                Settings.Settings.SnoozeTimer.SetValue((int)SnoozeTimers.SnoozeTimerOff);
             }
             #endregion
 
@@ -769,9 +769,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         {
                             isSetSafeScreenSupported = Instance.CommandRouter.Get<IPrivacy>().IsSetSafeScreenSupported();
                         }
-                        catch (Exception comEx)
+                        catch (Exception ex)
                         {
-                            _Logger.Error($"Exception occurred while fetching IPrivacy plugin.", comEx);
+                            _Logger.Error($"Exception occurred while fetching IPrivacy plugin.", ex);
                         }
 
                         if (!isSetSafeScreenSupported)

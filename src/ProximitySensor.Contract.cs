@@ -113,7 +113,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
             // A non-zero snooze timer means lock settings are switched back on before the plugin
             // stops. With a timer of 0 they are left as they are.
-            if (Settings.Settings.SnoozeTimer.Value != 0)
+            if (Settings.Settings.SnoozeTimer.Value != (int)SnoozeTimers.SnoozeTimerOff)
             {
                 ProximitySensorConfiguration.HumanPresenceClient.LockSettings.SetIsEnabled(true);
             }
@@ -461,17 +461,17 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
         private void PluginSettings_MetadataChanging(object sender, MetadataChangingEventArgs e)
         {
-            bool value;
+            bool isLocked;
             // The parsed value is only used to choose the wording of the exception. If parsing
             // fails it stays false, and the message says "unlock".
-            bool.TryParse(e.Metadata.IsLocked.ToString(), out value);
+            bool.TryParse(e.Metadata.IsLocked.ToString(), out isLocked);
             // Only the walk-away lock timer is guarded. Metadata changes to any other setting pass
             // through.
             if (e.Name.LastPart == nameof(Settings.Settings.WalkAwayLockTimer) && ProxySettings.IsWalkAwayLockLocked)
             {
                 // Throwing from the changing handler stops the metadata change when the walk-away
                 // lock setting is locked.
-                throw new Exception($"Cannot {(value ? "lock" : "unlock")} feature as WalkAwayLock setting is locked.");
+                throw new Exception($"Cannot {(isLocked ? "lock" : "unlock")} feature as WalkAwayLock setting is locked.");
             }
         }
     }

@@ -61,16 +61,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             // Setting XmlResolver to null stops the reader from fetching external entities or DTDs
             // named in the text. Empty or malformed text throws XmlException, so a parsed document
             // always has a Root.
-            var xElement = XDocument.Load(XmlReader.Create(new StringReader(text), new XmlReaderSettings() { XmlResolver = null })).Root;
-            return xElement;
+            return XDocument.Load(XmlReader.Create(new StringReader(text), new XmlReaderSettings() { XmlResolver = null })).Root;
         }
 
         bool IsInternalRequest()
         {
-            ExternalRequestContext requestContext;
             // Only the flag is used; the context from the out parameter is discarded.
-            bool isExternal = RequestContext.IsExternal(out requestContext);
-            return !isExternal;
+            return !RequestContext.IsExternal(out _);
         }
 
         /// <summary>
@@ -80,28 +77,28 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
         bool IsIntelErrorException(Exception ex)
         {
             {
-                var iCSTErrorException = ex as Intel.Cst.Client.ErrorException;
-                if (iCSTErrorException != null)
+                var cstErrorException = ex as Intel.Cst.Client.ErrorException;
+                if (cstErrorException != null)
                 {
-                    _Logger.Debug(string.Format("IsIntelErrorException() ErrorType {0}", iCSTErrorException.ErrorType));
+                    _Logger.Debug(string.Format("IsIntelErrorException() ErrorType {0}", cstErrorException.ErrorType));
                     return true;
                 }
             }
 
             {
-                var iCSTErrorException = ex as ContextSensingClient.ErrorException;
-                if (iCSTErrorException != null)
+                var contextSensingErrorException = ex as ContextSensingClient.ErrorException;
+                if (contextSensingErrorException != null)
                 {
-                    _Logger.Debug(string.Format("IsIntelErrorException() ErrorType {0}", iCSTErrorException.errorType));
+                    _Logger.Debug(string.Format("IsIntelErrorException() ErrorType {0}", contextSensingErrorException.errorType));
                     return true;
                 }
             }
 
             {
-                var iCSTErrorException = ex as HumanPresenceServiceClient.ErrorException;
-                if (iCSTErrorException != null)
+                var humanPresenceErrorException = ex as HumanPresenceServiceClient.ErrorException;
+                if (humanPresenceErrorException != null)
                 {
-                    _Logger.Debug(string.Format("IsIntelErrorException() ErrorType {0}", iCSTErrorException.errorType));
+                    _Logger.Debug(string.Format("IsIntelErrorException() ErrorType {0}", humanPresenceErrorException.errorType));
                     return true;
                 }
             }

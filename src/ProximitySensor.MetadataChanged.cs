@@ -26,11 +26,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
         {
             try
             {
-                bool Locked;
-                // If the lock flag's text does not parse as a boolean, Locked stays false and the
+                bool isLocked;
+                // If the lock flag's text does not parse as a boolean, isLocked stays false and the
                 // change is handled as an unlock.
-                bool.TryParse(e.Metadata.IsLocked.ToString(), out Locked);
-                _Logger.Info($"Is the setting {e.Name} locked by the user: {Locked}");
+                bool.TryParse(e.Metadata.IsLocked.ToString(), out isLocked);
+                _Logger.Info($"Is the setting {e.Name} locked by the user: {isLocked}");
                 // Names not listed here are ignored.
                 switch (e.Name.ToString())
                 {
@@ -39,7 +39,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         // off, and an unlock acts only when privacy is on.
                         var cameraBasedDetection = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
                         _Logger.Info($"Camera based detection value {cameraBasedDetection}.");
-                        if (Locked)
+                        if (isLocked)
                         {
                             if (!cameraBasedDetection)
                             {
@@ -47,57 +47,57 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                                 // unlocking. The other metadata fields stay as default Optional
                                 // values.
                                 if (!PersistentSettings.IsAdaptiveDimmingEnabledByUser)
-                                    Instance.PluginSettings.SetMetadata((SettingsName)"LookAwayDetect", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
+                                    Instance.PluginSettings.SetMetadata("LookAwayDetect", new SettingsBaseItemMetadata(isLocked: true));
 
                                 // OnlookerDetection is tied to the camera setting only on the ADL
                                 // platform.
                                 if (PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && !PersistentSettings.IsOnlookerEnabledByUser)
-                                    Instance.PluginSettings.SetMetadata((SettingsName)"OnlookerDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
+                                    Instance.PluginSettings.SetMetadata("OnlookerDetection", new SettingsBaseItemMetadata(isLocked: true));
                             }
                         }
                         else if (cameraBasedDetection)
                         {
                             if (PersistentSettings.IsAdaptiveDimmingEnabledByUser)
-                                Instance.PluginSettings.SetMetadata((SettingsName)"LookAwayDetect", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
+                                Instance.PluginSettings.SetMetadata("LookAwayDetect", new SettingsBaseItemMetadata(isLocked: false));
                             if (PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && PersistentSettings.IsOnlookerEnabledByUser)
-                                Instance.PluginSettings.SetMetadata((SettingsName)"OnlookerDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
+                                Instance.PluginSettings.SetMetadata("OnlookerDetection", new SettingsBaseItemMetadata(isLocked: false));
                         }
                         break;
                     case "LookAwayDetect":
-                        if (Locked)
+                        if (isLocked)
                         {
                             // A lock on LookAwayDetect spreads to CameraBasedDetection only when
                             // the user enabled adaptive dimming. The unlock below releases it only
                             // when the user did not and privacy is off.
                             if (PersistentSettings.IsAdaptiveDimmingEnabledByUser)
-                                Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
+                                Instance.PluginSettings.SetMetadata("CameraBasedDetection", new SettingsBaseItemMetadata(isLocked: true));
                         }
                         else
                         {
                             var privacyEnabled = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
                             if (!PersistentSettings.IsAdaptiveDimmingEnabledByUser && !privacyEnabled)
-                                Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
+                                Instance.PluginSettings.SetMetadata("CameraBasedDetection", new SettingsBaseItemMetadata(isLocked: false));
                         }
                         break;
                     case "OnlookerDetection":
-                        if (Locked)
+                        if (isLocked)
                         {
                             // This follows the same rule as LookAwayDetect, keyed on the user's
                             // onlooker choice.
                             if (PersistentSettings.IsOnlookerEnabledByUser)
-                                Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), true));
+                                Instance.PluginSettings.SetMetadata("CameraBasedDetection", new SettingsBaseItemMetadata(isLocked: true));
                         }
                         else
                         {
                             var privacyEnabled = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
                             if (!PersistentSettings.IsOnlookerEnabledByUser && !privacyEnabled)
-                                Instance.PluginSettings.SetMetadata((SettingsName)"CameraBasedDetection", new SettingsBaseItemMetadata(default(Optional<string>), default(Optional<string[]>), default(Optional<bool>), default(Optional<bool>), false));
+                                Instance.PluginSettings.SetMetadata("CameraBasedDetection", new SettingsBaseItemMetadata(isLocked: false));
                         }
                         break;
                     case "EnableWithExternalMonitor":
                         // Only unlocks count, and changes flagged as internal requests are
                         // skipped.
-                        if (!Locked && !IsInternalRequest())
+                        if (!isLocked && !IsInternalRequest())
                         {
                             // This runs off the event thread, so its exceptions do not reach the
                             // catch below and are not logged here.

@@ -167,8 +167,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             bool existingNetwork = false;
             if (currentNetworkID != null)
             {
-                var active = OnlookerNBCPActiveDictionary;
-                if (!active.ContainsKey(currentNetworkID))
+                var onlookerNBCPActive = OnlookerNBCPActiveDictionary;
+                if (!onlookerNBCPActive.ContainsKey(currentNetworkID))
                 {
                     if (Settings.Settings.ODNetworkNotification.Value)
                     {
@@ -181,12 +181,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 else if (Settings.Settings.ODNetworkNotification.Value && Settings.Settings.ODNetworkNotificationTiming.Value == NBCPNotificationMode.OnConnectionChange)
                 {
                     _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Will trigger onlooker NBCP notification due to notification mode is all");
-                    triggerOnlookerNotificationWithState = active[currentNetworkID];
+                    triggerOnlookerNotificationWithState = onlookerNBCPActive[currentNetworkID];
                     existingNetwork = true;
                 }
 
-                var active2 = AdaptiveDimmingNBCPActiveDictionary;
-                if (!active2.ContainsKey(currentNetworkID))
+                var adaptiveDimmingNBCPActive = AdaptiveDimmingNBCPActiveDictionary;
+                if (!adaptiveDimmingNBCPActive.ContainsKey(currentNetworkID))
                 {
                     if (Settings.Settings.LADNetworkNotification.Value)
                     {
@@ -199,7 +199,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 else if (Settings.Settings.LADNetworkNotification.Value && Settings.Settings.LADNetworkNotificationTiming.Value == NBCPNotificationMode.OnConnectionChange)
                 {
                     _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Will trigger adaptive dimming NBCP notification due to notification mode is all");
-                    triggerAdaptiveDimmingNotificationWithState = active2[currentNetworkID];
+                    triggerAdaptiveDimmingNotificationWithState = adaptiveDimmingNBCPActive[currentNetworkID];
                     existingNetwork = true;
                 }
             }
@@ -323,11 +323,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 
             try
             {
-                var connectedNetwork = networkPlugin.GetConnectedNetworks();
-                if (connectedNetwork != null && connectedNetwork.Count > 0)
+                var connectedNetworks = networkPlugin.GetConnectedNetworks();
+                if (connectedNetworks != null && connectedNetworks.Count > 0)
                 {
-                    var firstNetwork = connectedNetwork.First();
-                    currentNetworkID = firstNetwork.NetworkID;
+                    currentNetworkID = connectedNetworks.First().NetworkID;
                 }
                 else
                 {
@@ -345,14 +344,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             // if current network is not known to OSD, make onlook available by default
             if (currentNetworkID != null)
             {
-                var active = OnlookerNBCPActiveDictionary;
-                if (!active.ContainsKey(currentNetworkID))
+                var onlookerNBCPActive = OnlookerNBCPActiveDictionary;
+                if (!onlookerNBCPActive.ContainsKey(currentNetworkID))
                 {
                     InternalUpdateOnlookerNBCPActiveSetting(currentNetworkID, true);
                 }
 
-                var active2 = AdaptiveDimmingNBCPActiveDictionary;
-                if (!active2.ContainsKey(currentNetworkID))
+                var adaptiveDimmingNBCPActive = AdaptiveDimmingNBCPActiveDictionary;
+                if (!adaptiveDimmingNBCPActive.ContainsKey(currentNetworkID))
                 {
                     InternalUpdateAdaptiveDimmingNBCPActiveSetting(currentNetworkID, true);
                 }
@@ -385,7 +384,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 desiredState = false;
             }
 
-            var result = ((dynamic)ProximitySensorConfiguration.HumanPresenceClient).OnLookerDetectionSettings.SetIsEnabled(desiredState);
+            var result = ProximitySensorConfiguration.HumanPresenceClient.OnLookerDetectionSettings.SetIsEnabled(desiredState);
 
             var fail = result as FailResult;
 
@@ -394,7 +393,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 _Logger.Warn($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing onlooker state failed to change with {fail.Reason}");
             }
 
-            return (Result)result;
+            return result;
         }
 
         public Result RefreshAdaptiveDimmingState()
@@ -414,7 +413,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 desiredState = false;
             }
 
-            var result = ((dynamic)ProximitySensorConfiguration.HumanPresenceClient).AdaptiveDimmingSettings.SetIsEnabled(desiredState);
+            var result = ProximitySensorConfiguration.HumanPresenceClient.AdaptiveDimmingSettings.SetIsEnabled(desiredState);
 
             var fail = result as FailResult;
 
@@ -423,7 +422,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 _Logger.Warn($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Refreshing adaptive dimming state failed to change with {fail.Reason}");
             }
 
-            return (Result)result;
+            return result;
         }
     }
 }

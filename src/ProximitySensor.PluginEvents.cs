@@ -90,11 +90,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     Task.Run(StartMonitoring);
                     return;
                 }
-                var UpdTracingVal = Registry.GetValue($"{_WatcherKey}" + (@"\UpdTracing"), "0");
-                _Logger.Info($"Current Debug tracing val={UpdTracingVal}");
+                var updTracingValue = Registry.GetValue($"{_WatcherKey}" + (@"\UpdTracing"), "0");
+                _Logger.Info($"Current Debug tracing val={updTracingValue}");
                 // Only the exact string "1" enables tracing; a missing value falls back to "0" and
                 // any other value stops it.
-                if (UpdTracingVal.ToString() == "1")
+                if (updTracingValue.ToString() == "1")
                 {
                     _DebugLogProvider.Start();
                 }

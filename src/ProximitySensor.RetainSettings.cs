@@ -69,10 +69,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 {
                     if (PersistentSettings.PlatformType == PlatformType.CometLake)
                     {
-                        var getResult = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.SetOptionByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.LOCK), SettingsWrapper.GetIntelFeatureProperty(SettingsWrapper.IntelFeatureProperty.EnableAudioMode), false, SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.GLOBAL));
+                        var setOptionTask = ProximitySensorConfiguration.HumanPresenceClient.ClientCallBack.SetOptionByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.LOCK), SettingsWrapper.GetIntelFeatureProperty(SettingsWrapper.IntelFeatureProperty.EnableAudioMode), false, SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.GLOBAL));
                         // Waiting here makes a failed SetOptionByFeature reach the catch before
                         // the upgrade flag is set.
-                        getResult.Wait();
+                        setOptionTask.Wait();
                     }
                     PersistentSettings.IsApplicationUpgradedToVersion4_1 = true;
                 }

@@ -9,7 +9,6 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
     using Torritix.Enterprise.Client.Framework.Contract.ProximitySensor;
     using Torritix.Enterprise.Client.Framework.Contract.Settings;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications;
-    using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Principle;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.WalkAwayMute;
     using Torritix.Enterprise.Client.Framework.Request;
@@ -77,10 +76,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     // A nonzero snooze timer means a snooze is active. Lock settings are
                     // re-enabled before the timer is reset to 0, so the lock does not stay off
                     // after detection is disabled.
-                    if (Settings.Settings.SnoozeTimer.Value != 0)
+                    if (Settings.Settings.SnoozeTimer.Value != (int)Constants.SnoozeTimers.SnoozeTimerOff)
                     {
                         ProximitySensorConfiguration.HumanPresenceClient.LockSettings.SetIsEnabled(true);
-                        Settings.Settings.SnoozeTimer.SetValue(0);
+                        Settings.Settings.SnoozeTimer.SetValue((int)Constants.SnoozeTimers.SnoozeTimerOff);
                     }
 
                     TryStopODSnooze();
@@ -102,7 +101,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     if (Convert.ToBoolean(e.ValueTo))
                     {
                         // Turning walk-away lock on ends any snooze by zeroing the timer.
-                        Settings.Settings.SnoozeTimer.SetValue(0);
+                        Settings.Settings.SnoozeTimer.SetValue((int)Constants.SnoozeTimers.SnoozeTimerOff);
                     }
 
                     break;
@@ -128,16 +127,16 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         // option is left on without camera detection. The onlooker branch runs
                         // only when look-away detection was already off or was switched off
                         // successfully. It applies only on ADL, the platform with onlooker detection.
-                        if (Convert.ToBoolean(((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().GetValue((SettingsName)"IProximitySensor.LookAwayDetect")) &&
-                            !((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().SetValue((SettingsName)"IProximitySensor.LookAwayDetect", false).IsSucceeded())
+                        if (Convert.ToBoolean(CommandRouter.Get<ISettings>().GetValue("IProximitySensor.LookAwayDetect")) &&
+                            !CommandRouter.Get<ISettings>().SetValue("IProximitySensor.LookAwayDetect", false).IsSucceeded())
                         {
-                            ((CancelEventArgs)(object)e).Cancel = true;
+                            e.Cancel = true;
                         }
                         else if (Settings.PersistentSettings.PlatformType == PlatformType.ADL &&
-                            Convert.ToBoolean(((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().GetValue((SettingsName)"IProximitySensor.OnlookerDetection")) &&
-                            !((PluginPrinciple)(object)this).CommandRouter.Get<ISettings>().SetValue((SettingsName)"IProximitySensor.OnlookerDetection", false).IsSucceeded())
+                            Convert.ToBoolean(CommandRouter.Get<ISettings>().GetValue("IProximitySensor.OnlookerDetection")) &&
+                            !CommandRouter.Get<ISettings>().SetValue("IProximitySensor.OnlookerDetection", false).IsSucceeded())
                         {
-                            ((CancelEventArgs)(object)e).Cancel = true;
+                            e.Cancel = true;
                         }
                     }
 
@@ -174,7 +173,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         // removed.
                         if (Convert.ToBoolean(e.ValueTo))
                         {
-                            ((PluginPrinciple)this).Scheduler.UnregisterEvent((int)EventType.DetectPresence);
+                            Scheduler.UnregisterEvent((int)EventType.DetectPresence);
                         }
                         else
                         {
@@ -204,7 +203,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         // removed.
                         if (Convert.ToBoolean(e.ValueTo))
                         {
-                            ((PluginPrinciple)this).Scheduler.UnregisterEvent((int)EventType.DetectOnlooker);
+                            Scheduler.UnregisterEvent((int)EventType.DetectOnlooker);
                         }
 
                         break;
@@ -266,8 +265,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         {
                             Task.Run(() =>
                             {
-                                ((PluginPrinciple)(object)this).PluginSettings.SetMetadata(
-                                    (SettingsName)nameof(Settings.Settings.ODPrompt),
+                                PluginSettings.SetMetadata(
+                                    nameof(Settings.Settings.ODPrompt),
                                     new SettingsBaseItemMetadata
                                     (
                                         "Asks user before applying the specified screen effect",
@@ -289,8 +288,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         {
                             Task.Run(() =>
                             {
-                                ((PluginPrinciple)(object)this).PluginSettings.SetMetadata(
-                                    (SettingsName)nameof(Settings.Settings.ODPrompt),
+                                PluginSettings.SetMetadata(
+                                    nameof(Settings.Settings.ODPrompt),
                                     new SettingsBaseItemMetadata
                                     (
                                         "Asks user before applying the specified screen effect",
@@ -344,7 +343,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                             // application is MyTorritixAppName.
                             if (!ClientApplicationName.Equals(MyTorritixAppName))
                             {
-                                ((PluginPrinciple)(object)Plugin<ProximitySensor>.Instance).CommandRouter.NotifyAll(ProximitySensorEvent.OnActivity, "ProximitySensorDisabledTemporarily", new List<NotificationArgument>());
+                                Instance.CommandRouter.NotifyAll(ProximitySensorEvent.OnActivity, "ProximitySensorDisabledTemporarily", new List<NotificationArgument>());
                             }
                         }
 
@@ -371,18 +370,17 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
         /// </summary>
         private void AutoTurnOffWAMCheck()
         {
-            var wamSettingsItem = ((PluginPrinciple)this).PluginSettings.GetItem(new SettingsName(nameof(Settings.Settings.WalkAwayLock)));
-            var lookAwayDetectSettingsItem = ((PluginPrinciple)this).PluginSettings.GetItem(new SettingsName(nameof(Settings.Settings.LookAwayDetect)));
-            // This variable holds the KeepAlive item, whatever its name says.
-            var onlookerDetectionSettingsItem = ((PluginPrinciple)this).PluginSettings.GetItem(new SettingsName(nameof(Settings.Settings.KeepAlive)));
+            var walkAwayLockSettingsItem = PluginSettings.GetItem(new SettingsName(nameof(Settings.Settings.WalkAwayLock)));
+            var lookAwayDetectSettingsItem = PluginSettings.GetItem(new SettingsName(nameof(Settings.Settings.LookAwayDetect)));
+            var keepAliveSettingsItem = PluginSettings.GetItem(new SettingsName(nameof(Settings.Settings.KeepAlive)));
 
             if (Settings.Settings.WalkAwayMute.GetValue())
             {
-                if (!Convert.ToBoolean(wamSettingsItem.Value.Invariant))
+                if (!Convert.ToBoolean(walkAwayLockSettingsItem.Value.Invariant))
                 {
                     if (!Convert.ToBoolean(lookAwayDetectSettingsItem.Value.Invariant))
                     {
-                        if (!Convert.ToBoolean(onlookerDetectionSettingsItem.Value.Invariant))
+                        if (!Convert.ToBoolean(keepAliveSettingsItem.Value.Invariant))
                         {
                             // The annunciator is sent true-to-false directly, since the old value
                             // is known to be true.
@@ -399,10 +397,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
         /// </summary>
         private bool IsSchedulerEventRegistered(int targetEventId)
         {
-            if (((PluginPrinciple)this).Scheduler == null)
+            if (Scheduler == null)
                 return false;
 
-            return ((PluginPrinciple)this).Scheduler.GetEvents().Select(x => x.EventID).Contains((EventID)targetEventId);
+            return Scheduler.GetEvents().Select(x => x.EventID).Contains((EventID)targetEventId);
         }
     }
 }

@@ -72,13 +72,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     return PlatformType.ADL;
                 }
 
-                ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
                 // Devices come in WMI enumeration order and the first matching ID returns, so the
                 // order of the checks below only matters within one device ID. Contains is
                 // case-sensitive.
-                foreach (ManagementObject itemData in searchProcedure.Get())
+                foreach (ManagementObject pnpEntity in searcher.Get())
                 {
-                    string deviceId = Convert.ToString(itemData["DeviceID"]);
+                    string deviceId = Convert.ToString(pnpEntity["DeviceID"]);
                     _Logger.Info("Device Id found on the platform " + deviceId +".");
                     if (deviceId.Contains("PCI\\VEN_8086"))
                     {
@@ -115,27 +115,27 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
             {
                 using (SensorSource source = new SensorSource())
                 {
-                    SensorInfoEx TofSensor = InternalSensors.GetInternalToFSensorOrDefault(source.Sensors);
-                    SensorInfoEx VisionSensor = InternalSensors.GetInternalVisionSensorOrDefault(source.Sensors);
+                    SensorInfoEx tofSensor = InternalSensors.GetInternalToFSensorOrDefault(source.Sensors);
+                    SensorInfoEx visionSensor = InternalSensors.GetInternalVisionSensorOrDefault(source.Sensors);
 
-                    bool HasTofSensor = (TofSensor != null);
-                    bool HasVisionSensor = (VisionSensor != null);
+                    bool hasTofSensor = (tofSensor != null);
+                    bool hasVisionSensor = (visionSensor != null);
 
                     // A device with both sensors reports the combined type first. Any exception,
                     // including from SensorSource, yields None.
-                    if (HasTofSensor && HasVisionSensor)
+                    if (hasTofSensor && hasVisionSensor)
                     {
-                        _Logger.Info(string.Format("Sensor Type is {0}. {1} {2}", SensorType.TofAndVisionSensor, TofSensor, VisionSensor));
+                        _Logger.Info(string.Format("Sensor Type is {0}. {1} {2}", SensorType.TofAndVisionSensor, tofSensor, visionSensor));
                         return SensorType.TofAndVisionSensor;
                     }
-                    if (HasTofSensor)
+                    if (hasTofSensor)
                     {
-                        _Logger.Info(string.Format("Sensor Type is {0}. {1}", SensorType.TofSensor, TofSensor));
+                        _Logger.Info(string.Format("Sensor Type is {0}. {1}", SensorType.TofSensor, tofSensor));
                         return SensorType.TofSensor;
                     }
-                    if (HasVisionSensor)
+                    if (hasVisionSensor)
                     {
-                        _Logger.Info(string.Format("Sensor Type is {0}. {1}", SensorType.VisionSensor, VisionSensor));
+                        _Logger.Info(string.Format("Sensor Type is {0}. {1}", SensorType.VisionSensor, visionSensor));
                         return SensorType.VisionSensor;
                     }
                     _Logger.Info(string.Format("Sensor Type is {0}.", SensorType.None));
@@ -157,8 +157,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 {
                     // Any non-empty value other than "enabled" (in any case) counts as disabled.
                     bool isCameraVisionSensing = cameraVisionSensingValue.ToLower().Equals("enabled");
-                    dynamic humanPresenceClient = ProximitySensorConfiguration.HumanPresenceClient;
-                    dynamic privacyEnabled = humanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
+                    bool privacyEnabled = ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled();
                     _Logger.Info(string.Format("Privacy enabled value is {0}, CameraVisionSensing: {1}", privacyEnabled, isCameraVisionSensing));
                     // The plugin's privacy setting is treated as the source of truth: on a
                     // mismatch the firmware setting is written to match it, not the other way
@@ -182,9 +181,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     {
                         _Logger.Error(string.Format("Failed to set CameraVisionSensing setting in BIOSAttributes plugin. Reason: {0}, will change feature status to fit CameraVisionSensing", reason));
                         string newState = isCameraVisionSensing ? "Disabling" : "Enabling";
-                        dynamic presenceClient = ProximitySensorConfiguration.HumanPresenceClient;
-                        dynamic result = presenceClient.ApplicationSettings.SetCameraBasedDetectionWithoutBiosAttr(isCameraVisionSensing, newState);
-                        return result.IsSucceeded();
+                        return ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.SetCameraBasedDetectionWithoutBiosAttr(isCameraVisionSensing, newState).IsSucceeded();
                     }
 
                     if (SettingsChangeResultEx.IsCancelled(setSettingResult))
@@ -283,7 +280,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                 {
                     // True for any sensor type other than None and TofSensor. Set only on ADL; on
                     // other platforms the stored value is left unchanged.
-                    PersistentSettings.IsADLPlatformWithVisionSensor = (PersistentSettings.InternalSensorType) != SensorType.None && (PersistentSettings.InternalSensorType) != (SensorType.TofSensor) ? true : false;
+                    PersistentSettings.IsADLPlatformWithVisionSensor = PersistentSettings.InternalSensorType != SensorType.None && PersistentSettings.InternalSensorType != SensorType.TofSensor;
 
                     _Logger.Info(string.Format("{0} - The value of IsADLPlatformWithVisionSensor: {1}.", PluginIdentity, PersistentSettings.IsADLPlatformWithVisionSensor));
                 }
@@ -359,12 +356,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                         {
                             // Reusing the existing timer resets its due time, so repeated expiries
                             // keep only one pending callback. A period of 0 makes it fire once,
-                            // onlookerDetectionDelayValue milliseconds from now.
-                            walSnoozeCallbackTimer.Change(onlookerDetectionDelayValue, 0);
+                            // snoozeCallbackDelay milliseconds from now.
+                            walSnoozeCallbackTimer.Change(snoozeCallbackDelay, 0);
                         }
                         else
                         {
-                            walSnoozeCallbackTimer = new System.Threading.Timer(WALSnoozeCallBack, true, onlookerDetectionDelayValue, 0);
+                            walSnoozeCallbackTimer = new System.Threading.Timer(WALSnoozeCallBack, true, snoozeCallbackDelay, 0);
                         }
                         // The one-time event is removed once handled, so it can be registered
                         // again by the next snooze.
@@ -374,11 +371,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     case (int)SchedulerEventType.ODSnoozeTimer:
                         if (odSnoozeCallbackTimer != null)
                         {
-                            odSnoozeCallbackTimer.Change(onlookerDetectionDelayValue, 0);
+                            odSnoozeCallbackTimer.Change(snoozeCallbackDelay, 0);
                         }
                         else
                         {
-                            odSnoozeCallbackTimer = new System.Threading.Timer(ODSnoozeCallBack, true, onlookerDetectionDelayValue, 0);
+                            odSnoozeCallbackTimer = new System.Threading.Timer(ODSnoozeCallBack, true, snoozeCallbackDelay, 0);
                         }
                         Scheduler.UnregisterEvent((int)SchedulerEventType.ODSnoozeTimer);
                         break;
@@ -386,12 +383,12 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
                     //Telemetry Events
                     case (int)SchedulerEventType.LADTelemetryTimer:
                         LADDimmedRecorder.SendToTelemetry();
-                        var day = e.ScheduledEvent.DayInterval;
-                        var reschedule_ladTimer = (int)Settings.Settings.LADTelemetryTimerInDays.Value;
+                        var dayInterval = e.ScheduledEvent.DayInterval;
+                        var configuredDayInterval = (int)Settings.Settings.LADTelemetryTimerInDays.Value;
                         // The report is sent every time. Only when the event's day interval
                         // differs from the configured setting is it re-registered; when they
                         // match, the existing registration stays as it is.
-                        if (day != reschedule_ladTimer)
+                        if (dayInterval != configuredDayInterval)
                         {
                             LADDimmedRecorder.ScheduleLADevent();
                             break;

@@ -31,11 +31,11 @@ using System.Xml.Linq;
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor
 {
     [PluginInfo("67AFC606-73E5-4178-B0D4-6AF115230BA1", "ProximitySensor", Version = "1.0", Description = "Torritix ExpressSign-in plugin that integrate with Torritix Optimizer.")]
-    public sealed partial class ProximitySensor : Plugin<ProximitySensor>, IProximitySensor, Principle.PluginPrinciple
+    public sealed partial class ProximitySensor : Plugin<ProximitySensor>, IProximitySensor
     {
         private const int _FidaOnBoardingToastDelay = 1;
         private const int _FidaOnBoardingToastMaxRetryCount = 30;
-        private const int onlookerDetectionDelayValue = 1000;
+        private const int snoozeCallbackDelay = 1000;
         private object settingChangeHandlerLock = new object();
         /// <summary>
         /// This class is list of notification GUIDs which are wanted to receive notifications from framework

@@ -1,5 +1,4 @@
 using Torritix.Asimov.Logger;
-using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Principle;
 using System;
 using System.Diagnostics.CodeAnalysis;
 

@@ -1,6 +1,5 @@
 using Torritix.Asimov.Logger;
 using Torritix.Client.Framework.Helper;
-using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Principle;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.ServiceProcess;

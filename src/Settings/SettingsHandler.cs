@@ -565,7 +565,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
 
             // The snooze is reset to 0 and the state turned off, so the plugin appears disabled to
             // the UI.
-            Settings.SnoozeTimer.SetValue(0);
+            Settings.SnoozeTimer.SetValue((int)SnoozeTimers.SnoozeTimerOff);
             Settings.State.Value = false;
         }
 

@@ -1,7 +1,6 @@
 using Torritix.Asimov.Logger;
 using Torritix.Enterprise.Client.Framework.Contract;
 using Torritix.Enterprise.Client.Framework.Contract.Settings;
-using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Principle;
 using System;
 using System.Threading;
 

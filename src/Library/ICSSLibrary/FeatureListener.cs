@@ -8,7 +8,6 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Container;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Helpers;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notifications.TelemetryNotifications;
-    using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Principle;
     using Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings;
     using Torritix.Asimov.Logger;
     using global::ContextSensingClient;
@@ -195,9 +194,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             {
                 // Construct toast 
                 var toastModel = new OneButtonToastTemplate("ProximityWOAEvent", "IProximitySensor", string.Empty, "Toast_ProximityWOAEvent_Notification", GenericToastAction.ExtMonitorToggle.ToString(), "Toast_ProximityWOAEvent_Button");
-                // The toast service is fetched through the plugin's command router on every call,
-                // which requires the plugin instance to be a PluginPrinciple.
-                var toast = ((PluginPrinciple)Plugin<ProximitySensor>.Instance).CommandRouter.Get<IToast>();
+                // The toast service is fetched through the plugin's command router on every call.
+                var toast = Plugin<ProximitySensor>.Instance.CommandRouter.Get<IToast>();
                 var actionCenterModel = toastModel.ToToast();
                 var result = toast.Add(actionCenterModel);
                 return result == ToastAddRemoveResult.Succeeded;
@@ -225,7 +223,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             if ((isServiceEnabled || wakeSettingsEnabled) && extMonitorValue && extMonitorNotificationCounter < 3)
             {
                 var toastModel = new OneButtonToastTemplate("ProximityExternalMonitorSetting", "IProximitySensor", string.Empty, "Toast_ProximityExtMon_PrimaryMon_Notification", GenericToastAction.ExtMonitorToggle.ToString(), "Toast_ProximityExtMon_PrimaryMon_Button");
-                var toast = ((PluginPrinciple)Plugin<ProximitySensor>.Instance).CommandRouter.Get<IToast>();
+                var toast = Plugin<ProximitySensor>.Instance.CommandRouter.Get<IToast>();
                 var actionCenterModel = toastModel.ToToast();
                 // The counter is incremented without checking the add result, so a rejected toast
                 // still uses up one of the three prompts.
