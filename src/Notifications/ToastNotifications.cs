@@ -24,30 +24,30 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
         {
             // The friendly name goes in the slot where the other dialogs put their toast action
             // id. The "{%value%}" token in the wording is replaced with the network name.
-            GenericDialogTemplate p = new GenericDialogTemplate(friendlyname, "IProximitySensor", "Overlay_NBCP_Title", string.Empty);
-            p.WordingTokenDictionary.Add("{%value%}", network);
+            GenericDialogTemplate dialog = new GenericDialogTemplate(friendlyname, "IProximitySensor", "Overlay_NBCP_Title", string.Empty);
+            dialog.WordingTokenDictionary.Add("{%value%}", network);
             // The network name is also carried as "ssid" in the notification data, so it reaches
             // whoever handles the toggle actions.
-            p.NotificationData.Add("ssid", network);
+            dialog.NotificationData.Add("ssid", network);
 
             // A null setting means the option does not apply, and its toggle is left out entirely.
             // The toggle's initial state is the current value.
             if(onlooker.HasValue)
             {
-                p.AddToggleButton(PresenceDetectionToastAction.OnlookerNBCPActiveState.ToString(), "Overlay_NBCP_ToggleButton_OD", onlooker.Value);
+                dialog.AddToggleButton(PresenceDetectionToastAction.OnlookerNBCPActiveState.ToString(), "Overlay_NBCP_ToggleButton_OD", onlooker.Value);
             }
 
             if (adaptive.HasValue)
             {
-                p.AddToggleButton(PresenceDetectionToastAction.AdaptiveDimmingNBCPActiveState.ToString(), "Overlay_NBCP_ToggleButton_LAD", adaptive.Value);
+                dialog.AddToggleButton(PresenceDetectionToastAction.AdaptiveDimmingNBCPActiveState.ToString(), "Overlay_NBCP_ToggleButton_LAD", adaptive.Value);
             }
 
             // The Esc key is added last in every dialog, after all buttons and toggles.
-            p.AddKey("Overlay_Esc", "Esc", PressKey.Esc);
+            dialog.AddKey("Overlay_Esc", "Esc", PressKey.Esc);
 
             // There is no try block here, so an exception rethrown by
             // TriggerOverlayNotificationWithTemplate propagates to the caller.
-            return TriggerOverlayNotificationWithTemplate(p);
+            return TriggerOverlayNotificationWithTemplate(dialog);
         }
 
         /// <summary>

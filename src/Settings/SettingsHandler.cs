@@ -18,7 +18,6 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
-using IEXTERNALSENSORS = Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelper.ExternalSensors;
 
 namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
 {
@@ -78,17 +77,17 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
         {
             // Conditions added to show that the action is triggered from Tray icon (internal)
             // or from external application.
-            string clientLog = "internal";
+            string requester = "internal";
 
             ExternalRequestContext exContext;
             if (RequestContext.IsExternal(out exContext))
             {
-                clientLog = !string.IsNullOrEmpty(exContext?.ClientInfo?.Name) ?
+                requester = !string.IsNullOrEmpty(exContext?.ClientInfo?.Name) ?
                     $"{exContext?.ClientInfo?.Name} {exContext?.ClientInfo?.Version}" :
                     "unknown";
             }
 
-            _Logger.Info($"Entering ValidateStateValue with change value as: {value}, requested from {clientLog}");
+            _Logger.Info($"Entering ValidateStateValue with change value as: {value}, requested from {requester}");
 
             try
             {
@@ -120,13 +119,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                     // When disabling, the current privacy preference is read and persisted before
                     // privacy is switched off on the next step. Swapping these steps would store
                     // false and lose the user's choice.
-                    if (!Convert.ToBoolean(value))
+                    if (!value)
                     {
                         //Check for hardware IR which is used for Screen lock as well
                         if (PersistentSettings.InternalSensorType == SensorType.HumanPresenceDetection)
                         {
                             //Store the current privacy setting so that it can be restored when the feature is enabled.
-                            PersistentSettings.PrivacyEnabled = (ConfigValue<SettingsValueType>)(
+                            PersistentSettings.PrivacyEnabled = (
                                 ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.GetPrivacyEnabled()
                                     ? SettingsValueType.SetToTrue
                                     : SettingsValueType.SetToFalse);
@@ -150,15 +149,15 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                         // sensor. Other sensor types keep their state elsewhere.
                         if (PersistentSettings.InternalSensorType == SensorType.None)
                         {
-                            PersistentSettings.PluginStateUserselection = (ConfigValue<SettingsValueType>)(Convert.ToBoolean(value) ? SettingsValueType.SetToTrue : SettingsValueType.SetToFalse);
+                            PersistentSettings.PluginStateUserselection = value ? SettingsValueType.SetToTrue : SettingsValueType.SetToFalse;
                         }
 
                         //Disable external methods.
-                        if (!Convert.ToBoolean(value))
+                        if (!value)
                         {
                             // Disable order: the external sensor is turned off first, then the
                             // container is disposed, then the event listener is closed.
-                            IEXTERNALSENSORS.DisableExternalToFSensor();
+                            ExternalSensors.DisableExternalToFSensor();
                             ProximitySensorConfiguration.DisposeContainer();
                             MonitorEventsListener.CloseEventListener();
                             return SettingsChangeResult.Success();
@@ -217,15 +216,15 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                                 PersistentSettings.SensoryCategory == SensorCategory.Hybrid)
                             {
                                 if (ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled())
-                                    IEXTERNALSENSORS.EnableExternalToFSensor();
+                                    ExternalSensors.EnableExternalToFSensor();
                                 else
-                                    IEXTERNALSENSORS.DisableExternalToFSensor();
+                                    ExternalSensors.DisableExternalToFSensor();
                             }
 
                             // This runs in the background and is not awaited, so its failures do
                             // not affect the returned result. The event listener starts without
                             // waiting for it.
-                            Task.Run(() => IEXTERNALSENSORS.HandleEnableWithExternalMonitor());
+                            Task.Run(() => ExternalSensors.HandleEnableWithExternalMonitor());
                             MonitorEventsListener.StartEventListener();
                             return SettingsChangeResult.Success();
                         }
@@ -244,7 +243,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                     // Privacy was switched off above before the stop was tried. For infrared
                     // sensors it is turned back on when the stop did not happen, so a failed
                     // disable does not leave privacy off.
-                    if (!Convert.ToBoolean(value) &&
+                    if (!value &&
                         PersistentSettings.InternalSensorType == SensorType.InfraredSensor)
                     {
                         ProximitySensorConfiguration.HumanPresenceClient.ApplicationSettings.SetPrivacyEnabled(true);
@@ -371,10 +370,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                 try
                 {
                     //check whether the set safe screen is present in the device or not
-                    var ipService = Plugin<ProximitySensor>.Instance.CommandRouter.Get<IPrivacy>();
-                    bool isSetSafeScreen = ipService.IsSetSafeScreenSupported();
-                    _Logger.Info($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Set Safe screen supported on the device: {isSetSafeScreen}.");
-                    if (!isSetSafeScreen)
+                    var privacy = Plugin<ProximitySensor>.Instance.CommandRouter.Get<IPrivacy>();
+                    bool isSafeScreenSupported = privacy.IsSetSafeScreenSupported();
+                    _Logger.Info($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Set Safe screen supported on the device: {isSafeScreenSupported}.");
+                    if (!isSafeScreenSupported)
                     {
                         // SafeScreen is refused when the device reports it unsupported, and also
                         // when the query throws.

@@ -36,11 +36,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                 {
                     // One first attempt plus up to 10 retries one second apart, so a persistently
                     // failing call blocks the caller for about 10 seconds before giving up.
-                    object outObj = Plugin<ProximitySensor>.Instance.PluginSettings.GetValue(settingName);
+                    object value = Plugin<ProximitySensor>.Instance.PluginSettings.GetValue(settingName);
                     // Zeroing the counter means a cast failure in the next line is not retried:
                     // the catch sees zero and logs the error at once.
                     _RetryCount = 0;
-                    return (T)Convert.ChangeType(outObj, typeof(T));
+                    return (T)Convert.ChangeType(value, typeof(T));
                 }
                 catch (Exception ex)
                 {
@@ -122,9 +122,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Settings
                 {
                     // A missing item yields null through the null-conditional, which is returned
                     // as is, not retried.
-                    SettingsItemMetadata data = Plugin<ProximitySensor>.Instance.PluginSettings.GetItem(settingName)?.Metadata;
+                    SettingsItemMetadata metadata = Plugin<ProximitySensor>.Instance.PluginSettings.GetItem(settingName)?.Metadata;
                     _RetryCount = 0;
-                    return data;
+                    return metadata;
                 }
                 catch (Exception ex)
                 {

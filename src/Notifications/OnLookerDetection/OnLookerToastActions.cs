@@ -189,8 +189,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
         /// <summary>
         /// On Looker-Adaptive Dimming snooze timer callback
         /// </summary>
-        /// <param name="onLookerDetection"></param>
-        internal static void ODSnoozeTimerCallback(object onLookerDetection)
+        /// <param name="state"></param>
+        internal static void ODSnoozeTimerCallback(object state)
         {
             // Runs on a timer thread; the state argument is not used.
             _Logger.Debug(Plugin<ProximitySensor>.Instance.PluginIdentity + " - TestODSnooze: Snooze timer call back is called.");
@@ -199,8 +199,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
             {
                 // Every failure is caught here, because an exception left unhandled in a timer
                 // callback would end the process.
-                var result = StopSnooze();
-                if (result)
+                if (StopSnooze())
                 {
                     _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - ODSnooze: On Looker Detection Snooze is stopped successfully from ODSnoozeTimerCallback().");
                 }

@@ -46,14 +46,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Notificati
         /// <summary>
         /// Sends telemetry data for LAD event.
         /// </summary>
-        /// <param name="eventCount"></param>
-        public static void SendLADTelemetryData(int eventCount)
+        /// <param name="dimmedMinutes"></param>
+        public static void SendLADTelemetryData(int dimmedMinutes)
         {
             try
             {
                 // The LAD report reads its date from persisted settings when it is built, so a bad
                 // stored timestamp ends up in the catch below.
-                if (Plugin<ProximitySensor>.Instance.CommandRouter.Get<ITelemetry>().Send(new TelemetryLADDimmedReport(eventCount)))
+                if (Plugin<ProximitySensor>.Instance.CommandRouter.Get<ITelemetry>().Send(new TelemetryLADDimmedReport(dimmedMinutes)))
                     _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - Sent telemetry data for LAD Dimmed minutes.");
                 else
                     _Logger.Error(Plugin<ProximitySensor>.Instance.PluginIdentity + " - Telemetry data for LAD Dimmed minutes is not sent.");
