@@ -13,15 +13,15 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
         public int GetLockTimer()
         {
             _FeatureListener.Reset();
-            var Options = _FeatureEvents.GetOptions(_ClientCallBackLinkManager, SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.LOCK));
+            var lockOptions = _FeatureEvents.GetOptions(_ClientCallBackLinkManager, SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.LOCK));
 
-            switch (Options)
+            switch (lockOptions)
             {
-                case HumanPresenceServiceClient.LockFeatures lf:
+                case HumanPresenceServiceClient.LockFeatures:
                     break;
-                case ContextSensingClient.LockFeatures lf:
+                case ContextSensingClient.LockFeatures:
                     break;
-                case Intel.Cst.Client.LockFeatures lf:
+                case Intel.Cst.Client.LockFeatures:
                     break;
                 default:
                     // This fallback is already in seconds, so it skips the millisecond conversion
@@ -30,13 +30,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
             }
             // Sums in milliseconds, with 5000 ms as a fixed allowance. For example, 10000 + 5000 +
             // 5000 gives 20000 ms.
-            int returnValue = Options.LockAfterDimInterval + Convert.ToInt32(Options.PreDimInterval) + 5000;
+            int totalMilliseconds = lockOptions.LockAfterDimInterval + Convert.ToInt32(lockOptions.PreDimInterval) + 5000;
             // Convert.ToInt32 rounds half to even, so 12500 ms (12.5 s) becomes 12 and 13500 ms
             // becomes 14.
-            int timerValue = Convert.ToInt32(TimeSpan.FromMilliseconds(Convert.ToDouble(returnValue)).TotalSeconds);
-            _Logger.Debug($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Return Value of LockAfterDimInterval: {Options.LockAfterDimInterval}");
-            _Logger.Debug($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Return Value of PreDimInterval: {Options.PreDimInterval}");
-            _Logger.Debug($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Return Value in milliseconds: {returnValue}");
+            int timerValue = Convert.ToInt32(TimeSpan.FromMilliseconds(totalMilliseconds).TotalSeconds);
+            _Logger.Debug($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Return Value of LockAfterDimInterval: {lockOptions.LockAfterDimInterval}");
+            _Logger.Debug($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Return Value of PreDimInterval: {lockOptions.PreDimInterval}");
+            _Logger.Debug($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Return Value in milliseconds: {totalMilliseconds}");
             _Logger.Debug($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Return Value in seconds: {timerValue}");
 
             _Logger.Info($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Return Value of Lock Timer in Seconds: {timerValue}");

@@ -93,16 +93,16 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
             // Other sensors finish with success once lock and wake are set.
             if (sensor == SensorType.PMD_CA3v1 || sensor == SensorType.PMD_CA3v2)
             {
-                var result = _ClientCallBackLinkManager?.SetOptionByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.ADAPTIVEDIMMING),
+                var dimmingTask = _ClientCallBackLinkManager?.SetOptionByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.ADAPTIVEDIMMING),
                 SettingsWrapper.GetIntelFeatureProperty(SettingsWrapper.IntelFeatureProperty.EnableAdaptiveDimmingWithExternalMonitor), value, SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.GLOBAL));
 
-                if (result?.Status == TaskStatus.Faulted || result?.Status == TaskStatus.Canceled)
+                if (dimmingTask?.Status == TaskStatus.Faulted || dimmingTask?.Status == TaskStatus.Canceled)
                 {
                     return SettingsChangeResult.Fail(FailCode.RequestError, new DisplayableValue<string>("Failed to set the value for Enable AdaptiveDimming with External Monitor."));
                 }
 
-                result?.Wait();
-                if (result?.Status == TaskStatus.RanToCompletion)
+                dimmingTask?.Wait();
+                if (dimmingTask?.Status == TaskStatus.RanToCompletion)
                 {
                     _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - Value change for AdaptiveDimming with external monitor succeeded.");
                 }
@@ -117,16 +117,16 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
                 {
                     // Onlooker detection is set only on ADL platforms and only after adaptive
                     // dimming succeeded.
-                    var outcome = _ClientCallBackLinkManager.SetOptionByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.ONLOOKERDETECTION),
+                    var onlookerTask = _ClientCallBackLinkManager.SetOptionByFeature(SettingsWrapper.GetIntelFeatureType(SettingsWrapper.IntelFeatureType.ONLOOKERDETECTION),
                     SettingsWrapper.GetIntelFeatureProperty(SettingsWrapper.IntelFeatureProperty.EnableOnlookerDetectionWithExternalMonitor), value, SettingsWrapper.GetIntelSettingAccessType(SettingsWrapper.IntelSettingsAccessType.GLOBAL));
 
-                    if (outcome?.Status == TaskStatus.Faulted || outcome?.Status == TaskStatus.Canceled)
+                    if (onlookerTask?.Status == TaskStatus.Faulted || onlookerTask?.Status == TaskStatus.Canceled)
                     {
                         return SettingsChangeResult.Fail(FailCode.RequestError, new DisplayableValue<string>("Failed to set the value for Enable OnlookerDetection with External Monitor."));
                     }
 
-                    outcome?.Wait();
-                    if (outcome?.Status == TaskStatus.RanToCompletion)
+                    onlookerTask?.Wait();
+                    if (onlookerTask?.Status == TaskStatus.RanToCompletion)
                     {
                         _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - Value change for OnLooker with external monitor succeeded.");
                     }

@@ -107,14 +107,10 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.FeatureSet
                 return false;
             }
 
-            {
-                // The three types share no common type here, so WALEnabled is bound at runtime.
-                dynamic status = lockResponse;
-
-                // The cast to object keeps string.Format statically bound.
-                _Logger.Info(string.Format("{0} - WAL Enabled: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, (object)status.WALEnabled));
-                    return status.WALEnabled;
-                }
-            }
+            // The three types share no common type here, so WALEnabled is bound at runtime.
+            // The cast to object keeps string.Format statically bound.
+            _Logger.Info(string.Format("{0} - WAL Enabled: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, (object)lockResponse.WALEnabled));
+            return lockResponse.WALEnabled;
         }
     }
+}

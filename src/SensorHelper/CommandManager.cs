@@ -27,9 +27,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
                     throw new Exception($"External Sensor {sensorId} is not enabled using HID commands which makes the sensor not to function.");
                 }
             }
-            catch (Exception E)
+            catch (Exception ex)
             {
-                _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Exception occurred while accessing HandleSensor() method.", E);    
+                _Logger.Error($"{Plugin<ProximitySensor>.Instance.PluginIdentity} - Exception occurred while accessing HandleSensor() method.", ex);    
                 throw;
             } 
         }

@@ -141,11 +141,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 			_Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity
 						+ " - Registering for external sensor.");
 			var source = new SensorSource();
-			var sources = ExternalSupportedSensors.DetectExternalSensors(source);
+			var detectedSensors = ExternalSupportedSensors.DetectExternalSensors(source);
 			try
 			{
 				// Find External ToF/Vision/Hybrid Sensor
-				PersistentSettings.ExternalSensorType = sources.ToSensorType();
+				PersistentSettings.ExternalSensorType = detectedSensors.ToSensorType();
 
 				// Removing the handler before adding it keeps one subscription, even when this
 				// method runs again from SensorManager_SensorEnter. Without the removal, every
@@ -162,21 +162,21 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 				Plugin<ProximitySensor>.Instance.OnActivated += HandleEnableWithExternalMonitor;
 
 
-				if (null != sources.ToF)
+				if (null != detectedSensors.ToF)
 				{
 					// SensorLeave is subscribed on the clone that CloneSensorForEvents returns.
 					// The SensorSource used for detection is disposed in the finally block below.
-					var externalSensor = sources.ToF.CloneSensorForEvents();
+					var externalSensor = detectedSensors.ToF.CloneSensorForEvents();
 
-					externalSensor.SensorLeave -= Item_SensorLeave;
-					externalSensor.SensorLeave += Item_SensorLeave;
+					externalSensor.SensorLeave -= ExternalSensor_SensorLeave;
+					externalSensor.SensorLeave += ExternalSensor_SensorLeave;
 
 					isExternalSensorInitialized = true;
 
 					// The old category is captured before it is overwritten, so the background
 					// task can report the transition. No message is sent when the category is
 					// unchanged, for example on a repeat registration.
-					var oldSensorType = (SensorCategory)PersistentSettings.SensoryCategory;
+					var oldSensorCategory = (SensorCategory)PersistentSettings.SensoryCategory;
 					// With no internal sensor the category becomes External; otherwise it becomes
 					// Hybrid. Vision-only detection never reaches this branch, so it leaves the
 					// category unchanged.
@@ -190,11 +190,11 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 					externalSensor.SensorId,
 					PersistentSettings.SensoryCategory));
 
-					// On ADL only, the plugin state saved by Item_SensorLeave (when the last
+					// On ADL only, the plugin state saved by ExternalSensor_SensorLeave (when the last
 					// sensor left) is restored. NotSet means nothing was saved.
 					if (PersistentSettings.PlatformType == Contract.ProximitySensor.PlatformType.ADL && PersistentSettings.PluginStateUserselection != SettingsValueType.NotSet)
 					{
-						Settings.Settings.State.Value = (PersistentSettings.PluginStateUserselection == SettingsValueType.SetToTrue) ? true : false;
+						Settings.Settings.State.Value = PersistentSettings.PluginStateUserselection == SettingsValueType.SetToTrue;
 					}
 
 					ToastNotifications.ExternalSensorConnectedToast();
@@ -219,9 +219,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 
 					Task.Run(() =>
 					{
-						if (oldSensorType != PersistentSettings.SensoryCategory)
+						if (oldSensorCategory != PersistentSettings.SensoryCategory)
 						{
-							AnnunciatorNotifications.SendAnnunciatorMessages("SensorCategory", oldSensorType.ToString(),
+							AnnunciatorNotifications.SendAnnunciatorMessages("SensorCategory", oldSensorCategory.ToString(),
 								PersistentSettings.SensoryCategory.ToString());
 						}
 					});
@@ -407,33 +407,32 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 						// Before locking, the user's current value is saved so it can be restored
 						// when the lock is lifted. If it was false, it is forced to true. If
 						// forcing fails, the metadata is left unchanged.
-						var value = setting.Value;
-						bool mValue = Convert.ToBoolean(value.Invariant);
-						PersistentSettings.EnableWithExternalMonitorValue = mValue;
-						_Logger.Debug($"Current Setting Value: {mValue} will be stored");
-						if (!mValue && !SettingsManager.SetSetting("EnableWithExternalMonitor", true))
+						bool currentValue = Convert.ToBoolean(setting.Value.Invariant);
+						PersistentSettings.EnableWithExternalMonitorValue = currentValue;
+						_Logger.Debug($"Current Setting Value: {currentValue} will be stored");
+						if (!currentValue && !SettingsManager.SetSetting("EnableWithExternalMonitor", true))
 						{
 							_Logger.Error("HandleEnableWithExternalMonitor() End. Setting EnableWithExternalMonitor to True failed...");
 							return;
 						}
 					}
 
-					bool flag = false;
+					bool metadataUpdateFailed = false;
 
 					if (!SettingsManager.SetMetaData(
 						"EnableWithExternalMonitor",
 						new Contract.Settings.SettingsBaseItemMetadata(isReadOnly: readOnlyToBe)))
 					{
 						_Logger.Error($"The setting EnableWithExternalMonitor readonly to {readOnlyToBe} failed!!");
-						flag = true;
+						metadataUpdateFailed = true;
 					}
 
 					// The saved value is written back when unlocking, and also when the metadata
 					// update fails. A failed update thus undoes the forced true.
-					if (!readOnlyToBe || flag)
+					if (!readOnlyToBe || metadataUpdateFailed)
 					{
-						bool setValue = Convert.ToBoolean(PersistentSettings.EnableWithExternalMonitorValue);
-						if (SettingsManager.SetSetting("EnableWithExternalMonitor", setValue))
+						bool savedValue = Convert.ToBoolean(PersistentSettings.EnableWithExternalMonitorValue);
+						if (SettingsManager.SetSetting("EnableWithExternalMonitor", savedValue))
 						{
 							_Logger.Info("The setting value of EnableWithExternalMonitor is restored to previous state.");
 						}
@@ -447,8 +446,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 					{
 						// The message reports the change from the non-custom state to the custom
 						// state when locking, and the reverse when unlocking.
-						var IsCustomState = readOnlyToBe ? true : false;
-						AnnunciatorNotifications.SendAnnunciatorMessages("EnableWithExternalMonitor", !IsCustomState, IsCustomState);
+						AnnunciatorNotifications.SendAnnunciatorMessages("EnableWithExternalMonitor", !readOnlyToBe, readOnlyToBe);
 					});
 				}
 			}
@@ -462,13 +460,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		}
 
 		/// <summary>
-		/// Toggle to f sensor.
+		/// Toggles the ToF sensor.
 		/// </summary>
 		/// <param name="isEnable">
 		/// If set to <c>true</c> is enable.
 		/// </param>
 		/// <returns>
-		/// <c>true</c>, if to f sensor was toggled, <c>false</c> otherwise.
+		/// <c>true</c>, if the ToF sensor was toggled, <c>false</c> otherwise.
 		/// </returns>
 		internal static bool ToggleToFSensor(bool isEnable)
 		{
@@ -497,7 +495,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 					// false below.
 					if (sensorGuid.HasValue && sensorGuid != Guid.Empty)
 					{
-						if (SensorManager.HandleSensorWithHidCommands(isEnable, new Guid(sensorGuid.ToString())))
+						if (SensorManager.HandleSensorWithHidCommands(isEnable, sensorGuid.Value))
 						{
 							_Logger.Info((isEnable
 								? string.Format("{0} - External Sensor {1} is enabled internally using HID commands.",
@@ -569,14 +567,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 
 				// The first matching sensor wins. Each type is added at most once, so Add cannot
 				// hit a duplicate key.
-				Sensor visionSensor = sensors.Where(sensorProp => sensorProp.SensorConnectionType == 2)
-						.FirstOrDefault(customSensor => customSensor.HIDUsage.ToString() == "551");
+				Sensor visionSensor = sensors.Where(sensorProp => sensorProp.SensorConnectionType == SensorInfoEx.ExternalConnectionType)
+						.FirstOrDefault(customSensor => customSensor.HIDUsage == SensorInfoEx.VisionHidUsage);
 
 				if (null != visionSensor)
 				{
 					_Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity
 						+ " - External Sensor with vision capability was found.");
-					externalSensors.Add(SensorType.VisionSensor, new Guid(visionSensor.SensorId.ToString()));
+					externalSensors.Add(SensorType.VisionSensor, visionSensor.SensorId);
 				}
 				else
 				{
@@ -584,14 +582,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 						+ " - External Sensor with vision capability was not found.");
 				}
 
-				Sensor toFsensor = sensors.Where(sensorProp => sensorProp.SensorConnectionType == 2)
-					.FirstOrDefault(y => y.HIDUsage.ToString() == "17");
+				Sensor tofSensor = sensors.Where(sensorProp => sensorProp.SensorConnectionType == SensorInfoEx.ExternalConnectionType)
+					.FirstOrDefault(y => y.HIDUsage == SensorInfoEx.ToFHidUsage);
 
-				if (null != toFsensor)
+				if (null != tofSensor)
 				{
 					_Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity
 						+ " - External Sensor with ToF capability was found.");
-					externalSensors.Add(SensorType.TofSensor, new Guid(toFsensor.SensorId.ToString()));
+					externalSensors.Add(SensorType.TofSensor, tofSensor.SensorId);
 				}
 				else
 				{
@@ -615,21 +613,21 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		/// </summary>
 		/// <param name="sensor">Proximity</param>
 		/// <param name="sensorId">Item</param>
-		private static void Item_SensorLeave(Sensor sensor, Guid sensorId)
+		private static void ExternalSensor_SensorLeave(Sensor sensor, Guid sensorId)
 		{
 			_Logger.Info(string.Format("{0} - External Sensor disconnected and {1}.",
 				Plugin<ProximitySensor>.Instance.PluginIdentity,
 				Plugin<ProximitySensor>.Instance.ProximityPluginState));
 
-			SensorCategory sensorTypeBefore = SensorCategory.None;
-			SensorCategory sensorTypeAfter = SensorCategory.None;
+			SensorCategory categoryBefore = SensorCategory.None;
+			SensorCategory categoryAfter = SensorCategory.None;
 			// The category and state changes happen under the event lock, so they cannot
 			// interleave with a registration in SensorManager_SensorEnter.
 			lock (_SensorEventLock)
 			{
 				isExternalSensorInitialized = false;
 
-				sensorTypeBefore = PersistentSettings.SensoryCategory;
+				categoryBefore = PersistentSettings.SensoryCategory;
 
 				// When no internal sensor remains, the plugin is switched off and its previous
 				// state is saved in PluginStateUserselection. RegisterForExternalSensor restores
@@ -638,14 +636,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 				{
 					bool oldState = Settings.Settings.State.Value;
 					Settings.Settings.State.Value = false;
-					PersistentSettings.PluginStateUserselection = Convert.ToBoolean(oldState) ? SettingsValueType.SetToTrue : SettingsValueType.SetToFalse;
+					PersistentSettings.PluginStateUserselection = oldState ? SettingsValueType.SetToTrue : SettingsValueType.SetToFalse;
 					PersistentSettings.SensoryCategory = SensorCategory.None;
 				}
 				else
 				{
 					PersistentSettings.SensoryCategory = SensorCategory.Internal;
 				}
-				sensorTypeAfter = PersistentSettings.SensoryCategory;
+				categoryAfter = PersistentSettings.SensoryCategory;
 
 				_Logger.Info(string.Format("{0} - External Sensor {1} is disconnected. Sensor Type: {2}.",
 						Plugin<ProximitySensor>.Instance.PluginIdentity,
@@ -671,7 +669,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 			// Notifications run outside the lock, using the before and after values captured
 			// inside it.
 			_WalkAwayMuteHandler.AdjustPresenceChangedEvent();
-			AnnunciatorNotifications.SendAnnunciatorMessages("SensorCategory", sensorTypeBefore.ToString(), sensorTypeAfter.ToString());
+			AnnunciatorNotifications.SendAnnunciatorMessages("SensorCategory", categoryBefore.ToString(), categoryAfter.ToString());
 
 			if (ProximitySensor.ClientApplicationName.Equals(Plugin<ProximitySensor>.Instance.MyTorritixAppName))
 			{
@@ -691,7 +689,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 
 			// SensorEnter can fire more than once for one connect. The lock plus the
 			// isExternalSensorInitialized flag let only the first event run registration; later
-			// events skip straight to the connected-state update. Item_SensorLeave takes the same
+			// events skip straight to the connected-state update. ExternalSensor_SensorLeave takes the same
 			// lock and clears the flag, so enter and leave handling never overlap.
 			lock (_SensorEventLock)
 			{
@@ -838,8 +836,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		{
 			using (var source = new SensorSource())
 			{
-				var sources = ExternalSupportedSensors.DetectExternalSensors(source);
-				return sources.ToSensorType();
+				return ExternalSupportedSensors.DetectExternalSensors(source).ToSensorType();
 			}
 		}
 
@@ -871,16 +868,16 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 			{
 				// The match requires both the HID usage and the device path substring, compared
 				// without regard to case. The vision lookup below checks only the HID usage.
-				Sensor isExternalSensorAvailable = sensors
-						.Where(sensorProp => sensorProp.SensorConnectionType == 2)
+				Sensor externalToFSensor = sensors
+						.Where(sensorProp => sensorProp.SensorConnectionType == SensorInfoEx.ExternalConnectionType)
 						.FirstOrDefault
 						(customSensor =>
-						 customSensor.HIDUsage.ToString() == "17"
+						 customSensor.HIDUsage == SensorInfoEx.ToFHidUsage
 						 && customSensor.SensorDevicePath.ToUpperInvariant().Contains("413C"));
 
-				if (null != isExternalSensorAvailable)
+				if (null != externalToFSensor)
 				{
-					return SensorInfoEx.CreateExternalToFSensor(isExternalSensorAvailable);
+					return SensorInfoEx.CreateExternalToFSensor(externalToFSensor);
 				}
 			}
 			catch (Exception ex)
@@ -899,13 +896,13 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.SensorHelp
 		{
 			try
 			{
-				Sensor isExternalVisionSensorAvailable = sensors
-					.Where(sensorProp => sensorProp.SensorConnectionType == 2)
-					.FirstOrDefault(customSensor => customSensor.HIDUsage.ToString() == "551");
+				Sensor externalVisionSensor = sensors
+					.Where(sensorProp => sensorProp.SensorConnectionType == SensorInfoEx.ExternalConnectionType)
+					.FirstOrDefault(customSensor => customSensor.HIDUsage == SensorInfoEx.VisionHidUsage);
 
-				if (null != isExternalVisionSensorAvailable)
+				if (null != externalVisionSensor)
 				{
-					return SensorInfoEx.CreateExternalVisionSensor(isExternalVisionSensorAvailable);
+					return SensorInfoEx.CreateExternalVisionSensor(externalVisionSensor);
 				}
 			}
 			catch (Exception ex)

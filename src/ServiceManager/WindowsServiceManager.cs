@@ -141,9 +141,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.ServiceMan
                         // only logged so the main service still starts when the helper is absent.
                         _WindowsServiceManager.StartService(ICST_SupportServiceName, 10);
                     }
-                    catch (Exception E)
+                    catch (Exception ex)
                     {
-                        _Logger.Error("Exception occurred in StartService() method.", E);
+                        _Logger.Error("Exception occurred in StartService() method.", ex);
                         _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - ICST helper service not found on the device.");
                     }
                 }
@@ -175,9 +175,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.ServiceMan
                         // only logged.
                         _WindowsServiceManager.StopService(ICST_SupportServiceName, 10);
                     }
-                    catch (Exception E)
+                    catch (Exception ex)
                     {
-                        _Logger.Error("Exception occurred in StopService() method.",E);
+                        _Logger.Error("Exception occurred in StopService() method.",ex);
                         _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - ICST helper service not found on the device.");
                     }
 
@@ -251,9 +251,9 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.ServiceMan
                         if (!_WindowsServiceManager.SetServiceStartMode(ICST_SupportServiceName, serviceStartMode))
                             return false;
                     }
-                    catch (Exception E)
+                    catch (Exception ex)
                     {
-                        _Logger.Error("Exception occurred in SetServiceStartMode() method.",E);
+                        _Logger.Error("Exception occurred in SetServiceStartMode() method.",ex);
                         _Logger.Info($@"{Plugin<ProximitySensor>.Instance.PluginIdentity} - ICST helper service not found on the device.");
                     }
                 }

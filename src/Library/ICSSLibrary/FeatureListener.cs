@@ -90,8 +90,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                 // The count is read once here and the increments below write this snapshot plus
                 // one, so a toast adds exactly one no matter what else touches the counter
                 // meanwhile.
-                var woaCounter = PersistentSettings.WOAEventCount;
-                _Logger.Info(string.Format("{0} - WOA Event Count: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, woaCounter));
+                var woaEventCount = PersistentSettings.WOAEventCount;
+                _Logger.Info(string.Format("{0} - WOA Event Count: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, woaEventCount));
                 // WOA toasts stop once the stored count exceeds 2; the count only rises when a
                 // toast is added, so at most three WOA toasts can succeed (counts 0, 1 and 2 pass
                 // this check, 3 does not).
@@ -109,7 +109,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                     if (SendWOAEventToast())
                     {
                         _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event - Toast triggered successfully.");
-                        PersistentSettings.WOAEventCount = woaCounter + 1;
+                        PersistentSettings.WOAEventCount = woaEventCount + 1;
                         _Logger.Info(string.Format("{0} - WOA Event Count is incremented: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WOAEventCount));
                         // IsFirstToast is cleared only after a toast is actually added, so a
                         // failed first attempt is retried on the next WOA event.
@@ -135,7 +135,7 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
                     if (SendWOAEventToast())
                     {
                         _Logger.Info(Plugin<ProximitySensor>.Instance.PluginIdentity + " - WOA Event Toast triggered successfully.");
-                        PersistentSettings.WOAEventCount = woaCounter + 1;
+                        PersistentSettings.WOAEventCount = woaEventCount + 1;
                         _Logger.Info(string.Format("{0} - WOA Event Count is incremented: {1}", Plugin<ProximitySensor>.Instance.PluginIdentity, PersistentSettings.WOAEventCount));
                     }
                     else
@@ -213,14 +213,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
         /// </summary>
         private void ExternalMonitorConnectedCallback()
         {
-            bool isServiceEnabled = ProximitySensorConfiguration.HumanPresenceClient.LockSettings.GetIsEnabled();
-            bool wakeSettingsEnabled = ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled();
+            bool walStatus = ProximitySensorConfiguration.HumanPresenceClient.LockSettings.GetIsEnabled();
+            bool woaStatus = ProximitySensorConfiguration.HumanPresenceClient.WakeSettings.GetIsEnabled();
             bool extMonitorValue = PersistentSettings.EnableWithExternalMonitorValue;
             int extMonitorNotificationCounter = PersistentSettings.ExtMonitorConnectedCounter;
             // Either WAL or WOA being enabled is enough here, unlike the WOA path which needs
             // both. With a counter of 0, 1 or 2 a toast is sent, so at most three external-monitor
             // prompts are shown.
-            if ((isServiceEnabled || wakeSettingsEnabled) && extMonitorValue && extMonitorNotificationCounter < 3)
+            if ((walStatus || woaStatus) && extMonitorValue && extMonitorNotificationCounter < 3)
             {
                 var toastModel = new OneButtonToastTemplate("ProximityExternalMonitorSetting", "IProximitySensor", string.Empty, "Toast_ProximityExtMon_PrimaryMon_Notification", GenericToastAction.ExtMonitorToggle.ToString(), "Toast_ProximityExtMon_PrimaryMon_Button");
                 var toast = Plugin<ProximitySensor>.Instance.CommandRouter.Get<IToast>();

@@ -140,8 +140,8 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             }
 
             ODScreenEffect effect = Settings.Settings.ODScreenEffect.Value;
-            bool oDNotification = Settings.Settings.ODNotification.Value;
-            bool oDPrompt = Settings.Settings.ODPrompt.Value;
+            bool odNotification = Settings.Settings.ODNotification.Value;
+            bool odPrompt = Settings.Settings.ODPrompt.Value;
 
             string scenario = (frequent ? "Frequent" : "Single") + "EventODNotify";
             if (effect == ODScreenEffect.NoEffect)
@@ -150,21 +150,21 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
             }
             else
             {
-                scenario += oDNotification ? "True" : "False";
+                scenario += odNotification ? "True" : "False";
                 if (effect == ODScreenEffect.SafeScreen)
                 {
                     scenario += "SafeScreen";
                 }
             }
 
-            _Logger.Info(string.Format("{0} - Onlooker scenario: {1}, ODPrompt: {2}", Plugin<ProximitySensor>.Instance.PluginIdentity, scenario, oDPrompt));
+            _Logger.Info(string.Format("{0} - Onlooker scenario: {1}, ODPrompt: {2}", Plugin<ProximitySensor>.Instance.PluginIdentity, scenario, odPrompt));
             if (frequent)
             {
-                ToastNotifications.FrequentOnLookerEvent(scenario, oDPrompt);
+                ToastNotifications.FrequentOnLookerEvent(scenario, odPrompt);
             }
             else
             {
-                ToastNotifications.SingleOnLookerEvent(scenario, oDPrompt);
+                ToastNotifications.SingleOnLookerEvent(scenario, odPrompt);
             }
         }
 

@@ -135,14 +135,14 @@ namespace Torritix.Enterprise.Client.Framework.Plugin.ProximitySensor.Library.IC
 
                     case FeatureType.DetectSensorObstruction:
                         {
-                            Task<FeatureSetting> detectSensorObstruction = clientCallBack.GetOptionsByFeature(FeatureType.DetectSensorObstruction, SettingsAccessType.Default);
-                            if (detectSensorObstruction.Status == TaskStatus.Faulted || detectSensorObstruction.Status == TaskStatus.Canceled)
+                            Task<FeatureSetting> detectSensorObstructionTask = clientCallBack.GetOptionsByFeature(FeatureType.DetectSensorObstruction, SettingsAccessType.Default);
+                            if (detectSensorObstructionTask.Status == TaskStatus.Faulted || detectSensorObstructionTask.Status == TaskStatus.Canceled)
                             {
                                 return null;
                             }
 
-                            detectSensorObstruction.Wait();
-                            return detectSensorObstruction.Result;
+                            detectSensorObstructionTask.Wait();
+                            return detectSensorObstructionTask.Result;
                         }
                     // Unlisted feature types are an error rather than a null read, so they are not
                     // mistaken for a stopped service.
